@@ -1,0 +1,46 @@
+// Stand-in for BepInEx.Logging: not BepInEx itself. Every line goes to the console and to Host.Lines.
+using System;
+
+namespace BepInEx.Logging;
+
+[Flags]
+public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+
+public class LogEventArgs : EventArgs
+{
+    public LogEventArgs(object data, LogLevel level, ManualLogSource source)
+    {
+        Data = data;
+        Level = level;
+        Source = source;
+    }
+
+    public object Data { get; }
+    public LogLevel Level { get; }
+    public ManualLogSource Source { get; }
+
+    public override string ToString() => $"[{Level}:{Source.SourceName}] {Data}";
+}
+
+public class ManualLogSource
+{
+    public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+    public string SourceName { get; }
+    public event EventHandler<LogEventArgs> LogEvent;
+
+    public void Log(LogLevel level, object data)
+    {
+        var args = new LogEventArgs(data, level, this);
+        Console.WriteLine(args);
+        HostStandIn.Host.Lines.Add(data?.ToString() ?? "");
+        LogEvent?.Invoke(this, args);
+    }
+
+    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+    public void LogError(object data) => Log(LogLevel.Error, data);
+    public void LogWarning(object data) => Log(LogLevel.Warning, data);
+    public void LogMessage(object data) => Log(LogLevel.Message, data);
+    public void LogInfo(object data) => Log(LogLevel.Info, data);
+    public void LogDebug(object data) => Log(LogLevel.Debug, data);
+}

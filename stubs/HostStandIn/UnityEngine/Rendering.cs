@@ -1,0 +1,134 @@
+// Stand-in for UnityEngine's rendering and physics objects (Renderer, Mesh, Material, Shader,
+// Rigidbody...): not Unity itself. They keep what scripts set on them; nothing draws, nothing simulates.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        // Every name is found: there are no shader files to miss.
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        private Dictionary<string, object> properties = new Dictionary<string, object>();
+
+        public Material(Shader shader) { this.shader = shader; }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            renderQueue = source.renderQueue;
+            name = source.name;
+            properties = new Dictionary<string, object>(source.properties);
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
+        public Texture mainTexture { get { return Get<Texture>("_MainTex"); } set { properties["_MainTex"] = value; } }
+
+        public void SetColor(string name, Color value) => properties[name] = value;
+        public Color GetColor(string name) => properties.TryGetValue(name, out object c) ? (Color)c : Color.white;
+        public void SetFloat(string name, float value) => properties[name] = value;
+        public void SetTexture(string name, Texture value) => properties[name] = value;
+
+        private T Get<T>(string name) where T : class => properties.TryGetValue(name, out object v) ? v as T : null;
+
+        internal override Object CloneAsset() => new Material(this) { name = name + "(Clone)" };
+    }
+
+    public class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+            public Bounds bounds { get; set; }
+
+        // Area-weighted normals from the triangles.
+        public void RecalculateNormals()
+        {
+            var sums = new Vector3[vertices.Length];
+            for (int i = 0; i + 2 < triangles.Length; i += 3)
+            {
+                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
+                Vector3 face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
+                sums[a] += face;
+                sums[b] += face;
+                sums[c] += face;
+            }
+            for (int i = 0; i < sums.Length; i++) sums[i] = sums[i].normalized;
+            normals = sums;
+        }
+
+        public void RecalculateBounds()
+        {
+            Vector3 lo = vertices.Length > 0 ? vertices[0] : Vector3.zero, hi = lo;
+            foreach (Vector3 v in vertices)
+            {
+                lo = new Vector3(Math.Min(lo.x, v.x), Math.Min(lo.y, v.y), Math.Min(lo.z, v.z));
+                hi = new Vector3(Math.Max(hi.x, v.x), Math.Max(hi.y, v.y), Math.Max(hi.z, v.z));
+            }
+            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
+    }
+
+    public class Renderer : Component
+    {
+        private Material[] materials = new Material[0];
+        [NonSerialized] private bool ownMaterial;
+
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+
+        public Material[] sharedMaterials
+        {
+            get { return (Material[])materials.Clone(); }
+            set { materials = (Material[])(value ?? new Material[0]).Clone(); ownMaterial = false; }
+        }
+
+        public Material sharedMaterial
+        {
+            get { return materials.Length > 0 ? materials[0] : null; }
+            set { sharedMaterials = new[] { value }; }
+        }
+
+        // As in Unity, reading material gives this renderer its own copy of the shared one.
+        public Material material
+        {
+            get
+            {
+                if (!ownMaterial && sharedMaterial) materials[0] = new Material(sharedMaterial);
+                ownMaterial = true;
+                return sharedMaterial;
+            }
+            set { sharedMaterial = value; }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    // No physics moves it; position writes through to the transform.
+    public class Rigidbody : Component
+    {
+        public bool isKinematic { get; set; }
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
+    }
+}
