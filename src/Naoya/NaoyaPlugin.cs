@@ -31,6 +31,7 @@ namespace GojoSatoruMod.Naoya
             JujutsuStartup.Step("Naoya's sounds", NaoyaAssets.LoadSounds);
             JujutsuStartup.Step("Naoya's film", NaoyaFilm.Initialize);
             JujutsuStartup.Step("Naoya's frame mark", NaoyaFrameMark.Initialize);
+            JujutsuStartup.Step("Naoya's hold", NaoyaHold.Initialize);
             JujutsuStartup.Step("Naoya's trace segments", NaoyaTraceCheck.Initialize);
             JujutsuStartup.Step("Naoya's trace letter", NaoyaTraceCheckHud.Initialize);
             JujutsuStartup.Step("Naoya's guide targets", () =>

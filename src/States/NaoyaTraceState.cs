@@ -45,7 +45,7 @@ namespace GojoSatoruMod.States
 
         private const float SegmentCeiling = 3f;
         private const float StrideRate = 15f;
-        private GojoSatoruMod.Visuals.GojoCpuPose GojoSatoruMod.Visuals.IPosedState.Pose => GojoSatoruMod.Visuals.GojoCpuPose.Stride;
+        GojoSatoruMod.Visuals.GojoCpuPose GojoSatoruMod.Visuals.IPosedState.Pose => GojoSatoruMod.Visuals.GojoCpuPose.Stride;
         float GojoSatoruMod.Visuals.IPosedState.PosePhase => this.stride;
         float GojoSatoruMod.Visuals.IPosedState.PoseBob => 0f;
         float GojoSatoruMod.Visuals.IPosedState.PosePitch => 0f;
