@@ -98,7 +98,9 @@ namespace GojoSatoruMod.Components
             HoldCooldown();
             if (!NetworkServer.active) return;
 
-            float now = Time.fixedTime;
+            // Half a step ahead: summed float time can land a hair short of a tick due on this step,
+            // and a tick a step late bills a body for 0.317 s of walking against 0.3 s of pace.
+            float now = Time.fixedTime + 0.5f * Time.fixedDeltaTime;
             if (now >= BaseEnd && !Sustain(now)) return;
 
             if (now >= nextTickAt)

@@ -125,7 +125,7 @@ namespace GojoSatoruMod.Content
                 new GojoExtraSkillHud.Slot
                 {
                     Skill = domain, Icon = NaoyaAssets.DomainIcon,
-                    Key = GojoExtraSkillHud.BindKey.Special, ShortName = "DOMAIN", Accent = Colour,
+                    Key = GojoExtraSkillHud.BindKey.H, ShortName = "DOMAIN", Accent = Colour,
                 },
             });
 

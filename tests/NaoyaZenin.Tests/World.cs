@@ -31,6 +31,23 @@ namespace NaoyaZenin.Tests
         internal static CharacterBody Monster(float x, float z, float health = 1000f) =>
             Host.SpawnMonster(new Vector3(x, 0f, z), health);
 
+        // Holds a skill key (1-4: primary..special) for the given time, then lets go.
+        internal static void Press(CharacterBody body, int skill, float seconds)
+        {
+            Button(body, skill).down = true;
+            Host.Run(seconds);
+            Button(body, skill).down = false;
+        }
+
+        internal static ref InputBankTest.ButtonState Button(CharacterBody body, int skill)
+        {
+            var bank = body.inputBank;
+            if (skill == 1) return ref bank.skill1;
+            if (skill == 2) return ref bank.skill2;
+            if (skill == 3) return ref bank.skill3;
+            return ref bank.skill4;
+        }
+
         // The log lines written from now on.
         internal static IEnumerable<string> LinesSince(int mark) => Host.Lines.Skip(mark);
     }

@@ -77,7 +77,7 @@ namespace RoR2
                 if (!wasGrounded) Land();
                 velocity.y = 0f;
             }
-            transform.position = position;
+            transform.position = Blocked(transform.position, position);
 
             if (Motor) Motor.UpdateGrounding(touching, velocity, dt);
             if (isGrounded)
@@ -86,6 +86,24 @@ namespace RoR2
                 lastGroundedTime = Time.fixedTime;
                 disableAirControlUntilCollision = false;
             }
+        }
+
+        // The capsules: a body closing on another living body stops at its edge (radius + radius); one
+        // that far above or below the other passes over or under it.
+        private Vector3 Blocked(Vector3 from, Vector3 to)
+        {
+            foreach (var other in CharacterBody.readOnlyInstancesList)
+            {
+                if (!Body || !other || other == Body || !other.healthComponent || !other.healthComponent.alive) continue;
+                var at = other.transform.position;
+                var was = new Vector3(from.x - at.x, 0f, from.z - at.z);
+                var away = new Vector3(to.x - at.x, 0f, to.z - at.z);
+                var edge = Body.radius + other.radius;
+                if (away.magnitude >= edge || away.magnitude >= was.magnitude || Mathf.Abs(to.y - at.y) >= edge) continue;
+                away = (away.sqrMagnitude > 0f ? away : was).normalized * Mathf.Min(edge, was.magnitude);
+                to = new Vector3(at.x + away.x, to.y, at.z + away.z);
+            }
+            return to;
         }
 
         // Velocity turns toward the wanted one at the body's acceleration; in the air only by airControl.
