@@ -37,6 +37,7 @@ namespace GojoSatoruMod.Components
         private CharacterBody body;
         private NaoyaSideSkillController sideSkills;
         private DomainBarrier barrier;
+        private GameObject theme;
         private float damage;
         private float openedAt;
         private float nextTickAt;
@@ -83,6 +84,9 @@ namespace GojoSatoruMod.Components
             overtime = false;
             bills = 0;
             price = CastPrice();
+            // His theme plays in the room for as long as it stands.
+            if (theme) Destroy(theme);
+            theme = GojoAssets.PlayClip(NaoyaAssets.DomainTheme?.Clip, "palace theme", centre, 1f, 1f, 0f, true);
 
             // Everyone's place now, so the first bill measures a tick of real movement.
             samples.Clear();
@@ -247,6 +251,7 @@ namespace GojoSatoruMod.Components
         {
             if (barrier != null) barrier.Lower();
             barrier = null;
+            if (theme) Destroy(theme);
             overtime = false;
             samples.Clear();
         }

@@ -166,7 +166,7 @@ namespace GojoSatoruMod.Content
                 + StatText.Damage(StatText.Percent(0.39540002f)) + " every " + StatText.Seconds(0.3f)
                 + "s, capped at " + StatText.Damage(StatText.Percent(0.85f)) + ".\n\n"
                 + StatText.Seconds(80f) + "s cooldown, and it does not start until the palace falls.\n\n"
-                + StatText.Utility("Hold T") + " to let the palace fall early and take back "
+                + StatText.Utility("Hold " + JujutsuConfig.DomainKey.Value) + " to let the palace fall early and take back "
                 + StatText.Fraction(0.5f) + " of the unused share. "
                 + StatText.SustainRule(10f) + StatText.Sub("\n\n< ! > The room is the host's to run."));
 
