@@ -13,13 +13,11 @@ namespace GojoSatoruMod.Components
     // with its key, its name and its cooldown, in a strip beside the bar on the owner's HUD only.
     internal sealed class GojoExtraSkillHud : MonoBehaviour
     {
-        // Which key a slot is labelled with: G and H are the configured side keys, Special the game's
-        // special-skill binding.
+        // Which key a slot is labelled with: G and H are the configured side keys.
         internal enum BindKey
         {
             G,
-            H,
-            Special
+            H
         }
 
         // One icon. Configured on the prefab, so it is serializable and its skill reference follows
@@ -63,7 +61,6 @@ namespace GojoSatoruMod.Components
 
         private RectTransform strip;
         private View[] views;
-        private HUD hud;
 
         internal void Configure(params Slot[] configured)
         {
@@ -93,8 +90,7 @@ namespace GojoSatoruMod.Components
             switch (key)
             {
                 case BindKey.G: return GuideKey.Side2;
-                case BindKey.H: return GuideKey.Domain;
-                default: return GuideKey.Special;
+                default: return GuideKey.Domain;
             }
         }
 
@@ -138,7 +134,7 @@ namespace GojoSatoruMod.Components
         private bool Build()
         {
             if (slots.Length == 0) return false;
-            hud = JujutsuHudAnchor.For(gameObject);
+            HUD hud = JujutsuHudAnchor.For(gameObject);
             RectTransform container = hud ? JujutsuHudAnchor.Container(hud, ref reportedAnchor) : null;
             if (!container) return false;
 
@@ -222,11 +218,8 @@ namespace GojoSatoruMod.Components
             {
                 case BindKey.G:
                     return JujutsuConfig.SideSkill2Key != null ? JujutsuConfig.SideSkill2Key.Value.ToString() : string.Empty;
-                case BindKey.H:
-                    return JujutsuConfig.DomainKey != null ? JujutsuConfig.DomainKey.Value.ToString() : string.Empty;
                 default:
-                    LocalUser viewer = hud ? hud.localUserViewer : null;
-                    return viewer != null ? Glyphs.GetGlyphString(viewer.eventSystem, "SpecialSkill") : string.Empty;
+                    return JujutsuConfig.DomainKey != null ? JujutsuConfig.DomainKey.Value.ToString() : string.Empty;
             }
         }
 

@@ -55,7 +55,6 @@ namespace GojoSatoruMod.Components
         internal static Color Colour { get { return NaoyaLanguage.RoomColour; } }
 
         internal bool IsActive { get { return barrier != null; } }
-        internal bool Overtime { get { return overtime; } }
 
         private float BaseEnd { get { return openedAt + BaseSeconds; } }
 

@@ -11,8 +11,6 @@ namespace GojoSatoruMod
     {
         private static readonly List<string> folders = new List<string>();
 
-        internal static IReadOnlyList<string> Folders => folders;
-
         internal static void AddPlugin(string directory)
         {
             if (string.IsNullOrEmpty(directory) || folders.Contains(directory)) return;

@@ -64,9 +64,6 @@ namespace GojoSatoruMod.Visuals
         // The state posing the model this frame, or null.
         internal IPosedState Driver { get; private set; }
 
-        // The combo step of the blow being posed, or -1 with none.
-        internal int PunchStep => punching ? step : -1;
-
         internal static GojoModelAnimator Find(CharacterBody body)
         {
             if (!body) return null;

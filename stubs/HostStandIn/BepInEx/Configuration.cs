@@ -55,8 +55,6 @@ public struct KeyboardShortcut
 {
     private readonly KeyCode[] modifiers;
 
-    public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
-
     public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
     {
         MainKey = mainKey;
@@ -66,10 +64,8 @@ public struct KeyboardShortcut
     public KeyCode MainKey { get; }
     public IEnumerable<KeyCode> Modifiers => modifiers ?? Enumerable.Empty<KeyCode>();
 
-    // Held now / went down this frame / came up this frame, each with every modifier held.
+    // Held now, with every modifier held.
     public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-    public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-    public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
 
     // BepInEx's written form: "G", or "G + LeftShift".
     public override string ToString() =>

@@ -41,7 +41,6 @@ namespace EntityStates
     public static class EntityStateCatalog
     {
         private static readonly Dictionary<string, Type> byName = new Dictionary<string, Type>();
-        private static readonly HashSet<Type> registered = new HashSet<Type>();
 
         internal static string Remember(Type type)
         {
@@ -54,14 +53,6 @@ namespace EntityStates
         // Every name was remembered when its type was set, in this process.
         internal static Type FindType(string typeName) =>
             typeName != null && byName.TryGetValue(typeName, out var type) ? type : null;
-
-        internal static void Register(IEnumerable<Type> types)
-        {
-            foreach (var type in types)
-                if (type != null && typeof(EntityState).IsAssignableFrom(type)) registered.Add(type);
-        }
-
-        public static bool IsRegistered(Type type) => registered.Contains(type);
 
         public static EntityState InstantiateState(Type stateType) =>
             stateType != null && typeof(EntityState).IsAssignableFrom(stateType) ? (EntityState)Activator.CreateInstance(stateType) : null;
@@ -89,8 +80,6 @@ namespace EntityStates
         protected ModelLocator modelLocator => Get<ModelLocator>();
         protected SkillLocator skillLocator => Get<SkillLocator>();
         protected TeamComponent teamComponent => Get<TeamComponent>();
-        protected RigidbodyMotor rigidbodyMotor => Get<RigidbodyMotor>();
-        protected Rigidbody rigidbody => Get<Rigidbody>();
 
         // A real null when missing, so `?.` and `??` behave.
         private T Get<T>() where T : Component
@@ -108,10 +97,6 @@ namespace EntityStates
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
 
         protected TeamIndex GetTeam() => teamComponent ? teamComponent.teamIndex : TeamIndex.None;
-
-        protected Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
-
-        protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
     }
 
     public class BaseState : EntityState

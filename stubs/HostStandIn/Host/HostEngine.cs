@@ -2,11 +2,8 @@
 // the engine part of the one small entry the example and the tests use. Not Unity, not BepInEx.
 //
 // What the game part (Host/HostGame.cs) can lean on, all in this assembly:
-// - EngineLoop.BeforeFixedUpdate / AfterFixedUpdate (internal events): raised around each frame's fixed
-//   step, i.e. around every FixedUpdate message and the WaitForFixedUpdate coroutines. Unused so far: the
-//   game part works through ordinary MonoBehaviour messages.
-// - NetworkIdentity.hasAuthority / isLocalPlayer have internal setters: the game part sets them for what it
-//   spawns; NetworkServer.Spawn only gives the id.
+// - NetworkIdentity.hasAuthority has an internal setter: the game part sets it for what it spawns;
+//   NetworkServer.Spawn only gives the id.
 // - NewPrefab(name): a GameObject kept as a prefab (nothing on it runs until it is instantiated).
 // - Instantiate copies public and [SerializeField] fields of game components, as Unity does (see
 //   UnityEngine/Cloner.cs); private state and auto-properties start fresh on the copy.
@@ -58,7 +55,7 @@ public static partial class Host
             Frame();
     }
 
-    // The keyboard behind Input.GetKey/GetKeyDown/GetKeyUp (and so BepInEx's KeyboardShortcut).
+    // The keyboard behind Input.GetKey (and so BepInEx's KeyboardShortcut).
     public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
 
     internal static GameObject NewPrefab(string name)

@@ -64,9 +64,7 @@ namespace HostStandIn
         {
             BodyCatalog.Set(ContentPacks.SelectMany(p => p.bodyPrefabs));
             BuffCatalog.Set(ContentPacks.SelectMany(p => p.buffDefs));
-            SkillCatalog.Set(ContentPacks.SelectMany(p => p.skillDefs), ContentPacks.SelectMany(p => p.skillFamilies));
             SurvivorCatalog.Set(ContentPacks.SelectMany(p => p.survivorDefs));
-            EntityStateCatalog.Register(ContentPacks.SelectMany(p => p.entityStateTypes));
         }
 
         internal static Object FindGameAsset(string path)

@@ -18,8 +18,6 @@ namespace KinematicCharacterController
         private float mustUngroundTime;
         private bool mustUnground;
 
-        public Vector3 TransientPosition => transform.position;
-
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
 
         // Keeps the body off the ground for `time` seconds, so a jump or launch is not snapped back.

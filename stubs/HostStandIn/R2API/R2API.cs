@@ -7,12 +7,6 @@ namespace R2API
     public static class LanguageAPI
     {
         public static void Add(string key, string value) => RoR2.Language.Set(key, value);
-
-        // The stand-in's game speaks English only: other languages' text is accepted and left unused.
-        public static void Add(string key, string value, string language)
-        {
-            if (string.IsNullOrEmpty(language) || language == "en") Add(key, value);
-        }
     }
 
     public static class PrefabAPI

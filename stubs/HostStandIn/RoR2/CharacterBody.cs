@@ -205,8 +205,6 @@ namespace RoR2
             if (count > 0) SetBuffCount(buffDef, count - 1);
         }
 
-        public void SetBuffCount(BuffIndex buffIndex, int newCount) => SetBuffCount(BuffCatalog.GetBuffDef(buffIndex), newCount);
-
         private void SetBuffCount(BuffDef buffDef, int newCount)
         {
             if (!buffDef) return;

@@ -9,9 +9,6 @@ namespace RoR2
 {
     public class CharacterMaster : NetworkBehaviour
     {
-        private static readonly List<CharacterMaster> instancesList = new List<CharacterMaster>();
-        public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = instancesList.AsReadOnly();
-
         public GameObject bodyPrefab;
         public GameObject originalBodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Neutral;
@@ -30,19 +27,13 @@ namespace RoR2
 
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public bool hasBody => body;
-        public GameObject bodyInstanceObject => body ? body.gameObject : null;
 
         public CharacterBody GetBody() => body ? body : null;
-        public GameObject GetBodyObject() => bodyInstanceObject;
 
         // A connected player whose game runs elsewhere: the host holds no authority over its body.
         internal bool IsRemotePlayer =>
             playerCharacterMasterController &&
             !LocalUserManager.localUsersList.Exists(u => u.cachedMasterController == playerCharacterMasterController);
-
-        private void Awake() => instancesList.Add(this);
-        private void OnDestroy() => instancesList.Remove(this);
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -112,8 +103,6 @@ namespace RoR2
 
         public void GiveItemPermanent(ItemDef itemDef, int count = 1) => SetCount(itemDef, GetItemCount(itemDef) + count);
         public void RemoveItemPermanent(ItemDef itemDef, int count = 1) => SetCount(itemDef, GetItemCount(itemDef) - count);
-        public void GiveItem(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef, count);
-        public void RemoveItem(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef, count);
 
         private void SetCount(ItemDef itemDef, int count)
         {
@@ -170,12 +159,6 @@ namespace RoR2
         }
 
         public bool IsArtifactEnabled(ArtifactDef artifactDef) => artifactDef && enabledArtifacts.Contains(artifactDef);
-
-        public void SetArtifactEnabledServer(ArtifactDef artifactDef, bool newEnabled)
-        {
-            if (newEnabled) enabledArtifacts.Add(artifactDef);
-            else enabledArtifacts.Remove(artifactDef);
-        }
     }
 
     public class LocalUser
@@ -191,8 +174,5 @@ namespace RoR2
     public static class LocalUserManager
     {
         internal static readonly List<LocalUser> localUsersList = new List<LocalUser>();
-        public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = localUsersList.AsReadOnly();
-
-        public static LocalUser GetFirstLocalUser() => localUsersList.Count > 0 ? localUsersList[0] : null;
     }
 }

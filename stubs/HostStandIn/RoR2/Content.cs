@@ -131,8 +131,6 @@ namespace RoR2
     {
         private static List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
 
-        public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
-
         internal static void Set(IEnumerable<SurvivorDef> defs) => survivorDefs = Catalogs.Distinct(defs);
 
         public static SurvivorDef FindSurvivorDef(string cachedName) => survivorDefs.Find(d => d.cachedName == cachedName);
@@ -202,18 +200,6 @@ namespace RoR2
 
         public static GameObject FindNetworkObject(NetworkInstanceId networkInstanceId) =>
             NetworkServer.FindLocalObject(networkInstanceId);
-
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            var body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            if (body) return body.GetDisplayName();
-            return bodyObject ? bodyObject.name : "???";
-        }
-
-        // No audio is played; the game's id for "nothing played" is 0.
-        public static uint PlaySound(string soundString, GameObject gameObject) => 0u;
-
-        public static Vector3 GetCorePosition(CharacterBody body) => body ? body.corePosition : Vector3.zero;
     }
 
     public static class PauseManager
@@ -228,7 +214,6 @@ namespace RoR2.ExpansionManagement
     {
         public string nameToken;
         public string descriptionToken;
-        public Sprite iconSprite;
     }
 
     public class ExpansionRequirementComponent : MonoBehaviour
@@ -249,21 +234,18 @@ namespace RoR2.ContentManagement
         System.Collections.IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
 
-    // Loading is instant here: progress reports go nowhere.
+    // Loading is instant here: no progress is reported.
     public class LoadStaticContentAsyncArgs
     {
-        public void ReportProgress(float progress) { }
     }
 
     public class GetContentPackAsyncArgs
     {
         public ContentPack output = new ContentPack();
-        public void ReportProgress(float progress) { }
     }
 
     public class FinalizeAsyncArgs
     {
-        public void ReportProgress(float progress) { }
     }
 
     public static class ContentManager

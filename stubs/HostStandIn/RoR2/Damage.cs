@@ -85,7 +85,6 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
-        public bool canRejectForce = true;
     }
 
     public class DamageReport
@@ -130,8 +129,6 @@ namespace RoR2
         public bool crit;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-
-        public bool isCrit => crit;
     }
 
     public class GlobalEventManager : MonoBehaviour
@@ -180,12 +177,6 @@ namespace RoR2
             get => _teamIndex;
             set => _teamIndex = value;
         }
-
-        public static TeamIndex GetObjectTeam(GameObject gameObject)
-        {
-            var team = gameObject ? gameObject.GetComponent<TeamComponent>() : null;
-            return team ? team.teamIndex : TeamIndex.None;
-        }
     }
 
     // One per body; blows land on it and it names the body's health.
@@ -193,8 +184,6 @@ namespace RoR2
     {
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
-
-        public TeamIndex teamIndex => healthComponent ? TeamComponent.GetObjectTeam(healthComponent.gameObject) : TeamIndex.None;
     }
 
     public class HurtBoxGroup : MonoBehaviour

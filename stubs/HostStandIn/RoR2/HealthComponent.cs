@@ -180,8 +180,6 @@ namespace RoR2
             controller.Add(dotIndex, attackerObject, duration, damageMultiplier, maxStacksFromAttacker);
         }
 
-        public bool HasDotActive(DotIndex dotIndex) => stacks.Exists(s => s.dotIndex == dotIndex);
-
         private void Add(DotIndex dotIndex, GameObject attacker, float duration, float multiplier, uint? maxStacks)
         {
             var attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;

@@ -195,14 +195,6 @@ namespace RoR2
             internal bool downAtLastStep;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
-
-            public void PushState(bool newState)
-            {
-                hasPressBeenClaimed &= newState;
-                wasDown = down;
-                down = newState;
-            }
         }
 
         public ButtonState skill1;
@@ -228,8 +220,6 @@ namespace RoR2
         }
 
         public Vector3 aimOrigin => GetComponent<CharacterBody>() ? GetComponent<CharacterBody>().aimOrigin : transform.position;
-
-        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
 
         private void FixedUpdate()
         {
@@ -259,8 +249,6 @@ namespace RoR2
     {
         public Transform modelTransform;
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
         public bool normalizeToFloor;
     }
 
@@ -278,7 +266,6 @@ namespace RoR2
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
-        public int invisibilityCount;
     }
 
     public class ModelSkinController : MonoBehaviour

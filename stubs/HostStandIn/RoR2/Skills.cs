@@ -178,25 +178,6 @@ namespace RoR2
             var type = skillDef.activationState.stateType;
             return m && m.state != null && type != null && m.state.GetType() == type;
         }
-
-        public void AddOneStock()
-        {
-            if (stock < maxStock) stock++;
-        }
-
-        public void DeductStock(int count) => stock = Mathf.Max(0, stock - count);
-
-        public void RemoveAllStocks()
-        {
-            stock = 0;
-            rechargeStopwatch = 0f;
-        }
-
-        public void Reset()
-        {
-            rechargeStopwatch = 0f;
-            stock = maxStock;
-        }
     }
 
     public class SkillLocator : MonoBehaviour
@@ -215,27 +196,6 @@ namespace RoR2
         public GenericSkill utility;
         public GenericSkill special;
         public PassiveSkill passiveSkill;
-
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var skill in allSkills)
-                if (skill.skillName == skillName) return skill;
-            return null;
-        }
-
-        public GenericSkill GetSkill(SkillSlot skillSlot)
-        {
-            switch (skillSlot)
-            {
-                case SkillSlot.Primary: return primary;
-                case SkillSlot.Secondary: return secondary;
-                case SkillSlot.Utility: return utility;
-                case SkillSlot.Special: return special;
-                default: return null;
-            }
-        }
     }
 }
 
@@ -305,26 +265,9 @@ namespace RoR2.Skills
         {
             public SkillDef skillDef;
             public ViewablesCatalog.Node viewableNode;
-            public UnityEngine.Object unlockableDef;
         }
 
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-    }
-
-    public static class SkillCatalog
-    {
-        private static List<SkillDef> skillDefs = new List<SkillDef>();
-        private static List<SkillFamily> skillFamilies = new List<SkillFamily>();
-
-        public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
-
-        internal static void Set(IEnumerable<SkillDef> defs, IEnumerable<SkillFamily> families)
-        {
-            skillDefs = Catalogs.Distinct(defs);
-            skillFamilies = Catalogs.Distinct(families);
-        }
-
-        public static int FindSkillIndexByName(string skillName) => skillDefs.FindIndex(d => d.skillName == skillName);
     }
 }

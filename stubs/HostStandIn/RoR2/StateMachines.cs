@@ -90,7 +90,6 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeHitStunned = true;
         public bool canBeStunned = true;
         public bool canBeFrozen = true;
 

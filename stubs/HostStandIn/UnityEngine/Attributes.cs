@@ -7,9 +7,6 @@ namespace UnityEngine;
 [AttributeUsage(AttributeTargets.Field)]
 public sealed class SerializeField : Attribute { }
 
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class HideInInspector : Attribute { }
-
 // Lower orders run first in each phase of the frame.
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class DefaultExecutionOrder : Attribute
@@ -23,22 +20,8 @@ public sealed class DefaultExecutionOrder : Attribute
 public sealed class RequireComponent : Attribute
 {
     public Type m_Type0;
-    public Type m_Type1;
-    public Type m_Type2;
 
     public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent)
-    {
-        m_Type1 = requiredComponent2;
-    }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        : this(requiredComponent, requiredComponent2)
-    {
-        m_Type2 = requiredComponent3;
-    }
 
-    internal Type[] Types => new[] { m_Type0, m_Type1, m_Type2 };
+    internal Type[] Types => new[] { m_Type0 };
 }
-
-[AttributeUsage(AttributeTargets.Class, Inherited = false)]
-public sealed class DisallowMultipleComponent : Attribute { }

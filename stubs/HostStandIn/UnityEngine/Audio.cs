@@ -33,14 +33,6 @@ public sealed class AudioClip : Object
         Array.Copy(values, 0, data, start, Math.Min(values.Length, data.Length - start));
         return true;
     }
-
-    public bool GetData(float[] values, int offsetSamples)
-    {
-        int start = offsetSamples * channels;
-        if (values == null || start < 0 || start >= data.Length) return false;
-        Array.Copy(data, start, values, 0, Math.Min(values.Length, data.Length - start));
-        return true;
-    }
 }
 
 public sealed class AudioSource : Behaviour

@@ -1,4 +1,4 @@
-// Stand-in for Unity's coroutines (Coroutine, WaitForSeconds, WaitForFixedUpdate): not Unity itself.
+// Stand-in for Unity's coroutines (Coroutine, WaitForFixedUpdate): not Unity itself.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,12 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine;
 
 public class YieldInstruction { }
-
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float seconds;
-    public WaitForSeconds(float seconds) { this.seconds = seconds; }
-}
 
 public sealed class WaitForFixedUpdate : YieldInstruction { }
 
@@ -21,7 +15,6 @@ public sealed class Coroutine : YieldInstruction
     internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
     internal bool done;
     internal int resumeFrame;          // any yield: not before the next frame
-    internal float resumeTime;         // WaitForSeconds
     internal bool waitsForFixedStep;   // WaitForFixedUpdate
     internal Coroutine waitsFor;       // a nested Coroutine
 
@@ -71,7 +64,7 @@ internal static class CoroutineRunner
     {
         if (c.waitsForFixedStep) return fixedStep;
         return !fixedStep && (c.waitsFor == null || c.waitsFor.done)
-            && Time.frameCount >= c.resumeFrame && Time.time >= c.resumeTime - 1e-5f;
+            && Time.frameCount >= c.resumeFrame;
     }
 
     private static void Advance(Coroutine c)
@@ -101,7 +94,6 @@ internal static class CoroutineRunner
     private static bool Wait(Coroutine c, object yielded)
     {
         c.resumeFrame = Time.frameCount + 1;
-        c.resumeTime = yielded is WaitForSeconds wait ? Time.time + wait.seconds : 0f;
         c.waitsForFixedStep = yielded is WaitForFixedUpdate;
         c.waitsFor = yielded as Coroutine;
         if (yielded is IEnumerator nested) c.stack.Push(nested);

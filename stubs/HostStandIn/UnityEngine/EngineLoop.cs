@@ -56,8 +56,6 @@ internal static class EngineLoop
     // Exceptions thrown by messages are logged where BepInEx puts Unity's log, and the loop goes on.
     private static readonly ManualLogSource UnityLog = new ManualLogSource("Unity Log");
 
-    internal static event Action BeforeFixedUpdate, AfterFixedUpdate;
-
     internal static void Register(GameObject go) => gameObjects.Add(go);
     internal static void Report(Exception e) => UnityLog.LogError(e.ToString());
 
@@ -65,17 +63,14 @@ internal static class EngineLoop
     {
         Time.Advance();
         RunStarts();
-        BeforeFixedUpdate?.Invoke();
         Dispatch(m => m.FixedUpdate);
         CoroutineRunner.Resume(true);
-        AfterFixedUpdate?.Invoke();
         RunStarts();
         Dispatch(m => m.Update);
         CoroutineRunner.Resume(false);
         RunStarts();
         Dispatch(m => m.LateUpdate);
         FlushDestroys();
-        Input.EndFrame();
     }
 
     // An IEnumerator Start runs as a coroutine, as in Unity.

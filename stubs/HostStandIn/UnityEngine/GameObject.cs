@@ -105,11 +105,4 @@ public sealed class GameObject : Object
         found.AddRange(node.owner.GetComponents<T>());
         foreach (Transform child in node.children) Collect(child, includeInactive, found);
     }
-
-    public T GetComponentInParent<T>()
-    {
-        for (Transform t = transform; t != null; t = t.parentNode)
-            if (t.owner.TryGetComponent(out T found)) return found;
-        return default;
-    }
 }

@@ -15,12 +15,9 @@ public struct NetworkInstanceId
     public NetworkInstanceId(uint value) { m_Value = value; }
 
     public uint Value => m_Value;
-    public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
     internal static NetworkInstanceId Zero => new NetworkInstanceId(0);
     public bool IsEmpty() => m_Value == 0;
 
-    public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value == b.m_Value;
-    public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value != b.m_Value;
     public override bool Equals(object obj) => obj is NetworkInstanceId id && id.m_Value == m_Value;
     public override int GetHashCode() => (int)m_Value;
     public override string ToString() => m_Value.ToString();
@@ -34,9 +31,6 @@ public class NetworkIdentity : MonoBehaviour
     public NetworkInstanceId netId { get { return m_NetId; } internal set { m_NetId = value; } }
     // Set by the game part for what it spawns (Host/HostGame.cs); false until then.
     public bool hasAuthority { get; internal set; }
-    public bool isLocalPlayer { get; internal set; }
-    public bool isServer => NetworkServer.active && !m_NetId.IsEmpty();
-    public bool isClient => NetworkClient.active && !m_NetId.IsEmpty();
     public bool localPlayerAuthority { get { return m_LocalPlayerAuthority; } set { m_LocalPlayerAuthority = value; } }
 }
 
@@ -46,10 +40,6 @@ public class NetworkBehaviour : MonoBehaviour
 
     public NetworkIdentity networkIdentity => identity ? identity : identity = GetComponent<NetworkIdentity>();
     public NetworkInstanceId netId => networkIdentity ? networkIdentity.netId : NetworkInstanceId.Zero;
-    public bool hasAuthority => networkIdentity && networkIdentity.hasAuthority;
-    public bool isServer => networkIdentity && networkIdentity.isServer;
-    public bool isClient => networkIdentity && networkIdentity.isClient;
-    public bool isLocalPlayer => networkIdentity && networkIdentity.isLocalPlayer;
 }
 
 public static class NetworkServer
@@ -77,16 +67,6 @@ public static class NetworkServer
         spawned.TryGetValue(netId, out GameObject obj) && obj ? obj : null;
 }
 
-public static class NetworkClient
-{
-    public static bool active => true;
-}
-
-public static class ClientScene
-{
-    public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
-}
-
 // Little-endian bytes, strings as UTF-8 with a ushort length (as UNET writes them).
 public class NetworkWriter
 {
@@ -97,12 +77,9 @@ public class NetworkWriter
 
     public void Write(bool value) => writer.Write(value);
     public void Write(byte value) => writer.Write(value);
-    public void Write(short value) => writer.Write(value);
-    public void Write(ushort value) => writer.Write(value);
     public void Write(int value) => writer.Write(value);
     public void Write(uint value) => writer.Write(value);
     public void Write(float value) => writer.Write(value);
-    public void Write(double value) => writer.Write(value);
 
     public void Write(string value)
     {
@@ -112,16 +89,7 @@ public class NetworkWriter
     }
 
     public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-    public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-    public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
     public void Write(NetworkInstanceId value) => Write(value.Value);
-
-    // An object travels as its network id; one with none (or null) as the empty id.
-    public void Write(GameObject value)
-    {
-        NetworkIdentity identity = value ? value.GetComponent<NetworkIdentity>() : null;
-        Write(identity ? identity.netId : NetworkInstanceId.Zero);
-    }
 
     public byte[] ToArray()
     {
@@ -138,18 +106,12 @@ public class NetworkReader
 
     public bool ReadBoolean() => reader.ReadBoolean();
     public byte ReadByte() => reader.ReadByte();
-    public short ReadInt16() => reader.ReadInt16();
-    public ushort ReadUInt16() => reader.ReadUInt16();
     public int ReadInt32() => reader.ReadInt32();
     public uint ReadUInt32() => reader.ReadUInt32();
     public float ReadSingle() => reader.ReadSingle();
-    public double ReadDouble() => reader.ReadDouble();
 
     public string ReadString() => Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadUInt16()));
 
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-    public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadUInt32());
-    public GameObject ReadGameObject() => ClientScene.FindLocalObject(ReadNetworkId());
 }

@@ -21,7 +21,6 @@ public class Object
         set { if (this is Component c && c.owner != null) c.owner.name = value; else objectName = value ?? ""; }
     }
 
-    public int GetInstanceID() => instanceId;
     public override int GetHashCode() => instanceId;
     public override bool Equals(object other) => other is Object o ? this == o : other == null && !IsAlive(this);
     public override string ToString() => IsAlive(this) ? $"{name} ({GetType().FullName})" : "null";
@@ -50,13 +49,8 @@ public class Object
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         (T)Cloner.Clone(original, null, position, rotation);
-    public static Object Instantiate(Object original) => Instantiate<Object>(original);
-    public static Object Instantiate(Object original, Transform parent) => Instantiate<Object>(original, parent);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-        Instantiate<Object>(original, position, rotation);
 
     // Only components on GameObjects active in the scene: prefabs are not found.
-    public static T FindObjectOfType<T>() where T : Object => EngineLoop.FindLoaded<T>().FirstOrDefault();
     public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.FindLoaded<T>().ToArray();
 
     // A copy of an object outside the scene (an asset): the same field values under a new identity.
@@ -91,12 +85,10 @@ public class Component : Object
     public Transform transform => owner?.transform;
 
     public T GetComponent<T>() => owner.GetComponent<T>();
-    public Component GetComponent(Type type) => owner.GetComponent(type);
     public T[] GetComponents<T>() => owner.GetComponents<T>();
     public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
     public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
 }
 
 // A component that can be switched on and off; it (and what derives from it) gets the engine's messages.
@@ -124,6 +116,4 @@ public class Behaviour : Component
 public class MonoBehaviour : Behaviour
 {
     public Coroutine StartCoroutine(IEnumerator routine) => CoroutineRunner.Start(this, routine);
-    public void StopCoroutine(Coroutine routine) => CoroutineRunner.Stop(routine);
-    public void StopAllCoroutines() => CoroutineRunner.StopAll(this);
 }

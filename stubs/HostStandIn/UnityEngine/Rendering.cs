@@ -38,8 +38,6 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => properties[name] = value;
         public Color GetColor(string name) => properties.TryGetValue(name, out object c) ? (Color)c : Color.white;
-        public void SetFloat(string name, float value) => properties[name] = value;
-        public void SetTexture(string name, Texture value) => properties[name] = value;
 
         private T Get<T>(string name) where T : class => properties.TryGetValue(name, out object v) ? v as T : null;
 
@@ -85,13 +83,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
     {
         private Material[] materials = new Material[0];
-        [NonSerialized] private bool ownMaterial;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -99,25 +95,13 @@ namespace UnityEngine
         public Material[] sharedMaterials
         {
             get { return (Material[])materials.Clone(); }
-            set { materials = (Material[])(value ?? new Material[0]).Clone(); ownMaterial = false; }
+            set { materials = (Material[])(value ?? new Material[0]).Clone(); }
         }
 
         public Material sharedMaterial
         {
             get { return materials.Length > 0 ? materials[0] : null; }
             set { sharedMaterials = new[] { value }; }
-        }
-
-        // As in Unity, reading material gives this renderer its own copy of the shared one.
-        public Material material
-        {
-            get
-            {
-                if (!ownMaterial && sharedMaterial) materials[0] = new Material(sharedMaterial);
-                ownMaterial = true;
-                return sharedMaterial;
-            }
-            set { sharedMaterial = value; }
         }
     }
 

@@ -19,8 +19,6 @@ public class Texture2D : Texture
 {
     private Color[] pixels;
 
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
         format = textureFormat;
@@ -47,7 +45,6 @@ public class Texture2D : Texture
 
     // Nothing to upload: the pixels are already where they are read from.
     public void Apply() { }
-    public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
     internal override Object CloneAsset()
     {

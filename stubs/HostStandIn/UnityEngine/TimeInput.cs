@@ -34,9 +34,6 @@ public static class Random
 
     public static float value => (float)generator.NextDouble();
 
-    public static float Range(float minInclusive, float maxInclusive) =>
-        minInclusive + (maxInclusive - minInclusive) * value;
-
     public static int Range(int minInclusive, int maxExclusive) =>
         maxExclusive <= minInclusive ? minInclusive : generator.Next(minInclusive, maxExclusive);
 }
@@ -44,24 +41,13 @@ public static class Random
 public static class Input
 {
     private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> released = new HashSet<KeyCode>();
 
     public static bool GetKey(KeyCode key) => held.Contains(key);
-    // Down and up hold for the frame after the change (the edges clear when a frame ends).
-    public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => released.Contains(key);
 
     internal static void SetKey(KeyCode key, bool down)
     {
-        if (down && held.Add(key)) pressed.Add(key);
-        else if (!down && held.Remove(key)) released.Add(key);
-    }
-
-    internal static void EndFrame()
-    {
-        pressed.Clear();
-        released.Clear();
+        if (down) held.Add(key);
+        else held.Remove(key);
     }
 }
 

@@ -34,14 +34,9 @@ public class Transform : Component, IEnumerable
     public Vector3 lossyScale => parentNode != null ? Vector3.Scale(parentNode.lossyScale, m_LocalScale) : m_LocalScale;
     public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public Transform parent { get { return parentNode; } set { SetParent(value, true); } }
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
-
-    public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
     {
@@ -85,8 +80,6 @@ public class Transform : Component, IEnumerable
         Vector3 local = parentNode != null ? parentNode.InverseTransformPoint(p) : p;
         return Divide(Quaternion.Inverse(m_LocalRotation) * (local - m_LocalPosition), m_LocalScale);
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
     private static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(b.x == 0f ? 0f : a.x / b.x,
         b.y == 0f ? 0f : a.y / b.y, b.z == 0f ? 0f : a.z / b.z);
