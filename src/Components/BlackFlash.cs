@@ -40,8 +40,6 @@ namespace GojoSatoruMod.Components
         private static readonly Color Dark = new Color(0.03f, 0.02f, 0.04f, 1f);
         private static readonly Color Spark = new Color(0.9f, 0.08f, 0.14f, 1f);
 
-        private static bool installed;
-
         // What one swing carries: the damage factor, whether it flashed, and the proc mask to pass on.
         internal struct Prepared
         {
@@ -53,8 +51,6 @@ namespace GojoSatoruMod.Components
 
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             NetworkingAPI.RegisterMessageType<BlackFlashMessage>();
         }
 

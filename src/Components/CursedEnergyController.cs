@@ -21,19 +21,15 @@ namespace GojoSatoruMod.Components
         // Energy back per second without landing anything: an empty bar is full again in 50 s.
         internal const float RegenPerSecond = 2f;
 
-        private static bool installed;
-
         private CharacterBody body;
         private float current = StandardMaximum;
 
         internal float Maximum => StandardMaximum;
         internal float Current => current;
-        internal float Fraction => Maximum > 0f ? current / Maximum : 0f;
+        internal float Fraction => current / Maximum;
 
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             // Registered on every peer at startup, before any body can report its pool.
             NetworkingAPI.RegisterMessageType<CursedEnergyMessage>();
         }

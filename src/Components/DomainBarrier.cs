@@ -66,8 +66,6 @@ namespace GojoSatoruMod.Components
     // else in the chain weighs it.
     internal static class DomainBarrierDamage
     {
-        private static bool installed;
-
         /// <summary>
         /// Each caller's first refusal is logged, so a wall under fire does not log every blow.
         /// </summary>
@@ -75,8 +73,6 @@ namespace GojoSatoruMod.Components
 
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             On.RoR2.HealthComponent.TakeDamage += Guard;
         }
 

@@ -29,12 +29,8 @@ namespace GojoSatoruMod.Components
         // A press held this long is a hold; let go sooner it is a tap (the text gives no figure).
         internal const float HoldSeconds = 0.4f;
 
-        private static bool installed;
-
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             NetworkingAPI.RegisterMessageType<DomainPressMessage>();
         }
 
@@ -68,9 +64,10 @@ namespace GojoSatoruMod.Components
             if (body) new DomainPressMessage(body.netId, press).Send(NetworkDestination.Server);
         }
 
+        // The field itself ignores a press once its palace is down.
         internal static void Apply(NaoyaDomainField field, DomainPress press)
         {
-            if (!field || !field.IsActive) return;
+            if (!field) return;
             if (press == DomainPress.Fall) field.FallEarly();
             else if (press == DomainPress.Overtime) field.ToggleOvertime();
         }

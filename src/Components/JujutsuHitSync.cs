@@ -23,12 +23,9 @@ namespace GojoSatoruMod.Components
         }
 
         private static readonly Dictionary<string, Entry> entries = new Dictionary<string, Entry>();
-        private static bool installed;
 
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             NetworkingAPI.RegisterMessageType<JujutsuHitMessage>();
         }
 

@@ -33,15 +33,8 @@ namespace GojoSatoruMod.Components
         // The longest seal (4.5 s at a full film) with time left for the break that follows it.
         internal const float CreditSeconds = 8f;
 
-        // The game's frozen execute: a frozen body below this share of its health dies to any blow.
-        private const float FrozenExecuteFraction = 0.3f;
-
-        private static bool installed;
-
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             On.RoR2.HealthComponent.TakeDamage += Credit;
         }
 
@@ -75,7 +68,7 @@ namespace GojoSatoruMod.Components
         {
             float damage = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
             return damage >= health.combinedHealth
-                || health.isInFrozenState && health.combinedHealthFraction < FrozenExecuteFraction;
+                || health.isInFrozenState && health.combinedHealthFraction < NaoyaHold.FrozenExecuteFraction;
         }
 
         // Who a body's death is owed to, and until when.

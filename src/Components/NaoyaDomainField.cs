@@ -32,8 +32,6 @@ namespace GojoSatoruMod.Components
         // Overtime is bought a second at a time, paid as each second begins.
         private const float UpkeepStep = 1f;
 
-        private static bool installed;
-
         private CharacterBody body;
         private NaoyaSideSkillController sideSkills;
         private DomainBarrier barrier;
@@ -60,8 +58,6 @@ namespace GojoSatoruMod.Components
 
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             // Clients keep their own copy of the room; the server tells them when it falls.
             NetworkingAPI.RegisterMessageType<NaoyaDomainFallMessage>();
         }
@@ -282,8 +278,7 @@ namespace GojoSatoruMod.Components
             CursedEnergyController bar = Bar();
             GenericSkill slot = DomainSlot();
             CursedEnergySkillDef def = slot ? slot.skillDef as CursedEnergySkillDef : null;
-            if (!bar || !def) return 0f;
-            return def.EnergyCostFraction > 0f ? def.EnergyCostFraction * bar.Maximum : def.EnergyCost;
+            return bar && def ? def.PriceFor(bar) : 0f;
         }
     }
 

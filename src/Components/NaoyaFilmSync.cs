@@ -38,14 +38,8 @@ namespace GojoSatoruMod.Components
             if (!film || !body || !Util.HasEffectiveAuthority(gameObject)) return;
             if (film.Frames == sent) return;
             sent = film.Frames;
-            Report(body, sent);
-        }
-
-        // The owner's count goes to the server first, even on a host, so there is one path.
-        internal static void Report(CharacterBody body, int frames)
-        {
-            if (!body) return;
-            new NaoyaFilmReportMessage(body.netId, frames, false).Send(NetworkDestination.Server);
+            // The owner's count goes to the server first, even on a host, so there is one path.
+            new NaoyaFilmReportMessage(body.netId, sent, false).Send(NetworkDestination.Server);
         }
 
         internal static void Receive(NetworkInstanceId bodyId, int frames, bool relayed)

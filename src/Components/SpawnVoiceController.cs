@@ -8,8 +8,6 @@ namespace GojoSatoruMod.Components
     // serialized field and every spawned copy carries it.
     internal sealed class SpawnVoiceController : MonoBehaviour
     {
-        private static bool installed;
-
         [SerializeField]
         private string voiceKey;
 
@@ -20,8 +18,6 @@ namespace GojoSatoruMod.Components
 
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             // The body's own start, on every peer: each one hears the line where the body stands.
             CharacterBody.onBodyStartGlobal += Speak;
         }

@@ -74,11 +74,18 @@ namespace GojoSatoruMod.Content
             Texture2D texture = LoadPersistentTexture(Path.HasExtension(name) ? name : name + ".png", "tex" + name);
             if (!texture) return fallback?.Invoke();
 
+            Sprite sprite = PersistentSprite(texture, name);
+            Plugin.Log?.LogInfo($"assets: icon from file name={name} size={texture.width}x{texture.height}");
+            return sprite;
+        }
+
+        // The whole texture as one centred sprite, kept for the process.
+        internal static Sprite PersistentSprite(Texture2D texture, string name)
+        {
             Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height),
                 new Vector2(0.5f, 0.5f), PixelsPerUnit);
             sprite.name = "sprite" + name;
             PreparePersistentSprite(sprite);
-            Plugin.Log?.LogInfo($"assets: icon from file name={name} size={texture.width}x{texture.height}");
             return sprite;
         }
 

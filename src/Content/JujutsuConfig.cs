@@ -14,9 +14,9 @@ namespace GojoSatoruMod.Content
         internal static ConfigEntry<KeyboardShortcut> DomainKey;
         internal static ConfigEntry<KeyboardShortcut> SideSkill2Key;
 
+        // Once per process, from JujutsuStartup.UseHost.
         internal static void Install(ConfigFile config)
         {
-            if (config == null || DomainKey != null) return;
             DomainKey = config.Bind(Section, "Domain", new KeyboardShortcut(KeyCode.H),
                 "Domain Expansion. While a domain stands: hold to let it fall early, tap to switch paid overtime.");
             SideSkill2Key = config.Bind(Section, "Side skill 2", new KeyboardShortcut(KeyCode.G),

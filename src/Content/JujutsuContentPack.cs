@@ -29,15 +29,13 @@ namespace GojoSatoruMod.Content
 
         // The length of every list at each mark, in the order of Lists.
         private static readonly List<int[]> marks = new List<int[]>();
-        private static bool installed;
 
         private static IList[] Lists => new IList[]
             { EntityStates, Buffs, BodyPrefabs, MasterPrefabs, SkillDefs, SkillFamilies, Survivors };
 
+        // Once per process: JujutsuStartup.UseHost runs the installs only for the first plug-in.
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             ContentManager.collectContentPackProviders += add => add(new Provider());
         }
 

@@ -225,7 +225,7 @@ namespace GojoSatoruMod.Content
             int variants = 0;
             foreach (string key in LocatorSlots)
             {
-                if (skills == null || !skills.TryGetValue(key, out SkillSlot slot) || slot == null) continue;
+                if (!skills.TryGetValue(key, out SkillSlot slot)) continue;
                 GenericSkill made = AddSkill(bodyPrefab, internalName, tokenPrefix, key, slot, ref variants);
                 if (key == "Primary") locator.primary = made;
                 else if (key == "Secondary") locator.secondary = made;
@@ -233,20 +233,16 @@ namespace GojoSatoruMod.Content
                 else locator.special = made;
             }
 
-            if (extraSkills != null)
-            {
-                foreach (KeyValuePair<string, SkillSlot> extra in extraSkills)
-                    if (extra.Value != null)
-                        sides.Made[extra.Key] = AddSkill(bodyPrefab, internalName, tokenPrefix, extra.Key, extra.Value, ref variants);
-                JujutsuSkillNetworkFix.RegisterExtraSkills(bodyPrefab);
-            }
+            foreach (KeyValuePair<string, SkillSlot> extra in extraSkills)
+                sides.Made[extra.Key] = AddSkill(bodyPrefab, internalName, tokenPrefix, extra.Key, extra.Value, ref variants);
+            JujutsuSkillNetworkFix.RegisterExtraSkills(bodyPrefab);
             return variants;
         }
 
         private static GenericSkill AddSkill(GameObject bodyPrefab, string internalName, string tokenPrefix, string key,
             SkillSlot slot, ref int variants)
         {
-            IEnumerable<SkillSlot> choices = new[] { slot }.Concat(slot.Alternatives ?? new SkillSlot[0]).Where(s => s != null);
+            IEnumerable<SkillSlot> choices = new[] { slot }.Concat(slot.Alternatives ?? new SkillSlot[0]);
             SkillDef[] defs = choices.Select(s => BuildSkillDef(tokenPrefix, s)).ToArray();
             variants += defs.Length;
 
@@ -277,15 +273,7 @@ namespace GojoSatoruMod.Content
             if (skins && skins.skins != null && skins.skins.Length > 0) return;
             if (!skins) skins = modelTransform.gameObject.AddComponent<ModelSkinController>();
 
-            var model = modelTransform.GetComponent<CharacterModel>();
-            SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
-            skin.name = internalName + "DefaultSkin";
-            skin.nameToken = "DEFAULT_SKIN";
-            skin.rootObject = modelTransform.gameObject;
-            skin.baseSkins = new SkinDef[0];
-            skin.rendererInfos = model && model.baseRendererInfos != null
-                ? (CharacterModel.RendererInfo[])model.baseRendererInfos.Clone() : new CharacterModel.RendererInfo[0];
-            skins.skins = new[] { skin };
+            skins.skins = new[] { InheritedSkins.Skin(internalName + "DefaultSkin", "DEFAULT_SKIN", modelTransform.gameObject) };
         }
 
         // The AI master that spawns the survivor as a monster (and lets the game list it as one).
@@ -317,10 +305,7 @@ namespace GojoSatoruMod.Content
             var texture = new Texture2D(SkinIconSize, SkinIconSize, TextureFormat.RGBA32, false) { name = name };
             texture.SetPixels(Enumerable.Repeat(colour, SkinIconSize * SkinIconSize).ToArray());
             texture.Apply();
-            Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, SkinIconSize, SkinIconSize), new Vector2(0.5f, 0.5f), 100f);
-            sprite.name = "sprite" + name;
-            GojoAssets.PreparePersistentSprite(sprite);
-            return sprite;
+            return GojoAssets.PersistentSprite(texture, name);
         }
     }
 
@@ -336,21 +321,28 @@ namespace GojoSatoruMod.Content
             foreach (ModelSkinController controller in prefab.GetComponentsInChildren<ModelSkinController>(true))
             {
                 if (controller.skins == null) continue;
-                var model = controller.GetComponent<CharacterModel>();
-                controller.skins = controller.skins.Where(skin => skin).Select(skin => Own(prefab, controller, model, skin)).ToArray();
+                controller.skins = controller.skins.Where(skin => skin).Select(skin => Own(prefab, controller, skin)).ToArray();
                 copied += controller.skins.Length;
             }
             Plugin.Log?.LogInfo($"skins: inherited skins replaced prefab={prefab.name} skins={copied}");
         }
 
-        private static SkinDef Own(GameObject prefab, ModelSkinController controller, CharacterModel model, SkinDef donor)
+        private static SkinDef Own(GameObject prefab, ModelSkinController controller, SkinDef donor)
+        {
+            SkinDef skin = Skin(prefab.name + donor.name, donor.nameToken, controller.gameObject);
+            skin.icon = donor.icon;
+            return skin;
+        }
+
+        // A skin of the model at `root` that names nothing but that model's own renderers.
+        internal static SkinDef Skin(string name, string nameToken, GameObject root)
         {
             SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
-            skin.name = prefab.name + donor.name;
-            skin.nameToken = donor.nameToken;
-            skin.icon = donor.icon;
-            skin.rootObject = controller.gameObject;
+            skin.name = name;
+            skin.nameToken = nameToken;
+            skin.rootObject = root;
             skin.baseSkins = new SkinDef[0];
+            var model = root.GetComponent<CharacterModel>();
             skin.rendererInfos = model && model.baseRendererInfos != null
                 ? (CharacterModel.RendererInfo[])model.baseRendererInfos.Clone() : new CharacterModel.RendererInfo[0];
             return skin;

@@ -55,7 +55,7 @@ namespace GojoSatoruMod.Content
         }
 
         // Noise through a one-pole low-pass, swelling and fading: brightness 0..1 opens the filter.
-        internal static float[] Whoosh(float seconds, float brightness, int seed)
+        private static float[] Whoosh(float seconds, float brightness, int seed)
         {
             var noise = new System.Random(seed);
             var samples = new float[(int)(seconds * Rate)];
@@ -70,7 +70,7 @@ namespace GojoSatoruMod.Content
         }
 
         // A low sine dropping in pitch under a short click of noise, dying away fast.
-        internal static float[] Thump(float seconds, float hertz, int seed)
+        private static float[] Thump(float seconds, float hertz, int seed)
         {
             var noise = new System.Random(seed);
             var samples = new float[(int)(seconds * Rate)];

@@ -26,7 +26,6 @@ namespace GojoSatoruMod
 
         internal static void UseHost(BaseUnityPlugin plugin)
         {
-            if (!plugin) return;
             host = plugin;
             Plugin.Log = plugin.Logger;
             // The hooks and message types are the game's once per process, whichever plug-in came first.
@@ -48,34 +47,18 @@ namespace GojoSatoruMod
 
         internal static void Step(string label, Action work)
         {
-            try
-            {
-                work();
-            }
-            catch (Exception ex)
-            {
-                Fail("startup: step failed what=" + label, ex);
-            }
+            Run("startup: step failed what=" + label, work);
         }
 
-        // An iterator step runs as a coroutine on the host; nothing waits for it, so what it loads
-        // arrives a few frames after startup.
+        // An iterator step runs as a coroutine on the host (UseHost comes before the first step);
+        // nothing waits for it, so what it loads arrives a few frames after startup.
         internal static void Step(string label, Func<IEnumerator> work)
         {
-            IEnumerator routine;
-            try
+            Step(label, () =>
             {
-                routine = work();
-            }
-            catch (Exception ex)
-            {
-                Fail("startup: step failed what=" + label, ex);
-                return;
-            }
-
-            if (routine == null) return;
-            if (host) host.StartCoroutine(Guarded(label, routine));
-            else Drain(label, routine);
+                IEnumerator routine = work();
+                if (routine != null) host.StartCoroutine(Guarded(label, routine));
+            });
         }
 
         // A survivor's step: what its build added to the content lists is taken back if it throws,
@@ -108,13 +91,18 @@ namespace GojoSatoruMod
 
         private static void Install(string what, Action install)
         {
+            Run("startup: install failed what=" + what, install);
+        }
+
+        private static void Run(string failure, Action work)
+        {
             try
             {
-                install();
+                work();
             }
             catch (Exception ex)
             {
-                Fail("startup: install failed what=" + what, ex);
+                Fail(failure, ex);
             }
         }
 
@@ -142,13 +130,6 @@ namespace GojoSatoruMod
                 }
                 yield return current;
             }
-        }
-
-        // Without a host there is no frame loop to spread the routine over; it runs to its end here.
-        private static void Drain(string label, IEnumerator routine)
-        {
-            IEnumerator guarded = Guarded(label, routine);
-            while (guarded.MoveNext()) { }
         }
     }
 }

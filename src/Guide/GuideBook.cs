@@ -96,10 +96,6 @@ internal sealed class GuideCard
     internal Func<CharacterBody, bool> TaskDone;
     internal GuideCap[] Caps = new GuideCap[0];
     internal GuideTimeline Timeline;
-    // What the card documents: the skill tokens it teaches and the code it describes. Kept so a
-    // reader or a check can tie a card to what it explains; nothing here draws them.
-    internal string[] Tokens = new string[0];
-    internal Type[] Types = new Type[0];
 
     private GuideCard(string title)
     {
@@ -140,17 +136,11 @@ internal sealed class GuideCard
         return this;
     }
 
-    internal GuideCard Teaches(params string[] nameTokens)
-    {
-        Tokens = nameTokens ?? new string[0];
-        return this;
-    }
+    // What the card documents, the skill tokens it teaches and the code it describes, is for whoever
+    // reads the guide's source: the reader draws neither, so neither is kept.
+    internal GuideCard Teaches(params string[] nameTokens) => this;
 
-    internal GuideCard Anchored(params Type[] types)
-    {
-        Types = types ?? new Type[0];
-        return this;
-    }
+    internal GuideCard Anchored(params Type[] types) => this;
 
     internal GuideCard Over(GuideTimeline timeline)
     {

@@ -50,19 +50,17 @@ internal sealed class GuideReader : MonoBehaviour
     }
 
     // The reading as it stands, for whoever needs to check it.
-    internal static CharacterBody Body { get; private set; }
-    internal static GuideBook Book { get; private set; }
     internal static readonly List<GuidePage> Applying = new();
     internal static Shown Current { get; private set; }
-    internal static readonly List<Shown> History = new();
     internal static readonly List<string> Ticked = new();
     internal static readonly HashSet<string> Read = new();
 
+    private static CharacterBody Body { get; set; }
+    private static GuideBook Book { get; set; }
     private static readonly Dictionary<string, GuideBook> books = new();
     private static readonly GuideContext context = new();
     private static readonly List<GuideMoment> pending = new();
     private static bool[] wasTrue = new bool[0];
-    private static bool installed;
     private static GuideReader instance;
 
     private object onScreen;
@@ -77,8 +75,6 @@ internal sealed class GuideReader : MonoBehaviour
 
     internal static void Install()
     {
-        if (installed) return;
-        installed = true;
         CharacterBody.onBodyStartGlobal += BodyStarted;
     }
 
@@ -107,15 +103,12 @@ internal sealed class GuideReader : MonoBehaviour
     // The character whose body this is, or who lists it among the bodies its guide is read for.
     private static JujutsuCharacter CharacterFor(CharacterBody body)
     {
+        JujutsuCharacter own = JujutsuCharacters.ForBody(body);
+        if (own?.Guide != null) return own;
         string name = BodyName(body);
         foreach (JujutsuCharacter character in JujutsuCharacters.All)
-        {
-            if (character == null || character.Guide == null) continue;
-            bool own = !string.IsNullOrEmpty(character.BodyPrefix) &&
-                name.StartsWith(character.BodyPrefix, StringComparison.Ordinal);
-            if (own || (character.GuideBodies != null && Array.IndexOf(character.GuideBodies, name) >= 0))
+            if (character.Guide != null && character.GuideBodies != null && Array.IndexOf(character.GuideBodies, name) >= 0)
                 return character;
-        }
         return null;
     }
 
@@ -225,7 +218,6 @@ internal sealed class GuideReader : MonoBehaviour
         if (next == null) return;
 
         Current = new Shown { Id = next is GuideMoment moment ? moment.Id : ((GuidePage)next).Id, Moment = next is GuideMoment };
-        History.Add(Current);
         Plugin.Log.LogInfo("guide: shown id=" + Current.Id + " moment=" + Current.Moment);
     }
 

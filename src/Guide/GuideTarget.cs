@@ -11,17 +11,13 @@ namespace GojoSatoruMod.Guide;
 // without the guide knowing how it is drawn.
 internal sealed class GuideTarget
 {
-    internal const string StripId = "strip";
-    internal const string HealthId = "health";
+    private const string StripId = "strip";
 
     internal readonly string Id;
-    // Set for a buff icon: the buff it shows, read late because buffs are made after the guide's text.
-    internal readonly Func<BuffDef> Buff;
 
-    private GuideTarget(string id, Func<BuffDef> buff = null)
+    private GuideTarget(string id)
     {
         Id = id;
-        Buff = buff;
     }
 
     internal static GuideTarget Registered(string id) => new(id);
@@ -34,9 +30,10 @@ internal sealed class GuideTarget
     // "strip.side2", "strip.domain": one key's icon on the extra-skill strip.
     internal static GuideTarget Strip(GuideKey key) => new(StripId + "." + key.ToString().ToLowerInvariant());
 
-    internal static GuideTarget BuffIcon(string id, Func<BuffDef> buff) => new(id, buff);
+    // Found by its id like the rest: whatever draws the icon registers it, so the buff is not kept.
+    internal static GuideTarget BuffIcon(string id, Func<BuffDef> buff) => new(id);
 
-    internal static GuideTarget Health => new(HealthId);
+    internal static GuideTarget Health => new("health");
 }
 
 // Where a target would be when its HUD part is hidden: a rectangle, lower-left corner (X, Y) measured

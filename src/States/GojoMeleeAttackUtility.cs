@@ -17,12 +17,9 @@ namespace GojoSatoruMod.States
 {
     internal static class GojoMeleeAttackUtility
     {
-        private static bool installed;
-
+        // Once per process: JujutsuStartup.UseHost runs the installs only for the first plug-in.
         internal static void Install()
         {
-            if (installed) return;
-            installed = true;
             NetworkingAPI.RegisterMessageType<MeleeHitMessage>();
         }
 
@@ -78,7 +75,7 @@ namespace GojoSatoruMod.States
         {
             if (NetworkServer.active)
             {
-                Deal(attacker, victim.healthComponent, damage, force, crit, damageType, procChainMask);
+                Deal(attacker, victim.healthComponent, damage, force, crit, 1f, damageType, procChainMask, DamageColorIndex.Default);
                 return;
             }
             NetworkIdentity from = attacker ? attacker.GetComponent<NetworkIdentity>() : null;
@@ -87,11 +84,12 @@ namespace GojoSatoruMod.States
                 new MeleeHitMessage(from.netId, to.netId, damage, force, crit, damageType, procChainMask).Send(NetworkDestination.Server);
         }
 
-        internal static void Deal(GameObject attacker, HealthComponent victim, float damage, Vector3 force, bool crit,
-            DamageTypeCombo damageType, ProcChainMask procChainMask)
+        // The one place a blow is dealt; returns what the victim took, or null when it was already gone.
+        internal static DamageInfo Deal(GameObject attacker, HealthComponent victim, float damage, Vector3 force, bool crit,
+            float procCoefficient, DamageTypeCombo damageType, ProcChainMask procChainMask, DamageColorIndex colorIndex)
         {
-            if (!victim || !victim.alive) return;
-            victim.TakeDamage(new DamageInfo
+            if (!victim || !victim.alive) return null;
+            var info = new DamageInfo
             {
                 attacker = attacker,
                 inflictor = attacker,
@@ -100,10 +98,12 @@ namespace GojoSatoruMod.States
                 crit = crit,
                 damageType = damageType,
                 procChainMask = procChainMask,
-                procCoefficient = 1f,
-                damageColorIndex = DamageColorIndex.Default,
+                procCoefficient = procCoefficient,
+                damageColorIndex = colorIndex,
                 position = victim.body ? victim.body.corePosition : victim.transform.position
-            });
+            };
+            victim.TakeDamage(info);
+            return info;
         }
     }
 
@@ -116,24 +116,12 @@ namespace GojoSatoruMod.States
         internal static void ApplyDamage(GameObject attacker, HealthComponent victim, float damage, Vector3 force, bool crit,
             float procCoefficient, DamageTypeCombo damageType, DamageColorIndex colorIndex, Color colour)
         {
-            if (!NetworkServer.active || !victim || !victim.alive) return;
-            Vector3 at = victim.body ? victim.body.corePosition : victim.transform.position;
-            var info = new DamageInfo
-            {
-                attacker = attacker,
-                inflictor = attacker,
-                damage = damage,
-                force = force,
-                crit = crit,
-                procCoefficient = procCoefficient,
-                damageType = damageType,
-                damageColorIndex = colorIndex,
-                position = at
-            };
-            victim.TakeDamage(info);
-            if (info.rejected) return;
+            if (!NetworkServer.active) return;
+            DamageInfo info = GojoMeleeAttackUtility.Deal(attacker, victim, damage, force, crit, procCoefficient, damageType,
+                default, colorIndex);
+            if (info == null || info.rejected) return;
             Vector3 heading = force.sqrMagnitude > 0.0001f ? force.normalized : Vector3.up;
-            JujutsuImpact.Strike(at, heading, colour, MarkSize, JujutsuFxScale.Weight(1f), false, false);
+            JujutsuImpact.Strike(info.position, heading, colour, MarkSize, JujutsuFxScale.Weight(1f), false, false);
         }
     }
 
@@ -197,7 +185,7 @@ namespace GojoSatoruMod.States
             if (!from || !health) return;
             CharacterBody striker = from.GetComponent<CharacterBody>();
             if (striker && health.body && DomainBarrier.Divides(striker, health.body) != null) return;
-            GojoMeleeAttackUtility.Deal(from, health, damage, force, crit, damageType, procChainMask);
+            GojoMeleeAttackUtility.Deal(from, health, damage, force, crit, 1f, damageType, procChainMask, DamageColorIndex.Default);
         }
     }
 }

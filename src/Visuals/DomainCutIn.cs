@@ -4,11 +4,11 @@
  * registered at that centre stands.
  */
 using System.Collections.Generic;
+using System.Linq;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace GojoSatoruMod.Visuals
 {
@@ -37,25 +37,16 @@ namespace GojoSatoruMod.Visuals
         internal static DomainCast Announce(CharacterBody body, DomainShots shots, float seconds, bool isAuthority)
         {
             if (!body) return null;
-            Shot(shots, out string token, out Color colour);
+            // Naoya's is the one cut-in there is (DomainShots has no other member).
+            string token = NaoyaLanguage.Prefix + "DOMAIN_NAME";
+            Color colour = NaoyaLanguage.RoomColour;
             var hud = isAuthority ? JujutsuHudAnchor.For(body.gameObject) : null;
             var container = hud ? JujutsuHudAnchor.Container(hud, ref reported) : null;
             var view = container
                 ? Screen(container, Language.GetString(token), colour)
                 : World(body, colour, seconds);
             Object.Destroy(view, seconds + Grace);
-            return new DomainCast(view, (bool)container);
-        }
-
-        private static void Shot(DomainShots shots, out string token, out Color colour)
-        {
-            switch (shots)
-            {
-                default:
-                    token = NaoyaLanguage.Prefix + "DOMAIN_NAME";
-                    colour = NaoyaLanguage.RoomColour;
-                    break;
-            }
+            return new DomainCast(view);
         }
 
         private static GameObject Screen(RectTransform container, string title, Color colour)
@@ -92,14 +83,12 @@ namespace GojoSatoruMod.Visuals
         // How long a sealed tell lingers.
         private const float SealSeconds = 0.4f;
 
-        internal DomainCast(GameObject view, bool onScreen)
+        internal DomainCast(GameObject view)
         {
             View = view;
-            OnScreen = onScreen;
         }
 
         internal GameObject View { get; }
-        internal bool OnScreen { get; }
         internal bool Sealed { get; private set; }
 
         internal void Seal()
@@ -136,11 +125,8 @@ namespace GojoSatoruMod.Visuals
             var seal = new GameObject("DomainSeal");
             seal.transform.position = centre;
             seal.transform.localScale = Vector3.zero;
-            seal.AddComponent<MeshFilter>().sharedMesh = Dome(style);
-            var renderer = seal.AddComponent<MeshRenderer>();
             var tint = new Color(colour.r, colour.g, colour.b, Opacity);
-            renderer.sharedMaterial = JujutsuFx.Tinted(tint);
-            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            JujutsuFx.Show(seal, Dome(style), JujutsuFx.Tinted(tint));
 
             var view = seal.AddComponent<DomainSealView>();
             view.Barrier = Standing(centre);
@@ -215,17 +201,9 @@ namespace GojoSatoruMod.Visuals
             if (Falling) return;
             age += Time.deltaTime;
             transform.localScale = Vector3.one * Radius * Mathf.Clamp01(age / RiseSeconds);
-            if (Barrier != null ? Stands(Barrier) : age < FallbackSeconds) return;
+            if (Barrier != null ? DomainBarrier.Active.Contains(Barrier) : age < FallbackSeconds) return;
             Falling = true;
             JujutsuFx.FadeOut(gameObject, Colour, FallSeconds);
-        }
-
-        private static bool Stands(DomainBarrier barrier)
-        {
-            var active = DomainBarrier.Active;
-            for (int i = 0; i < active.Count; i++)
-                if (active[i] == barrier) return true;
-            return false;
         }
     }
 }

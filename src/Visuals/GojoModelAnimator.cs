@@ -61,9 +61,6 @@ namespace GojoSatoruMod.Visuals
         private float heldFor;
         private bool shaking;
 
-        // The state posing the model this frame, or null.
-        internal IPosedState Driver { get; private set; }
-
         internal static GojoModelAnimator Find(CharacterBody body)
         {
             if (!body) return null;
@@ -116,16 +113,17 @@ namespace GojoSatoruMod.Visuals
                 return;
             }
 
-            Driver = Leading();
+            // The state posing the model this frame, or null.
+            IPosedState driver = Leading();
             if (punching)
             {
                 punchAge += dt;
                 // A state that holds the slash keeps the blow at its contact until it lets go.
-                if (Driver != null && Driver.HoldsSlashPose) punchAge = Mathf.Min(punchAge, punchSeconds * contact);
+                if (driver != null && driver.HoldsSlashPose) punchAge = Mathf.Min(punchAge, punchSeconds * contact);
                 else if (punchAge >= punchSeconds) punching = false;
             }
 
-            Apply();
+            Apply(driver);
         }
 
         private IPosedState Leading()
@@ -140,15 +138,15 @@ namespace GojoSatoruMod.Visuals
             return best;
         }
 
-        private void Apply()
+        private void Apply(IPosedState driver)
         {
             if (!model) return;
 
             float pitch = 0f, twist = 0f, lift = 0f, reach = 0f;
-            if (Driver != null)
+            if (driver != null)
             {
-                pitch = Driver.PosePitch + Lean(Driver.Pose);
-                lift = Driver.PoseBob * Mathf.Sin(Driver.PosePhase * Mathf.PI * 2f);
+                pitch = driver.PosePitch + Lean(driver.Pose);
+                lift = driver.PoseBob * Mathf.Sin(driver.PosePhase * Mathf.PI * 2f);
             }
 
             if (punching)

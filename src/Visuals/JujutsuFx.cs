@@ -59,13 +59,15 @@ namespace GojoSatoruMod.Visuals
     {
         // Takes vertex colour and alpha and draws both faces, so a plate reads from any side.
         internal const string ShaderName = "Sprites/Default";
+        // Plates and glass draw after the opaque world.
+        private const int TransparentQueue = 3000;
         // Effects draw from their own sequence, so the motes a frame shows never move a gameplay roll.
         private static readonly System.Random dice = new System.Random(24);
         private static Mesh quad;
 
         internal static Material Tinted(Color colour)
         {
-            return new Material(Shader.Find(ShaderName)) { name = "matJujutsuFx", color = colour, renderQueue = 3000 };
+            return new Material(Shader.Find(ShaderName)) { name = "matJujutsuFx", color = colour, renderQueue = TransparentQueue };
         }
 
         // A unit quad in the XY plane, facing +z, centred on its origin.
@@ -95,11 +97,17 @@ namespace GojoSatoruMod.Visuals
             plate.transform.position = at;
             plate.transform.rotation = facing;
             plate.transform.localScale = scale;
-            plate.AddComponent<MeshFilter>().sharedMesh = Quad;
-            var renderer = plate.AddComponent<MeshRenderer>();
-            renderer.sharedMaterial = Tinted(colour);
-            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            Show(plate, Quad, Tinted(colour));
             return FadeOut(plate, colour, life);
+        }
+
+        // Draws `mesh` on the object in `material`, casting no shadow.
+        internal static void Show(GameObject owner, Mesh mesh, Material material)
+        {
+            owner.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = owner.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = material;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
         }
 
         // A disc of `radius` round `at`, across `axis`: a shock front when it grows.

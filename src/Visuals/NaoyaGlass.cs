@@ -1,5 +1,5 @@
 /*
- * Naoya's glass on bodies: the shared glass material, the case a sealed body stands in, the
+ * Naoya's glass on bodies: the startup check of its shader, the case a sealed body stands in, the
  * afterimages his Trace leaves, and the curse's drawn figure. All of it is local: every peer that
  * is told to stand a case stands its own, and nothing here changes gameplay.
  */
@@ -13,29 +13,16 @@ namespace GojoSatoruMod.Visuals
 {
     internal static class NaoyaGlass
     {
-        // Glass draws after the opaque world.
-        private const int TransparentQueue = 3000;
-
-        private static Material glass;
-
         // The bright line where two sheets of glass meet: what a broken seal throws.
         internal static Color Seam { get; } = new Color(0.93f, 0.9f, 1f, 0.85f);
 
+        // Glass is drawn in JujutsuFx's tinted material; a missing shader fails the step here, not at
+        // the first blow.
         internal static void Initialize()
         {
-            if (glass) return;
             var shader = Shader.Find(JujutsuFx.ShaderName);
             if (!shader) throw new InvalidOperationException("Shader " + JujutsuFx.ShaderName + " was not found; no glass can be drawn.");
-            glass = new Material(shader) { name = "matNaoyaGlass" };
-            glass.renderQueue = TransparentQueue;
             Plugin.Log?.LogInfo($"glass: ready shader={JujutsuFx.ShaderName}");
-        }
-
-        // A copy of the glass in one colour; the caller owns it and destroys it with its object.
-        internal static Material Tinted(Color colour)
-        {
-            if (!glass) Initialize();
-            return new Material(glass) { name = "matNaoyaGlassTinted", color = colour };
         }
     }
 
@@ -81,10 +68,8 @@ namespace GojoSatoruMod.Visuals
         private float height;
         private Material material;
 
-        internal CharacterBody Body { get; private set; }
         internal Color Colour { get; private set; }
         internal bool Spent { get; private set; }
-        internal bool Broken { get; private set; }
 
         internal static NaoyaCaseGlass Build(CharacterBody body, Vector3 facing, float seconds, Color colour)
         {
@@ -95,12 +80,11 @@ namespace GojoSatoruMod.Visuals
             root.transform.rotation = Quaternion.LookRotation(JujutsuFx.Safe(flat, Vector3.forward));
 
             var glass = root.AddComponent<NaoyaCaseGlass>();
-            glass.Body = body;
             glass.Colour = colour;
             glass.seconds = seconds;
             glass.radius = body.radius + Standoff;
             glass.height = Mathf.Max(LeastHeight, (body.corePosition.y - body.footPosition.y) * 2f + Headroom);
-            glass.material = NaoyaGlass.Tinted(glass.Glass);
+            glass.material = JujutsuFx.Tinted(glass.Glass);
             glass.Walls();
             return glass;
         }
@@ -124,10 +108,7 @@ namespace GojoSatoruMod.Visuals
             wall.transform.localPosition = localPosition;
             wall.transform.localRotation = localRotation;
             wall.transform.localScale = scale;
-            wall.AddComponent<MeshFilter>().sharedMesh = JujutsuFx.Quad;
-            var renderer = wall.AddComponent<MeshRenderer>();
-            renderer.sharedMaterial = material;
-            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            JujutsuFx.Show(wall, JujutsuFx.Quad, material);
         }
 
         // Breaks now: the glass flies off the body and the case is gone.
@@ -135,7 +116,6 @@ namespace GojoSatoruMod.Visuals
         {
             if (Spent) return;
             Spent = true;
-            Broken = true;
             var centre = transform.position + Vector3.up * (height * 0.5f);
             JujutsuFxDebris.Throw(centre, Vector3.up, Glass, radius * 2f, ShardCount, 0.4f, 1f);
             Destroy(gameObject);

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using GojoSatoruMod.Content;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace GojoSatoruMod.Visuals
 {
@@ -134,9 +133,6 @@ namespace GojoSatoruMod.Visuals
             glass.transform.position = at;
             glass.transform.rotation = Quaternion.LookRotation(facing);
             glass.transform.localScale = new Vector3(halfWidth * 2f, halfHeight * 2f, 1f);
-            glass.AddComponent<MeshFilter>().sharedMesh = JujutsuFx.Quad;
-            var renderer = glass.AddComponent<MeshRenderer>();
-            renderer.shadowCastingMode = ShadowCastingMode.Off;
 
             var pane = glass.AddComponent<NaoyaPane>();
             pane.halfWidth = halfWidth;
@@ -145,8 +141,8 @@ namespace GojoSatoruMod.Visuals
             pane.seed = seed;
             pane.Colour = colour;
             pane.Fill = fill;
-            pane.material = NaoyaGlass.Tinted(pane.Glass);
-            renderer.sharedMaterial = pane.material;
+            pane.material = JujutsuFx.Tinted(pane.Glass);
+            JujutsuFx.Show(glass, JujutsuFx.Quad, pane.material);
             return pane;
         }
 

@@ -15,12 +15,7 @@ namespace NaoyaZenin.Tests
     [Collection("World")]
     public sealed class TraceTests
     {
-        private static void Cast(CharacterBody naoya)
-        {
-            World.Button(naoya, 3).down = true;
-            Host.Frame();
-            World.Button(naoya, 3).down = false;
-        }
+        private static void Cast(CharacterBody naoya) => World.Press(naoya, 3, 1f / 60f);
 
         // Read in one frame's Update, answered in the next frame's fixed step.
         private static void Tap(ref InputBankTest.ButtonState key)

@@ -16,10 +16,9 @@ namespace NaoyaZenin.Tests
         {
             Host.LoadPlugin(typeof(NaoyaPlugin));
             Host.Run(1f);
-            Host.LoadContent();
         }
 
-        // A run as Naoya, beside monsters at the given points; utility 1 picks the Frame Corridor.
+        // A run as Naoya, aiming down +z; utility 1 picks the Frame Corridor.
         internal static CharacterBody Naoya(int utility = 0)
         {
             var body = Host.StartRun("NaoyaZenin", 0, 0, utility);
