@@ -1,6 +1,5 @@
 // Stand-in for BepInEx (plugin base, attributes, plugin info): not BepInEx itself.
 using System;
-using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -13,12 +12,10 @@ public class BepInPlugin : Attribute
 {
     public BepInPlugin(string GUID, string Name, string Version)
     {
-        this.GUID = GUID;
         this.Name = Name;
         this.Version = new System.Version(Version);
     }
 
-    public string GUID { get; }
     public string Name { get; }
     public System.Version Version { get; }
 }
@@ -33,26 +30,21 @@ public class BepInDependency : Attribute
 
 public class PluginInfo
 {
-    public BepInPlugin Metadata { get; internal set; }
     public string Location { get; internal set; }
 }
 
 // As in BepInEx, Info, Logger and Config are ready before Awake: the constructor builds them from
-// [BepInPlugin] and the folder Host.LoadPlugin was given.
+// [BepInPlugin] and the plugin assembly's own file.
 public abstract class BaseUnityPlugin : MonoBehaviour
 {
-    // The folder Host.LoadPlugin is loading from; null means the plugin assembly's own folder.
-    internal static string loadingFolder;
-
     protected BaseUnityPlugin()
     {
         Type type = GetType();
         BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>()
             ?? throw new InvalidOperationException($"{type.FullName} has no [BepInPlugin]");
-        string folder = loadingFolder ?? Path.GetDirectoryName(type.Assembly.Location);
-        Info = new PluginInfo { Metadata = metadata, Location = Path.Combine(folder, type.Assembly.GetName().Name + ".dll") };
+        Info = new PluginInfo { Location = type.Assembly.Location };
         Logger = new ManualLogSource(metadata.Name);
-        Config = new ConfigFile(Path.Combine(folder, "config", metadata.GUID + ".cfg"), false);
+        Config = new ConfigFile();
     }
 
     public PluginInfo Info { get; }

@@ -2,7 +2,6 @@
 // so every run starts from the defaults the plugin binds.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 namespace BepInEx.Configuration;
@@ -11,14 +10,8 @@ public sealed class ConfigEntry<T>
 {
     private T value;
 
-    internal ConfigEntry(T defaultValue, string description)
-    {
-        DefaultValue = value = defaultValue;
-        Description = description;
-    }
+    internal ConfigEntry(T defaultValue) { value = defaultValue; }
 
-    public T DefaultValue { get; }
-    public string Description { get; }
     public event EventHandler SettingChanged;
 
     public T Value
@@ -37,37 +30,24 @@ public class ConfigFile
 {
     private readonly Dictionary<(string, string), object> entries = new Dictionary<(string, string), object>();
 
-    public ConfigFile(string configPath, bool saveOnInit) { ConfigFilePath = configPath; }
-
-    public string ConfigFilePath { get; }
-
     // Binding a key again returns the entry bound first, as BepInEx does.
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
     {
         if (!entries.TryGetValue((section, key), out object entry))
-            entries[(section, key)] = entry = new ConfigEntry<T>(defaultValue, description);
+            entries[(section, key)] = entry = new ConfigEntry<T>(defaultValue);
         return (ConfigEntry<T>)entry;
     }
 }
 
-// A key with optional modifiers, read from the stand-in's keyboard (UnityEngine.Input).
+// A key read from the stand-in's keyboard (UnityEngine.Input); the plug-in binds no modifiers.
 public struct KeyboardShortcut
 {
-    private readonly KeyCode[] modifiers;
-
-    public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
-    {
-        MainKey = mainKey;
-        this.modifiers = modifiers.Where(k => k != KeyCode.None && k != mainKey).Distinct().ToArray();
-    }
+    public KeyboardShortcut(KeyCode mainKey) { MainKey = mainKey; }
 
     public KeyCode MainKey { get; }
-    public IEnumerable<KeyCode> Modifiers => modifiers ?? Enumerable.Empty<KeyCode>();
 
-    // Held now, with every modifier held.
-    public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
+    public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey);
 
-    // BepInEx's written form: "G", or "G + LeftShift".
-    public override string ToString() =>
-        MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Prepend(MainKey));
+    // BepInEx's written form: "G".
+    public override string ToString() => MainKey == KeyCode.None ? "Not set" : MainKey.ToString();
 }

@@ -53,7 +53,6 @@ namespace EntityStates.Commando.CommandoWeapon
                 damage = damageStat,
                 crit = RollCrit(),
                 attacker = gameObject,
-                inflictor = gameObject,
                 position = target.corePosition,
                 damageType = DamageTypeCombo.GenericPrimary,
             });

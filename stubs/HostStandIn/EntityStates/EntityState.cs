@@ -12,10 +12,7 @@ namespace EntityStates
         Any = 0,
         Skill = 1,
         PrioritySkill = 2,
-        Pain = 3,
-        Stun = 4,
         Frozen = 5,
-        Vehicle = 6,
         Death = 7,
     }
 
@@ -54,11 +51,11 @@ namespace EntityStates
         internal static Type FindType(string typeName) =>
             typeName != null && byName.TryGetValue(typeName, out var type) ? type : null;
 
-        public static EntityState InstantiateState(Type stateType) =>
-            stateType != null && typeof(EntityState).IsAssignableFrom(stateType) ? (EntityState)Activator.CreateInstance(stateType) : null;
-
-        public static EntityState InstantiateState(SerializableEntityStateType serializableStateType) =>
-            InstantiateState(serializableStateType.stateType);
+        public static EntityState InstantiateState(SerializableEntityStateType serializableStateType)
+        {
+            var stateType = serializableStateType.stateType;
+            return stateType != null && typeof(EntityState).IsAssignableFrom(stateType) ? (EntityState)Activator.CreateInstance(stateType) : null;
+        }
     }
 
     public class EntityState
@@ -66,7 +63,6 @@ namespace EntityStates
         public EntityStateMachine outer;
 
         protected float fixedAge { get; set; }
-        protected float age { get; set; }
 
         protected GameObject gameObject => outer ? outer.gameObject : null;
         protected Transform transform => outer ? outer.transform : null;
@@ -91,7 +87,7 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
+        public virtual void Update() { }
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
@@ -104,7 +100,6 @@ namespace EntityStates
         protected float attackSpeedStat = 1f;
         protected float damageStat;
         protected float critStat;
-        protected float moveSpeedStat;
 
         public override void OnEnter()
         {
@@ -114,7 +109,6 @@ namespace EntityStates
             attackSpeedStat = body.attackSpeed;
             damageStat = body.damage;
             critStat = body.crit;
-            moveSpeedStat = body.moveSpeed;
         }
 
         protected bool RollCrit() => characterBody && Util.CheckRoll(critStat, characterBody.master);
@@ -122,10 +116,10 @@ namespace EntityStates
         protected Ray GetAimRay() =>
             inputBank ? new Ray(inputBank.aimOrigin, inputBank.aimDirection) : new Ray(transform.position, transform.forward);
 
-        // Faces the aim for a while, as the game's shooting states do.
-        protected void StartAimMode(float duration = 2f, bool snap = false)
+        // Faces the aim for two seconds, as the game's shooting states do.
+        protected void StartAimMode()
         {
-            if (characterBody) characterBody.SetAimTimer(duration);
+            if (characterBody) characterBody.SetAimTimer(2f);
             if (characterDirection && inputBank) characterDirection.moveVector = inputBank.aimDirection;
         }
     }
@@ -144,10 +138,8 @@ namespace EntityStates
     public class GenericCharacterMain : BaseState
     {
         public Vector3 moveVector;
-        public Vector3 aimDirection;
         public bool hasInputBank;
         public bool jumpInputReceived;
-        public bool sprintInputReceived;
 
         public override void OnEnter()
         {
@@ -168,17 +160,13 @@ namespace EntityStates
         {
             if (!hasInputBank) return;
             moveVector = inputBank.moveVector;
-            aimDirection = inputBank.aimDirection;
             jumpInputReceived = inputBank.jump.justPressed;
-            sprintInputReceived |= inputBank.sprint.down;
         }
 
         public virtual void HandleMovements()
         {
             if (characterMotor) characterMotor.moveDirection = moveVector;
             if (characterDirection && moveVector != Vector3.zero) characterDirection.moveVector = moveVector;
-            if (characterBody) characterBody.isSprinting = sprintInputReceived && moveVector != Vector3.zero;
-            sprintInputReceived = false;
             ProcessJump();
         }
 
@@ -240,7 +228,6 @@ namespace EntityStates
         protected void Hold()
         {
             if (characterMotor) characterMotor.moveDirection = Vector3.zero;
-            if (characterBody) characterBody.isSprinting = false;
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;

@@ -25,8 +25,8 @@ public static partial class Host
     public static readonly List<string> Lines = new List<string>();
 
     // Loads a plugin as BepInEx does: a component on the one manager object, with Info, Logger and
-    // Config ready before its Awake. folder stands for the folder the plugin's .dll sits in.
-    public static BaseUnityPlugin LoadPlugin(Type pluginType, string folder = null)
+    // Config ready before its Awake.
+    public static BaseUnityPlugin LoadPlugin(Type pluginType)
     {
         if (!manager)
         {
@@ -35,15 +35,7 @@ public static partial class Host
         }
         BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>();
         LoaderLog.LogInfo($"Loading [{metadata?.Name} {metadata?.Version}]");
-        BaseUnityPlugin.loadingFolder = folder;
-        try
-        {
-            return (BaseUnityPlugin)manager.AddComponent(pluginType);
-        }
-        finally
-        {
-            BaseUnityPlugin.loadingFolder = null;
-        }
+        return (BaseUnityPlugin)manager.AddComponent(pluginType);
     }
 
     // One frame of 1/60 s: Starts, the fixed step, Update, coroutines, LateUpdate, then destruction.

@@ -160,7 +160,6 @@ namespace HostStandIn
             var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
             survivor.cachedName = "Commando";
             survivor.bodyPrefab = commando;
-            survivor.displayNameToken = "COMMANDO_BODY_NAME";
 
             gameContent = new ContentPack { identifier = "RoR2.BaseContent" };
             gameContent.bodyPrefabs.Add(new[] { commando });
@@ -201,19 +200,9 @@ namespace HostStandIn
             var body = prefab.AddComponent<CharacterBody>();
             body.baseNameToken = "COMMANDO_BODY_NAME";
             body.subtitleNameToken = "COMMANDO_BODY_SUBTITLE";
+            // Its other stats are CharacterBody's defaults, which are the Commando's.
             body.baseMaxHealth = 110f;
-            body.levelMaxHealth = 33f;
             body.baseRegen = 1f;
-            body.levelRegen = 0.2f;
-            body.baseDamage = 12f;
-            body.levelDamage = 2.4f;
-            body.baseMoveSpeed = 7f;
-            body.baseAcceleration = 80f;
-            body.baseArmor = 0f;
-            body.baseJumpCount = 1;
-            body.baseAttackSpeed = 1f;
-            body.baseCrit = 1f;
-            body.radius = 0.5f;
 
             var health = prefab.AddComponent<HealthComponent>();
             health.body = body;
@@ -235,11 +224,12 @@ namespace HostStandIn
             locator.utility = Skill(prefab, "Roll", typeof(DodgeState), "Body", 4f, true);
             locator.special = Skill(prefab, "Barrage", typeof(FirePistol2), "Weapon", 9f, true);
 
-            BuildModel(prefab, body, health);
+            BuildModel(prefab, body);
             return prefab;
         }
 
-        private static void BuildModel(GameObject prefab, CharacterBody body, HealthComponent health)
+        // No hurt boxes: the pistol aims at bodies, and the plug-in gives its own models theirs.
+        private static void BuildModel(GameObject prefab, CharacterBody body)
         {
             var modelBase = Child("ModelBase", prefab.transform);
             var model = Child("mdlCommandoDualies", modelBase.transform);
@@ -268,15 +258,6 @@ namespace HostStandIn
             skin.rendererInfos = new[] { info };
             var skins = model.AddComponent<ModelSkinController>();
             skins.skins = new[] { skin };
-            skins.currentSkinIndex = 0;
-
-            var hurtBoxObject = Child("HurtBox", model.transform);
-            var hurtBox = hurtBoxObject.AddComponent<HurtBox>();
-            var group = model.AddComponent<HurtBoxGroup>();
-            hurtBox.healthComponent = health;
-            hurtBox.hurtBoxGroup = group;
-            group.hurtBoxes = new[] { hurtBox };
-            group.mainHurtBox = hurtBox;
         }
 
         internal static GameObject BuildMaster(string name, GameObject bodyPrefab, bool player)

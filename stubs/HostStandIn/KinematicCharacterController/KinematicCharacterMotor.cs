@@ -13,7 +13,6 @@ namespace KinematicCharacterController
     {
         public float GroundDetectionExtraDistance;
         public CharacterGroundingReport GroundingStatus;
-        public Vector3 BaseVelocity;
 
         private float mustUngroundTime;
         private bool mustUnground;
@@ -30,9 +29,8 @@ namespace KinematicCharacterController
         public bool MustUnground() => mustUnground || mustUngroundTime > 0f;
 
         // Called by the character motor once per fixed step after it has moved the body.
-        internal void UpdateGrounding(bool touching, Vector3 velocity, float dt)
+        internal void UpdateGrounding(bool touching, float dt)
         {
-            BaseVelocity = velocity;
             mustUnground = false;
             mustUngroundTime = Mathf.Max(0f, mustUngroundTime - dt);
             GroundingStatus = new CharacterGroundingReport { IsStableOnGround = touching && mustUngroundTime <= 0f };

@@ -41,8 +41,8 @@ namespace R2API
 
 namespace R2API.Utils
 {
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
-    public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
+    public enum CompatibilityLevel { EveryoneMustHaveMod = 1 }
+    public enum VersionStrictness { EveryoneNeedSameModVersion = 1 }
 
     // Nothing checks it: there is one process and one copy of the mod.
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]

@@ -17,22 +17,12 @@ namespace R2API
             return args;
         }
 
+        // Only the stats the plug-in's handlers add to.
         public class StatHookEventArgs
         {
-            public float baseHealthAdd;
-            public float healthMultAdd;
-            public float baseRegenAdd;
-            public float regenMultAdd;
-            public float baseMoveSpeedAdd;
             public float moveSpeedMultAdd;
-            public float moveSpeedReductionMultAdd;
-            public float baseDamageAdd;
-            public float damageMultAdd;
-            public float baseAttackSpeedAdd;
             public float attackSpeedMultAdd;
             public float armorAdd;
-            public float critAdd;
-            public float cooldownMultAdd;
         }
     }
 }

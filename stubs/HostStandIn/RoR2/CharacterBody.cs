@@ -11,6 +11,11 @@ namespace RoR2
     [DefaultExecutionOrder(-50)]
     public class CharacterBody : NetworkBehaviour
     {
+        // The game's defaults for what no body here sets.
+        private const float BaseJumpPower = 15f;
+        private const float BaseAttackSpeed = 1f;
+        private const float BaseCrit = 1f;
+
         [Flags]
         public enum BodyFlags : uint
         {
@@ -40,26 +45,22 @@ namespace RoR2
         public float radius = 0.5f;
 
         public float baseMaxHealth = 100f;
-        public float levelMaxHealth;
         public float baseRegen;
-        public float levelRegen;
         public float baseMoveSpeed = 7f;
         public float baseAcceleration = 80f;
-        public float baseJumpPower = 15f;
         public int baseJumpCount = 1;
         public float baseDamage = 12f;
-        public float levelDamage;
-        public float baseAttackSpeed = 1f;
-        public float baseCrit = 1f;
         public float baseArmor;
+
+        // Every body stays at level 1 in the stand-in's runs, so the per-level figures never add.
+        public float levelMaxHealth;
+        public float levelRegen;
+        public float levelDamage;
         public float levelArmor;
-        public float sprintingSpeedMultiplier = 1.45f;
 
         private readonly Dictionary<BuffDef, int> buffs = new Dictionary<BuffDef, int>();
         private readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
-        private bool sprinting;
 
-        public float level { get; private set; } = 1f;
         public float maxHealth { get; private set; }
         public float regen { get; private set; }
         public float moveSpeed { get; private set; }
@@ -93,16 +94,8 @@ namespace RoR2
         public Vector3 corePosition => transform.position + Vector3.up * radius;
         public Vector3 aimOrigin => corePosition;
 
-        public bool isSprinting
-        {
-            get => sprinting;
-            set
-            {
-                if (sprinting == value) return;
-                sprinting = value;
-                statsDirty = true;
-            }
-        }
+        // Nothing here sprints (no input sets it): the plug-in's states only clear it.
+        public bool isSprinting { get; set; }
 
         private void Awake()
         {
@@ -144,31 +137,24 @@ namespace RoR2
         public void RecalculateStats()
         {
             var args = R2API.RecalculateStatsAPI.Collect(this);
-            var levels = level - 1f;
             var oldMaxHealth = maxHealth;
 
-            maxHealth = (baseMaxHealth + levelMaxHealth * levels + args.baseHealthAdd) * (1f + args.healthMultAdd) / cursePenalty;
-            regen = (baseRegen + levelRegen * levels + args.baseRegenAdd) * (1f + args.regenMultAdd);
+            maxHealth = baseMaxHealth / cursePenalty;
+            regen = baseRegen;
             if (inventory && inventory.GetItemCount(RoR2Content.Items.HealthDecay) > 0) regen = Mathf.Min(regen, 0f);
 
-            var slowed = args.moveSpeedReductionMultAdd + (HasBuff(RoR2Content.Buffs.Slow80) ? 0.8f : 0f);
-            moveSpeed = (baseMoveSpeed + args.baseMoveSpeedAdd) * (1f + args.moveSpeedMultAdd) / (1f + slowed);
-            if (sprinting) moveSpeed *= sprintingSpeedMultiplier;
+            var slowed = HasBuff(RoR2Content.Buffs.Slow80) ? 0.8f : 0f;
+            moveSpeed = baseMoveSpeed * (1f + args.moveSpeedMultAdd) / (1f + slowed);
             acceleration = baseAcceleration;
-            jumpPower = baseJumpPower;
+            jumpPower = BaseJumpPower;
             maxJumpCount = baseJumpCount;
 
-            damage = (baseDamage + levelDamage * levels + args.baseDamageAdd) * (1f + args.damageMultAdd);
-            attackSpeed = (baseAttackSpeed + args.baseAttackSpeedAdd) * (1f + args.attackSpeedMultAdd);
-            crit = baseCrit + args.critAdd;
-            armor = baseArmor + levelArmor * levels + args.armorAdd;
+            damage = baseDamage;
+            attackSpeed = BaseAttackSpeed * (1f + args.attackSpeedMultAdd);
+            crit = BaseCrit;
+            armor = baseArmor + args.armorAdd;
 
-            var cooldownScale = Mathf.Max(0f, 1f + args.cooldownMultAdd);
-            foreach (var skill in GetComponents<GenericSkill>())
-            {
-                skill.cooldownScale = cooldownScale;
-                skill.RecalculateMaxStock();
-            }
+            foreach (var skill in GetComponents<GenericSkill>()) skill.RecalculateMaxStock();
 
             statsDirty = false;
             AdjustHealthTo(oldMaxHealth);

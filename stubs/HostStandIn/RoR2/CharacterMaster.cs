@@ -89,7 +89,7 @@ namespace RoR2
         private static void TrueKillOriginal(CharacterMaster self, GameObject killer, GameObject inflictor, DamageTypeCombo damageType)
         {
             var victim = self.GetBody();
-            if (victim && victim.healthComponent) victim.healthComponent.Suicide(killer, inflictor, damageType);
+            if (victim && victim.healthComponent) victim.healthComponent.Suicide(killer, damageType);
             else if (!self.playerCharacterMasterController) Destroy(self.gameObject);
         }
     }
@@ -133,16 +133,12 @@ namespace RoR2
     {
         public static Run instance { get; private set; }
 
-        public float fixedTime { get; private set; }
-
         private void Awake() => instance = this;
 
         private void OnDestroy()
         {
             if (instance == this) instance = null;
         }
-
-        private void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
     }
 
     public class RunArtifactManager : NetworkBehaviour
@@ -166,7 +162,6 @@ namespace RoR2
         public PlayerCharacterMasterController cachedMasterController;
         public MPEventSystem eventSystem;
 
-        public CharacterMaster cachedMaster => cachedMasterController ? cachedMasterController.master : null;
         public CharacterBody cachedBody => cachedMasterController ? cachedMasterController.body : null;
         public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
     }

@@ -14,7 +14,6 @@ namespace RoR2
 
     public class BuffDef : ScriptableObject
     {
-        public BuffIndex buffIndex = BuffIndex.None;
         public Color buffColor = Color.white;
         public Sprite iconSprite;
         public bool canStack;
@@ -58,14 +57,12 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef Immune = Buff("bdImmune", false, false);
-            public static BuffDef HiddenInvincibility = Buff("bdHiddenInvincibility", false, false);
             public static BuffDef Bleeding = Buff("bdBleeding", true, true);
             public static BuffDef SuperBleed = Buff("bdSuperBleed", true, true);
             public static BuffDef NoCooldowns = Buff("bdNoCooldowns", false, false);
             public static BuffDef Slow80 = Buff("bdSlow80", false, true);
-            public static BuffDef Cripple = Buff("bdCripple", false, true);
 
-            internal static BuffDef[] All => new[] { Immune, HiddenInvincibility, Bleeding, SuperBleed, NoCooldowns, Slow80, Cripple };
+            internal static BuffDef[] All => new[] { Immune, Bleeding, SuperBleed, NoCooldowns, Slow80 };
 
             private static BuffDef Buff(string name, bool canStack, bool isDebuff)
             {
@@ -116,11 +113,7 @@ namespace RoR2
     {
         private static List<BuffDef> buffDefs = new List<BuffDef>();
 
-        internal static void Set(IEnumerable<BuffDef> defs)
-        {
-            buffDefs = Catalogs.Distinct(defs);
-            for (var i = 0; i < buffDefs.Count; i++) buffDefs[i].buffIndex = (BuffIndex)i;
-        }
+        internal static void Set(IEnumerable<BuffDef> defs) => buffDefs = Catalogs.Distinct(defs);
 
         public static BuffIndex FindBuffIndex(string buffName) => (BuffIndex)buffDefs.FindIndex(d => d.name == buffName);
 
@@ -287,7 +280,6 @@ namespace RoR2.ContentManagement
         public string identifier;
         public readonly NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public readonly NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
-        public readonly NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
         public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
         public readonly NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
         public readonly NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
@@ -301,7 +293,6 @@ namespace RoR2.ContentManagement
             dst.identifier = src.identifier;
             dst.bodyPrefabs.CopyFrom(src.bodyPrefabs);
             dst.masterPrefabs.CopyFrom(src.masterPrefabs);
-            dst.networkedObjectPrefabs.CopyFrom(src.networkedObjectPrefabs);
             dst.survivorDefs.CopyFrom(src.survivorDefs);
             dst.skillDefs.CopyFrom(src.skillDefs);
             dst.skillFamilies.CopyFrom(src.skillFamilies);

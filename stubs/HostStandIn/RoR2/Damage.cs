@@ -64,11 +64,6 @@ namespace RoR2
     public enum DamageColorIndex : byte
     {
         Default,
-        Bleed,
-        Poison,
-        Heal,
-        Item,
-        SuperBleed,
     }
 
     public class DamageInfo
@@ -90,32 +85,20 @@ namespace RoR2
     public class DamageReport
     {
         public DamageInfo damageInfo;
-        public GameObject attacker;
         public CharacterBody attackerBody;
-        public CharacterMaster attackerMaster;
         public HealthComponent victim;
         public CharacterBody victimBody;
-        public CharacterMaster victimMaster;
         public float damageDealt;
-        public float combinedHealthBeforeDamage;
         public DotController.DotIndex dotType;
-        public DamageTypeCombo damageType;
-        public bool isCrit;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
             this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             dotType = damageInfo.dotIndex;
-            damageType = damageInfo.damageType;
-            isCrit = damageInfo.crit;
-            attacker = damageInfo.attacker;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
-            attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
+            attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
         }
     }
 
@@ -123,12 +106,7 @@ namespace RoR2
     public class DamageDealtMessage
     {
         public GameObject victim;
-        public GameObject attacker;
         public float damage;
-        public Vector3 position;
-        public bool crit;
-        public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
     }
 
     public class GlobalEventManager : MonoBehaviour
@@ -140,16 +118,10 @@ namespace RoR2
         internal static void RaiseDamageDealt(DamageReport report)
         {
             onServerDamageDealt?.Invoke(report);
-            var info = report.damageInfo;
             onClientDamageNotified?.Invoke(new DamageDealtMessage
             {
                 victim = report.victim ? report.victim.gameObject : null,
-                attacker = info.attacker,
                 damage = report.damageDealt,
-                position = info.position,
-                crit = info.crit,
-                damageType = info.damageType,
-                damageColorIndex = info.damageColorIndex,
             });
         }
 
@@ -162,9 +134,6 @@ namespace RoR2
         Neutral = 0,
         Player = 1,
         Monster = 2,
-        Lunar = 3,
-        Void = 4,
-        Count = 5,
     }
 
     public class TeamComponent : NetworkBehaviour

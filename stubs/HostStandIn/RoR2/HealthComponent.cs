@@ -55,7 +55,7 @@ namespace RoR2
         private void Damage(DamageInfo info)
         {
             if (!NetworkServer.active || !alive || info.rejected) return;
-            if (body && (body.HasBuff(RoR2Content.Buffs.Immune) || body.HasBuff(RoR2Content.Buffs.HiddenInvincibility)))
+            if (body && body.HasBuff(RoR2Content.Buffs.Immune))
             {
                 info.rejected = true;
                 return;
@@ -73,7 +73,7 @@ namespace RoR2
             if (info.damageType.Has(DamageType.Freeze2s)) SetStateOnHurt.SetFrozenOnObject(gameObject, 2f);
             if (alive && ShouldExecuteFrozen()) health = 0f;
 
-            var report = new DamageReport(info, this, before - health, before);
+            var report = new DamageReport(info, this, before - health);
             GlobalEventManager.RaiseDamageDealt(report);
             if (!alive) Die(report);
         }
@@ -89,8 +89,7 @@ namespace RoR2
         }
 
         // Kills outright, past every hook on TakeDamage.
-        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null,
-                            DamageTypeCombo damageType = default)
+        public void Suicide(GameObject killerOverride = null, DamageTypeCombo damageType = default)
         {
             if (!NetworkServer.active || !alive) return;
             var before = health;
@@ -98,12 +97,11 @@ namespace RoR2
             {
                 damage = before,
                 attacker = killerOverride,
-                inflictor = inflictorOverride,
                 position = transform.position,
                 damageType = damageType,
             };
             health = 0f;
-            Die(new DamageReport(info, this, before, before));
+            Die(new DamageReport(info, this, before));
         }
 
         private void Die(DamageReport report)
@@ -235,9 +233,7 @@ namespace RoR2
                 damage = stack.damagePerTick,
                 attacker = stack.attacker,
                 position = health.body ? health.body.corePosition : health.transform.position,
-                procCoefficient = 0f,
                 dotIndex = stack.dotIndex,
-                damageColorIndex = stack.dotIndex == DotIndex.SuperBleed ? DamageColorIndex.SuperBleed : DamageColorIndex.Bleed,
             });
         }
     }

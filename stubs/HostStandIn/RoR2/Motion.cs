@@ -14,6 +14,8 @@ namespace RoR2
         private const float Gravity = -30f;
         private const float SafeFallSpeed = 38f;
         private const float FallSpeedForFullHealth = 60f;
+        // Every body here weighs what the game's default motor does.
+        private const float Mass = 100f;
 
         public struct CharacterGravityParameters
         {
@@ -31,7 +33,6 @@ namespace RoR2
         public bool useGravity = true;
         public bool disableAirControlUntilCollision;
         public float airControl = 0.25f;
-        public float mass = 100f;
         public int jumpCount;
 
         private CharacterBody body;
@@ -39,7 +40,6 @@ namespace RoR2
 
         public CharacterGravityParameters gravityParameters { get; set; }
         public CharacterFlightParameters flightParameters { get; set; }
-        public float lastGroundedTime { get; private set; }
 
         public KinematicCharacterMotor Motor => motor ? motor : motor = GetComponent<KinematicCharacterMotor>();
         public bool isGrounded => Motor && Motor.GroundingStatus.IsStableOnGround;
@@ -49,15 +49,13 @@ namespace RoR2
 
         private CharacterBody Body => body ? body : body = GetComponent<CharacterBody>();
 
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
+        public void ApplyForce(Vector3 force)
         {
-            if (mass <= 0f) return;
-            var change = force / mass;
+            var change = force / Mass;
             // A light shove does not lift a grounded body, as in the game.
-            if (isGrounded && !alwaysApply && change.y < 6f) change.y = 0f;
+            if (isGrounded && change.y < 6f) change.y = 0f;
             if (change.y > 0f && Motor) Motor.ForceUnground(0.1f);
             velocity += change;
-            if (disableAirControlUntilCollision) this.disableAirControlUntilCollision = true;
         }
 
         private void FixedUpdate()
@@ -79,11 +77,10 @@ namespace RoR2
             }
             transform.position = Blocked(transform.position, position);
 
-            if (Motor) Motor.UpdateGrounding(touching, velocity, dt);
+            if (Motor) Motor.UpdateGrounding(touching, dt);
             if (isGrounded)
             {
                 jumpCount = 0;
-                lastGroundedTime = Time.fixedTime;
                 disableAirControlUntilCollision = false;
             }
         }
@@ -133,7 +130,6 @@ namespace RoR2
             {
                 damage = Mathf.Min(1f, (fall - SafeFallSpeed) / FallSpeedForFullHealth) * health.fullCombinedHealth,
                 position = Body.footPosition,
-                procCoefficient = 0f,
                 damageType = DamageType.NonLethal | DamageType.FallDamage | DamageType.BypassArmor,
             });
         }
@@ -201,10 +197,7 @@ namespace RoR2
         public ButtonState skill2;
         public ButtonState skill3;
         public ButtonState skill4;
-        public ButtonState interact;
         public ButtonState jump;
-        public ButtonState sprint;
-        public ButtonState rawMoveUp;
         public ButtonState rawMoveDown;
         public ButtonState rawMoveLeft;
         public ButtonState rawMoveRight;
@@ -227,10 +220,7 @@ namespace RoR2
             Push(ref skill2);
             Push(ref skill3);
             Push(ref skill4);
-            Push(ref interact);
             Push(ref jump);
-            Push(ref sprint);
-            Push(ref rawMoveUp);
             Push(ref rawMoveDown);
             Push(ref rawMoveLeft);
             Push(ref rawMoveRight);
@@ -271,7 +261,6 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex = -1;
     }
 
     // Where item models sit on a body; the stand-in shows no items, so it holds no rules.

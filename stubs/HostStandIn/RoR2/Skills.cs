@@ -9,7 +9,6 @@ namespace RoR2
 {
     public enum SkillSlot
     {
-        None = -1,
         Primary = 0,
         Secondary = 1,
         Utility = 2,
@@ -18,14 +17,10 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
+        // The plug-in sets only contextual overrides.
         public enum SkillOverridePriority
         {
-            Default,
-            Loadout,
-            Upgrade,
-            Contextual,
-            Replacement,
-            Network,
+            Contextual = 3,
         }
 
         public string skillName;
@@ -47,7 +42,6 @@ namespace RoR2
         public int stock { get; set; }
         public int maxStock { get; private set; }
         public float rechargeStopwatch { get; set; }
-        public float cooldownScale { get; set; } = 1f;
 
         // Charges items add in the game; the stand-in has no such items, so it stays 0 unless set.
         public int bonusStockFromBody { get; set; }
@@ -67,15 +61,14 @@ namespace RoR2
             }
         }
 
-        // The variant comes from the spawning master's loadout, else the family's default.
+        // The variant comes from the spawning master's loadout, else the family's first.
         private void Awake()
         {
             var family = _skillFamily;
             if (!family || family.variants == null || family.variants.Length == 0) return;
             var master = CharacterMaster.spawning;
             var chosen = master ? master.LoadoutVariant(Array.IndexOf(GetComponents<GenericSkill>(), this)) : -1;
-            var index = chosen >= 0 && chosen < family.variants.Length ? chosen : (int)family.defaultVariantIndex;
-            SetBaseSkill(family.variants[Mathf.Clamp(index, 0, family.variants.Length - 1)].skillDef);
+            SetBaseSkill(family.variants[chosen >= 0 && chosen < family.variants.Length ? chosen : 0].skillDef);
         }
 
         private void FixedUpdate()
@@ -105,14 +98,8 @@ namespace RoR2
             if (overrides.Remove((source, skillDef, priority))) Assign(Current());
         }
 
-        // The highest priority wins; among equals, the newest.
-        private SkillDef Current()
-        {
-            var best = -1;
-            for (var i = 0; i < overrides.Count; i++)
-                if (best < 0 || overrides[i].priority >= overrides[best].priority) best = i;
-            return best >= 0 ? overrides[best].skillDef : baseSkill;
-        }
+        // All overrides share one priority, so the newest wins.
+        private SkillDef Current() => overrides.Count > 0 ? overrides[overrides.Count - 1].skillDef : baseSkill;
 
         private void Assign(SkillDef next)
         {
@@ -130,13 +117,11 @@ namespace RoR2
         }
 
         public bool IsReady() => skillDef && skillDef.IsReady(this);
-        public bool CanExecute() => skillDef && skillDef.CanExecute(this);
-        public void OnExecute() => skillDef.OnExecute(this);
 
         public bool ExecuteIfReady()
         {
-            if (!CanExecute()) return false;
-            OnExecute();
+            if (!skillDef || !skillDef.CanExecute(this)) return false;
+            skillDef.OnExecute(this);
             return true;
         }
 
@@ -144,12 +129,8 @@ namespace RoR2
 
         public void RecalculateMaxStock() => maxStock = GetBaseMaxStock() + bonusStockFromBody;
 
-        // As the game: scaled, never under half a second, never over the base interval.
-        public float CalculateFinalRechargeInterval()
-        {
-            var interval = skillDef ? skillDef.GetRechargeInterval(this) : 0f;
-            return Mathf.Min(interval, Mathf.Max(0.5f, interval * cooldownScale));
-        }
+        // No item or buff here shortens cooldowns, so the interval is the def's own.
+        public float CalculateFinalRechargeInterval() => skillDef ? skillDef.GetRechargeInterval(this) : 0f;
 
         public void RunRecharge(float dt)
         {
@@ -217,8 +198,8 @@ namespace RoR2.Skills
         public int requiredStock = 1;
         public int stockToConsume = 1;
         public bool beginSkillCooldownOnSkillEnd;
+        // Set by the plug-in; nothing here sprints, so it never cancels anything.
         public bool canceledFromSprinting;
-        public bool cancelSprintingOnActivation = true;
         public bool fullRestockOnAssign = true;
         public bool dontAllowPastMaxStocks;
         public bool isCombatSkill = true;
@@ -229,8 +210,6 @@ namespace RoR2.Skills
         public virtual bool CanExecute(GenericSkill skillSlot)
         {
             if (!IsReady(skillSlot)) return false;
-            var body = skillSlot.characterBody;
-            if (canceledFromSprinting && body && body.isSprinting) return false;
             var machine = skillSlot.stateMachine;
             return machine && !machine.HasPendingState() && machine.CanInterruptState(interruptPriority);
         }
@@ -239,8 +218,6 @@ namespace RoR2.Skills
         {
             var machine = skillSlot.stateMachine;
             if (machine) machine.SetInterruptState(InstantiateNextState(skillSlot), interruptPriority);
-            var body = skillSlot.characterBody;
-            if (cancelSprintingOnActivation && body) body.isSprinting = false;
             skillSlot.stock -= stockToConsume;
         }
 
@@ -268,6 +245,5 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = new Variant[0];
-        public uint defaultVariantIndex;
     }
 }

@@ -90,8 +90,6 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeStunned = true;
-        public bool canBeFrozen = true;
 
         public static void SetStunOnObject(GameObject target, float duration)
         {
@@ -107,7 +105,7 @@ namespace RoR2
 
         public void SetStun(float duration)
         {
-            if (!canBeStunned || !targetStateMachine) return;
+            if (!targetStateMachine) return;
             if (targetStateMachine.state is StunState stunned)
             {
                 // Already stunned: only ever lengthened.
@@ -120,7 +118,7 @@ namespace RoR2
 
         public void SetFrozen(float duration)
         {
-            if (!canBeFrozen || !targetStateMachine) return;
+            if (!targetStateMachine) return;
             if (targetStateMachine.SetInterruptState(new FrozenState { freezeDuration = duration }, InterruptPriority.Frozen))
                 IdleTheOthers();
         }

@@ -10,9 +10,6 @@ namespace RoR2.UI
 {
     public class HUD : MonoBehaviour
     {
-        // The screen the stand-in pretends to have, in canvas units.
-        private static readonly Vector2 ScreenSize = new Vector2(1920f, 1080f);
-
         private static readonly List<HUD> instancesList = new List<HUD>();
         public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = instancesList.AsReadOnly();
 
@@ -20,7 +17,6 @@ namespace RoR2.UI
         public GameObject mainUIPanel;
 
         public GameObject targetBodyObject { get; set; }
-        public CharacterMaster targetMaster { get; set; }
         public LocalUser localUserViewer { get; set; }
 
         private void Awake() => global::On.RoR2.UI.HUD.CallAwake(this, AwakeOriginal);
@@ -32,6 +28,7 @@ namespace RoR2.UI
             if (!self.mainUIPanel) self.mainUIPanel = Panel("MainUIArea", self.mainContainer.transform);
         }
 
+        // Stretched over its parent; a root one covers the screen.
         private static GameObject Panel(string name, Transform parent)
         {
             var panel = new GameObject(name, typeof(RectTransform));
@@ -47,7 +44,6 @@ namespace RoR2.UI
         private void Update()
         {
             if (localUserViewer == null) return;
-            targetMaster = localUserViewer.cachedMaster;
             targetBodyObject = localUserViewer.cachedBodyObject;
         }
 
@@ -55,13 +51,12 @@ namespace RoR2.UI
 
         internal static GameObject Create(LocalUser viewer)
         {
-            var root = new GameObject("HUDSimple", typeof(RectTransform), typeof(Canvas));
-            ((RectTransform)root.transform).sizeDelta = ScreenSize;
+            var root = Panel("HUDSimple", null);
+            root.AddComponent<Canvas>();
             // Inactive while the fields are set, so Awake (and every hook on it) already sees the body.
             root.SetActive(false);
             var hud = root.AddComponent<HUD>();
             hud.localUserViewer = viewer;
-            hud.targetMaster = viewer.cachedMaster;
             hud.targetBodyObject = viewer.cachedBodyObject;
             root.SetActive(true);
             return root;
@@ -108,9 +103,6 @@ namespace RoR2
             { Key("SecondarySkill", AxisRange.Full), "M2" },
             { Key("UtilitySkill", AxisRange.Full), "Left Shift" },
             { Key("SpecialSkill", AxisRange.Full), "R" },
-            { Key("Sprint", AxisRange.Full), "Left Ctrl" },
-            { Key("Interact", AxisRange.Full), "E" },
-            { Key("Equipment", AxisRange.Full), "Q" },
             { Key("Look", AxisRange.Full), "Mouse" },
         };
 

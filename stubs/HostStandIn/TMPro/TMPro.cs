@@ -8,14 +8,10 @@ using UnityEngine.UI;
 namespace TMPro;
 
 // TextMeshPro's own numbers: a horizontal flag plus a vertical one.
-public enum TextAlignmentOptions
-{
-    TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-    BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-}
+public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
 
 [Flags]
-public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+public enum FontStyles { Normal = 0, Bold = 1 }
 
 public class TMP_Text : Graphic
 {
@@ -29,7 +25,6 @@ public class TMP_Text : Graphic
     public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
     public FontStyles fontStyle { get; set; }
     public bool enableWordWrapping { get; set; } = true;
-    public bool richText { get; set; } = true;
 
     public float alpha
     {
@@ -40,7 +35,7 @@ public class TMP_Text : Graphic
     // Width of the longest line, height of all lines; rich-text tags take no room.
     public Vector2 GetPreferredValues(string measured)
     {
-        string plain = richText ? Tag.Replace(measured ?? "", "") : measured ?? "";
+        string plain = Tag.Replace(measured ?? "", "");
         string[] lines = plain.Split('\n');
         int longest = 0;
         foreach (string line in lines) longest = Math.Max(longest, line.Length);

@@ -1,12 +1,11 @@
 // Stand-in for UnityEngine's rendering and physics objects (Renderer, Mesh, Material, Shader,
 // Rigidbody...): not Unity itself. They keep what scripts set on them; nothing draws, nothing simulates.
 using System;
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
@@ -19,29 +18,12 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private Dictionary<string, object> properties = new Dictionary<string, object>();
-
         public Material(Shader shader) { this.shader = shader; }
-
-        public Material(Material source)
-        {
-            shader = source.shader;
-            renderQueue = source.renderQueue;
-            name = source.name;
-            properties = new Dictionary<string, object>(source.properties);
-        }
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return Get<Texture>("_MainTex"); } set { properties["_MainTex"] = value; } }
-
-        public void SetColor(string name, Color value) => properties[name] = value;
-        public Color GetColor(string name) => properties.TryGetValue(name, out object c) ? (Color)c : Color.white;
-
-        private T Get<T>(string name) where T : class => properties.TryGetValue(name, out object v) ? v as T : null;
-
-        internal override Object CloneAsset() => new Material(this) { name = name + "(Clone)" };
+        public Color color { get; set; } = Color.white;
+        public Texture mainTexture { get; set; }
     }
 
     public class Mesh : Object
@@ -50,7 +32,7 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-            public Bounds bounds { get; set; }
+        public Bounds bounds { get; set; }
 
         // Area-weighted normals from the triangles.
         public void RecalculateNormals()
@@ -87,22 +69,9 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private Material[] materials = new Material[0];
-
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-
-        public Material[] sharedMaterials
-        {
-            get { return (Material[])materials.Clone(); }
-            set { materials = (Material[])(value ?? new Material[0]).Clone(); }
-        }
-
-        public Material sharedMaterial
-        {
-            get { return materials.Length > 0 ? materials[0] : null; }
-            set { sharedMaterials = new[] { value }; }
-        }
+        public Material sharedMaterial { get; set; }
     }
 
     public class MeshRenderer : Renderer { }

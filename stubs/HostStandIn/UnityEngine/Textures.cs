@@ -5,8 +5,8 @@ using StbImageSharp;
 
 namespace UnityEngine;
 
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-public enum TextureWrapMode { Repeat, Clamp, Mirror }
+public enum TextureFormat { RGBA32 = 4 }
+public enum TextureWrapMode { Repeat, Clamp }
 
 public class Texture : Object
 {
@@ -19,13 +19,8 @@ public class Texture2D : Texture
 {
     private Color[] pixels;
 
-    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-    {
-        format = textureFormat;
-        Resize(width, height);
-    }
-
-    public TextureFormat format { get; }
+    // Every texture holds RGBA colours, whatever format it is asked for.
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
 
     internal void Resize(int w, int h)
     {
@@ -41,15 +36,13 @@ public class Texture2D : Texture
         Array.Copy(colors, pixels, pixels.Length);
     }
 
-    public Color[] GetPixels() => (Color[])pixels.Clone();
-
     // Nothing to upload: the pixels are already where they are read from.
     public void Apply() { }
 
     internal override Object CloneAsset()
     {
         var copy = (Texture2D)base.CloneAsset();
-        copy.pixels = GetPixels();
+        copy.pixels = (Color[])pixels.Clone();
         return copy;
     }
 }
@@ -81,20 +74,14 @@ public static class ImageConversion
     }
 }
 
+// Only the texture is kept: nothing draws the sprite, so its rect and pivot go unread.
 public class Sprite : Object
 {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    // In pixels from the rect's corner, as Unity reports it.
-    public Vector2 pivot { get; private set; }
-    public float pixelsPerUnit { get; private set; }
 
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite
     {
         texture = texture,
-        rect = rect,
-        pivot = Vector2.Scale(pivot, rect.size),
-        pixelsPerUnit = pixelsPerUnit,
         name = texture ? texture.name : "",
     };
 }

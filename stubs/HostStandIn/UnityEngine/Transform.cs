@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Transform and RectTransform: not Unity itself. World values follow the parent chain.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     private Vector3 m_LocalPosition;
     private Quaternion m_LocalRotation = Quaternion.identity;
@@ -36,7 +35,6 @@ public class Transform : Component, IEnumerable
     public Vector3 right => rotation * Vector3.right;
 
     public Transform parent { get { return parentNode; } set { SetParent(value, true); } }
-    public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
 
     public void SetParent(Transform p, bool worldPositionStays)
     {
