@@ -76,6 +76,7 @@ internal sealed class GuideReader : MonoBehaviour
     internal static void Install()
     {
         CharacterBody.onBodyStartGlobal += BodyStarted;
+        JujutsuGuideTargets.RegisterGameHud();
     }
 
     private static void BodyStarted(CharacterBody started)

@@ -6,6 +6,7 @@ using GojoSatoruMod.Guide;
 using GojoSatoruMod.States;
 using HostStandIn;
 using RoR2;
+using RoR2.UI;
 using UnityEngine;
 using Xunit;
 
@@ -171,6 +172,12 @@ namespace NaoyaZenin.Tests
             Assert.Contains("Your Left Shift   [Left Shift]\nLeft Shift is Trace, a run", shown.Text);
             Assert.Contains("Your extra keys are G and H.", shown.Text);
             Assert.Equal("NaoyaFilmCells", shown.Targets.Single(aim => aim.Id == "naoya.film").Rect.name);
+
+            // The game HUD's own parts: the kicks page points at the primary's icon.
+            GuideReader.Read.Add("naoya.different");
+            Host.Frame();
+            Assert.Equal("naoya.kicks", GuideReader.Current.Id);
+            Assert.Equal(SkillSlot.Primary, GuideReader.Current.Targets.Single().Rect.GetComponent<SkillIcon>().targetSkillSlot);
         }
 
         [Fact]
@@ -188,6 +195,7 @@ namespace NaoyaZenin.Tests
             Host.Run(2.1f);
             Assert.Equal(new[] { "naoya.curse" }, GuideReader.Applying.Select(page => page.Id));
             Assert.Equal(("naoya.risen", true), (GuideReader.Current.Id, GuideReader.Current.Moment));
+            Assert.True(GuideReader.Current.Targets.Single().Rect.GetComponent<HealthBar>());
             GuideReader.Read.Add("naoya.risen");
             Host.Frame();
             Assert.Equal("The curse", GuideReader.Current.Title);
@@ -220,6 +228,7 @@ namespace NaoyaZenin.Tests
             Host.Run(0.2f);
             Assert.Equal(("naoya.sealedself", true), (GuideReader.Current.Id, GuideReader.Current.Moment));
             Assert.EndsWith("More: Running on", GuideReader.Current.Text);
+            Assert.Same(NaoyaBuffs.Framed, GuideReader.Current.Targets.Single().Rect.GetComponent<BuffIcon>().buffDef);
         }
     }
 }

@@ -174,6 +174,9 @@ namespace RoR2
 
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
+        // What the HUD's buff row shows.
+        internal IEnumerable<BuffDef> activeBuffs => buffs.Keys;
+
         public int GetBuffCount(BuffDef buffDef) =>
             buffDef && buffs.TryGetValue(buffDef, out var count) ? count : 0;
 

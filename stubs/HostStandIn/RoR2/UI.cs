@@ -16,6 +16,12 @@ namespace RoR2.UI
         public GameObject mainContainer;
         public GameObject mainUIPanel;
 
+        // The game's own parts, as its prefab holds them: an icon per skill slot, the health bar and
+        // the buff row. Nothing lays them out.
+        public SkillIcon[] skillIcons;
+        public HealthBar healthBar;
+        public BuffDisplay buffDisplay;
+
         public GameObject targetBodyObject { get; set; }
         public LocalUser localUserViewer { get; set; }
 
@@ -26,6 +32,15 @@ namespace RoR2.UI
             instancesList.Add(self);
             if (!self.mainContainer) self.mainContainer = Panel("MainContainer", self.transform);
             if (!self.mainUIPanel) self.mainUIPanel = Panel("MainUIArea", self.mainContainer.transform);
+            var area = self.mainUIPanel.transform;
+            self.skillIcons = new SkillIcon[4];
+            for (var i = 0; i < self.skillIcons.Length; i++)
+            {
+                self.skillIcons[i] = Panel("Skill" + (i + 1) + "Root", area).AddComponent<SkillIcon>();
+                self.skillIcons[i].targetSkillSlot = (SkillSlot)i;
+            }
+            self.healthBar = Panel("HealthBar", area).AddComponent<HealthBar>();
+            self.buffDisplay = Panel("BuffDisplayRoot", area).AddComponent<BuffDisplay>();
         }
 
         // Stretched over its parent; a root one covers the screen.
@@ -45,6 +60,7 @@ namespace RoR2.UI
         {
             if (localUserViewer == null) return;
             targetBodyObject = localUserViewer.cachedBodyObject;
+            buffDisplay.source = targetBodyObject ? targetBodyObject.GetComponent<CharacterBody>() : null;
         }
 
         private void OnDestroy() => instancesList.Remove(this);
@@ -61,6 +77,45 @@ namespace RoR2.UI
             root.SetActive(true);
             return root;
         }
+    }
+
+    public class SkillIcon : MonoBehaviour
+    {
+        public SkillSlot targetSkillSlot;
+    }
+
+    public class HealthBar : MonoBehaviour
+    {
+    }
+
+    // The row of buff icons: one for each buff its source has, kept as the buffs come and go.
+    public class BuffDisplay : MonoBehaviour
+    {
+        public CharacterBody source;
+        private readonly List<BuffIcon> icons = new List<BuffIcon>();
+
+        private void Update()
+        {
+            foreach (var icon in icons.FindAll(icon => !source || !source.HasBuff(icon.buffDef)))
+            {
+                icons.Remove(icon);
+                DestroyImmediate(icon.gameObject);
+            }
+            if (!source) return;
+            foreach (var buff in source.activeBuffs)
+            {
+                if (icons.Exists(icon => icon.buffDef == buff)) continue;
+                var icon = new GameObject("BuffIcon", typeof(RectTransform)).AddComponent<BuffIcon>();
+                icon.transform.SetParent(transform, false);
+                icon.buffDef = buff;
+                icons.Add(icon);
+            }
+        }
+    }
+
+    public class BuffIcon : MonoBehaviour
+    {
+        public BuffDef buffDef;
     }
 
     public class InputBindingDisplayController : MonoBehaviour
