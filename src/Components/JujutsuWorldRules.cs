@@ -63,12 +63,13 @@ namespace GojoSatoruMod.Components
             original(self, damageInfo);
         }
 
-        // Judged before armour, which only makes a blow smaller, so a blow that kills is never missed.
+        // Judged before armour, which only makes a blow smaller, so a blow that kills is never missed;
+        // the frozen execute, like the game's, by what the blow leaves.
         private static bool Kills(HealthComponent health, DamageInfo damageInfo)
         {
             float damage = damageInfo.damage * (damageInfo.crit ? 2f : 1f);
-            return damage >= health.combinedHealth
-                || health.isInFrozenState && health.combinedHealthFraction < NaoyaHold.FrozenExecuteFraction;
+            return damage >= health.combinedHealth || health.isInFrozenState
+                && health.combinedHealth - damage < NaoyaHold.FrozenExecuteFraction * health.fullCombinedHealth;
         }
 
         // Who a body's death is owed to, and until when.

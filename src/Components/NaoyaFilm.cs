@@ -46,6 +46,7 @@ namespace GojoSatoruMod.Components
         private float nextHitLossAt = -1000f;
         private int comboStep;
         private float lastSwingAt = -1000f;
+        private EntityStateMachine weapon;
 
         internal int Frames { get { return frames; } }
         internal float Fraction { get { return frames / (float)MaxFrames; } }
@@ -79,6 +80,9 @@ namespace GojoSatoruMod.Components
         // Only the owner runs the reel; every other copy takes the count NaoyaFilmSync hands it.
         private void FixedUpdate()
         {
+            // The pause that restarts the kick string counts from the end of the last swing.
+            if (!weapon) weapon = EntityStateMachine.FindByCustomName(gameObject, "Weapon");
+            if (weapon && weapon.state is NaoyaKickState) lastSwingAt = Time.time;
             if (!body || !Util.HasEffectiveAuthority(gameObject)) return;
 
             bool moving = Moving();

@@ -70,25 +70,6 @@ namespace GojoSatoruMod.Components
             return null;
         }
 
-        // The row a test or the guide reads; null until built.
-        internal RectTransform Strip { get { return strip; } }
-
-        // How many cells are drawn lit, read back from the cells themselves.
-        internal int LitCells
-        {
-            get
-            {
-                var count = 0;
-                if (cells == null) return count;
-                for (var i = 0; i < cells.Length; i++)
-                {
-                    if (cells[i] && cells[i].color.a > UnlitAlpha) count++;
-                }
-
-                return count;
-            }
-        }
-
         private void Awake()
         {
             film = GetComponent<NaoyaFilm>();

@@ -23,13 +23,23 @@ namespace GojoSatoruMod.States
             NetworkingAPI.RegisterMessageType<MeleeHitMessage>();
         }
 
+        // What one attacker's Fire calls struck in this step: a blow laid as a row of points in one step
+        // (the long stab) strikes each body once.
+        private static readonly HashSet<CharacterBody> struck = new HashSet<CharacterBody>();
+        private static GameObject struckBy;
+        private static float struckAt = -1f;
+
         // A blow with one push for all: the kick's forward throw.
         internal static int Fire(GameObject attacker, CharacterBody body, TeamIndex team, Vector3 centre, float radius,
             float damage, Vector3 force, bool crit, DamageTypeCombo damageType, ProcChainMask procChainMask = default)
         {
+            if (struckBy != attacker || struckAt != Time.fixedTime) struck.Clear();
+            struckBy = attacker;
+            struckAt = Time.fixedTime;
             int hits = 0;
             foreach (CharacterBody victim in InReach(body, team, centre, radius))
             {
+                if (!struck.Add(victim)) continue;
                 Strike(attacker, victim, damage, force, crit, damageType, procChainMask);
                 hits++;
             }

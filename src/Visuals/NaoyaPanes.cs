@@ -122,7 +122,6 @@ namespace GojoSatoruMod.Visuals
         private float breakSpeed;
 
         internal bool Spent { get; private set; }
-        internal bool Broken { get; private set; }
         internal Color Colour { get; private set; }
         internal float Fill { get; private set; }
 
@@ -188,7 +187,6 @@ namespace GojoSatoruMod.Visuals
         private void Shatter(Vector3 direction, float speed)
         {
             Spent = true;
-            Broken = true;
             var toward = JujutsuFx.Safe(direction, transform.forward);
             var random = new System.Random(seed);
             var shardColour = Glass;

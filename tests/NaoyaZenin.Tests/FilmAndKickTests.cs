@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GojoSatoruMod.Components;
+using GojoSatoruMod.Content;
 using GojoSatoruMod.Guide;
 using HostStandIn;
 using R2API.Networking;
@@ -8,6 +10,7 @@ using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace NaoyaZenin.Tests
@@ -29,10 +32,8 @@ namespace NaoyaZenin.Tests
             naoya.inputBank.moveVector = Vector3.zero;
             Host.Run(2f);
             Assert.Equal(22, film.Frames);
-            var cells = naoya.GetComponent<NaoyaFilmHud>();
-            Assert.Equal(22, cells.LitCells);
             Assert.True(JujutsuGuideTargets.Resolve(HUD.readOnlyInstanceList[^1], "naoya.film", out var strip, out _));
-            Assert.Same(cells.Strip, strip);
+            Assert.Equal(22, strip.GetComponentsInChildren<Image>().Count(cell => cell.color == NaoyaLanguage.Colour));
         }
 
         // Blows with no attacker: the sidestep never refuses those, so each one reaches the film.
@@ -140,16 +141,20 @@ namespace NaoyaZenin.Tests
                     World.Press(naoya, 1, 0.1f);
                     Host.Run(1.4f);
                     World.Press(naoya, 1, 0.1f);
+                    Host.Run(1.15f);
+                    // 1.25 s after the last kick began, under 1.1 s after it ended: the string goes on.
+                    World.Press(naoya, 1, 0.1f);
                     Host.Run(0.4f);
                 });
-                Assert.Equal(new[] { 1.1f * 12f * 1.4f, 1.2f * 12f * 1.4f, 1.1f * 12f * 1.4f }, blows.ConvertAll(b => b.damage));
+                Assert.Equal(new[] { 1.1f * 12f * 1.4f, 1.2f * 12f * 1.4f, 1.1f * 12f * 1.4f, 1.2f * 12f * 1.4f },
+                    blows.ConvertAll(b => b.damage));
 
-                // Into empty air: the step's glide, nothing hit, nothing paid back but the bar's own regen.
+                // The heel into empty air: its glide, nothing hit, nothing paid back but the bar's own regen.
                 float was = energy.Current;
                 naoya.inputBank.aimDirection = Vector3.right;
                 World.Press(naoya, 1, 0.1f);
                 Host.Run(0.4f);
-                Assert.Equal(1.3f, naoya.transform.position.x, 3);
+                Assert.Equal(2.2f, naoya.transform.position.x, 3);
                 Assert.Equal(was + 1f, energy.Current, 2);
             });
             Assert.Empty(hitBehind);

@@ -127,11 +127,17 @@ namespace NaoyaZenin.Tests
             var slot = naoya.skillLocator.secondary;
             var weak = World.Monster(0f, 3f);
             var boss = World.Monster(0.8f, 3f);
+            var late = World.Monster(-0.8f, 3f);
             boss.master.isBoss = true;
             weak.healthComponent.health = boss.healthComponent.health = 250f;
+            late.healthComponent.health = 400f;
             World.Press(naoya, 2, 0.1f);
             Host.Run(0.2f);
             Assert.False(weak);
+            // A blow with no attacker that leaves it under 30 %: the execute is his kill.
+            Hit(late, null, 100f);
+            Assert.False(late.healthComponent.alive);
+            Assert.Same(naoya, blows.Last(r => r.victimBody == late).attackerBody);
             Assert.True(boss.HasBuff(NaoyaBuffs.Framed));
             Assert.False(boss.healthComponent.isInFrozenState);
             // The window stays while something sealed stands, and closes when nothing is left.

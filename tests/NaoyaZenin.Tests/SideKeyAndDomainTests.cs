@@ -18,7 +18,7 @@ namespace NaoyaZenin.Tests
         {
             Random.InitState(3);
             var naoya = World.Naoya();
-            var near = World.Monster(0f, 10f);
+            var near = World.Monster(0f, 16.3f);   // past his 1.1 m glide, where two of the stab's points meet
             var far = World.Monster(0f, 30f);
             var aside = World.Monster(5f, 10f);
             var remote = Host.AddPlayer("NaoyaZenin", Vector3.left);
@@ -40,8 +40,8 @@ namespace NaoyaZenin.Tests
             var panes = Object.FindObjectsOfType<NaoyaPane>().OrderBy(p => p.transform.position.z).ToList();
             Assert.Equal(10, panes.Count);
             for (int f = 0; f < 20; f++, Host.Frame())
-                Assert.DoesNotContain(Enumerable.Range(1, 9), i => panes[i].Broken && !panes[i - 1].Broken);
-            Assert.All(panes, p => Assert.True(p.Broken));
+                Assert.DoesNotContain(Enumerable.Range(1, 9), i => panes[i].Spent && !panes[i - 1].Spent);
+            Assert.All(panes, p => Assert.True(p.Spent));
         }
 
         [Fact]

@@ -57,10 +57,10 @@ namespace NaoyaZenin.Tests
             Assert.All(panes, pane => Assert.InRange(new Vector2(pane.transform.position.x, pane.transform.position.z).magnitude, 13.9f, 14.1f));
             var mirrors = panes.Where(pane => pane.Fill == 1f).ToList();
             Assert.Equal(3, mirrors.Count);
-            Assert.DoesNotContain(mirrors, pane => pane.Broken);
+            Assert.DoesNotContain(mirrors, pane => pane.Spent);
             Host.Run(0.15f);
-            Assert.All(mirrors, pane => Assert.True(pane.Broken));
-            Assert.DoesNotContain(panes.Except(mirrors), pane => pane.Broken);
+            Assert.All(mirrors, pane => Assert.True(pane.Spent));
+            Assert.DoesNotContain(panes.Except(mirrors), pane => pane.Spent);
 
             // The secondary is Shatter now: 15 × damage, ×1.4 on a body still Framed.
             Host.Run(0.3f);
@@ -135,7 +135,7 @@ namespace NaoyaZenin.Tests
             Assert.Equal(3, first.GetBuffCount(RoR2Content.Buffs.Bleeding));
             Host.Run(1f);
             Assert.Contains("corridor: ran out progress=30m span=30m broke=2/2 each=800%", World.LinesSince(mark));
-            Assert.All(panes, pane => Assert.True(pane.Broken));
+            Assert.All(panes, pane => Assert.True(pane.Spent));
             foreach (var body in new[] { first, second })
             {
                 Assert.False(Framed(body) || body.healthComponent.isInFrozenState || NaoyaGlassCase.Of(body));
@@ -165,6 +165,8 @@ namespace NaoyaZenin.Tests
             {
                 Host.Frame();
                 if (naoya.transform.position.z > 10f) naoya.transform.position = new Vector3(0f, 0f, 10f);
+                // Only the panes he passed broke and are gone; the rest still fade, for 0.25 s after the run.
+                if (i == 30) Assert.Equal((3, 9), (panes.Count(pane => !pane), panes.Count(pane => pane.Spent)));
             }
 
             var lines = World.LinesSince(mark).ToList();
@@ -172,9 +174,8 @@ namespace NaoyaZenin.Tests
             Assert.Contains("corridor: stopped progress=10m span=30m broke=1/2 rest=standing", lines);
             Assert.False(Framed(walled));
             Assert.Equal(1000f, walled.healthComponent.health);
-            // What he did not reach stays sealed, held and in glass; only the panes he passed broke.
+            // What he did not reach stays sealed, held and in glass.
             Assert.True(Framed(left) && left.healthComponent.isInFrozenState && NaoyaGlassCase.Of(left));
-            Assert.Equal(3, panes.Count(pane => pane.Broken));
             Assert.True(naoya.characterMotor.useGravity);
         }
     }
