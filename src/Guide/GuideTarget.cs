@@ -103,14 +103,11 @@ internal static class JujutsuGuideTargets
             GuideGhost.Centre(LeftEdge, BottomEdge, HealthWidth, HealthHeight));
     }
 
-    // A buff's icon in the game's buff row, shown while the HUD's body has the buff.
+    // A buff's icon in the game's buff row, which holds one only while the HUD's body has the buff.
     internal static void RegisterBuffIcon(string id, Func<BuffDef> buff)
     {
-        Register(id, hud => BuffIconOn(hud, buff()), hud =>
-        {
-            CharacterBody body = hud && hud.targetBodyObject ? hud.targetBodyObject.GetComponent<CharacterBody>() : null;
-            return body && body.HasBuff(buff());
-        }, GuideGhost.Centre(LeftEdge, BottomEdge + HealthHeight, BuffIconSize, BuffIconSize));
+        Register(id, hud => BuffIconOn(hud, buff()), null,
+            GuideGhost.Centre(LeftEdge, BottomEdge + HealthHeight, BuffIconSize, BuffIconSize));
     }
 
     private static RectTransform SkillIconOn(HUD hud, SkillSlot slot)
