@@ -13,7 +13,7 @@ namespace GojoSatoruMod.Components
     // Extra armour while at least one cast holds the body rooted.
     internal sealed class RootedArmorController : MonoBehaviour
     {
-        // With Naoya's own 115 a blow lands at about a third of its size instead of about a half.
+        // Halves a blow on a body with no armour of its own, as Naoya has.
         internal const float RootedArmor = 100f;
 
         private static bool hooked;

@@ -236,11 +236,11 @@ namespace GojoSatoruMod.Content
                             if (u > fu && u < fu + 0.21f)
                                 c = i < 5 ? Ink : new Color(Ink.r, Ink.g, Ink.b, 0.22f);
                         }
-                        if (Mathf.Abs(Mathf.Abs(v) - 0.66f) < 0.06f)
-                        {
-                            float f = (u + 1f) / 0.28f;
-                            if ((f - Mathf.Floor(f)) < 0.5f) c = new Color(Ink.r, Ink.g, Ink.b, 0.45f);
-                        }
+                    }
+                    if (Mathf.Abs(Mathf.Abs(v) - 0.66f) < 0.06f)
+                    {
+                        float f = (u + 1f) / 0.28f;
+                        if ((f - Mathf.Floor(f)) < 0.5f) c = new Color(Ink.r, Ink.g, Ink.b, 0.45f);
                     }
                     break;
                 }

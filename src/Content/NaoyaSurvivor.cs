@@ -41,8 +41,8 @@ namespace GojoSatoruMod.Content
                 displayName: "NaoyaZeninDisplay", internalName: "NaoyaZenin", tokenPrefix: NaoyaLanguage.Prefix,
                 subtitleColour: NaoyaLanguage.Colour, maxHealth: 94f,
                 model: new MixamoCharacterModel("Naoya", "naoya.model", "naoya", ModelScale, "naoya.anim") { ClothLattice = SleeveLattice },
-                baseArmor: 115f,
-                baseRegen: 12f, armorPerLevel: 0f,
+                baseArmor: 0f,
+                baseRegen: 1f, armorPerLevel: 0f,
                 baseMoveSpeed: BaseMoveSpeed,
                 skills: new Dictionary<string, JujutsuNewcomers.SkillSlot>
                 {

@@ -131,7 +131,7 @@ namespace NaoyaZenin.Tests
             Host.Run(2.25f);
             Assert.InRange(bar.Current, 9.5f, 10.5f);
             Assert.InRange(naoya.transform.position.y, 2.9f, 3f);
-            Assert.Equal(215f, naoya.armor);
+            Assert.Equal(100f, naoya.armor);
             var field = naoya.GetComponent<NaoyaDomainField>();
             Assert.False(field.IsActive);
 

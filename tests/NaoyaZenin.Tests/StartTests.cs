@@ -66,7 +66,7 @@ namespace NaoyaZenin.Tests
             Assert.Same(NaoyaAssets.FrameIcon, BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex("bdNaoyaFramed")).iconSprite);
             Assert.Same(NaoyaAssets.ShatterIcon, BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex("bdNaoyaCracked")).iconSprite);
 
-            Assert.Equal((94f, 115f, 12f, 8.6f), (naoya.baseMaxHealth, naoya.baseArmor, naoya.baseRegen, naoya.baseMoveSpeed));
+            Assert.Equal((94f, 0f, 1f, 8.6f), (naoya.baseMaxHealth, naoya.baseArmor, naoya.baseRegen, naoya.baseMoveSpeed));
             Assert.Contains("hud: extra skills built body=NaoyaZeninBody(Clone) slots=2", World.LinesSince(mark));
         }
 
