@@ -20,7 +20,7 @@ namespace GojoSatoruMod.Naoya
         private void Awake()
         {
             if (!JujutsuCoreContract.Accepts(1,
-                PluginVersion, PluginName, PluginVersion, Logger))
+                PluginVersion, PluginName, GeneratedVersion.Value, Logger))
                 return;
             int failureMark = JujutsuStartup.FailureMark();
             JujutsuStartup.UseHost(this);
