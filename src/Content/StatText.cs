@@ -17,7 +17,7 @@ namespace GojoSatoruMod.Content
         internal static string Sub(string text) => Style("cStack", text);
 
         // A coefficient as the game shows it: 4.2 is "420%". Two decimals at most, so 0.3954 reads 39.54%.
-        internal static string Percent(float value) => Format((double)value * 100d, "0.##") + "%";
+        internal static string Percent(float value) => Format(value * 100d, "0.##") + "%";
 
         internal static string Metres(float value) => Format(value, "0.##") + "m";
 

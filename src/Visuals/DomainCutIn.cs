@@ -186,7 +186,7 @@ namespace GojoSatoruMod.Visuals
         private const float RiseSeconds = 0.35f;
         private const float FallSeconds = 0.35f;
         // Without a barrier to follow, the dome lasts as long as a palace does.
-        private const float FallbackSeconds = 10f;
+        private const float FallbackSeconds = NaoyaDomainField.BaseSeconds;
 
         internal DomainBarrier Barrier;
         internal float Radius;
