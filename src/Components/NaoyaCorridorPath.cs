@@ -9,7 +9,7 @@ namespace GojoSatoruMod.Components
     internal sealed class NaoyaCorridorPath
     {
         private readonly Vector3 start;
-        private readonly Vector3 line;
+        private readonly Vector3 direction;
         private readonly float length;
 
         internal static NaoyaCorridorPath Build(Vector3 from, Vector3 aim, float span)
@@ -28,23 +28,23 @@ namespace GojoSatoruMod.Components
 
             // The line runs level or upward; a downward aim has its vertical part dropped.
             Vector3 flat = new Vector3(aim.x, Mathf.Max(0f, aim.y), aim.z);
-            line = flat.sqrMagnitude > 0.0001f ? flat.normalized : Vector3.forward;
+            direction = flat.sqrMagnitude > 0.0001f ? flat.normalized : Vector3.forward;
         }
 
         internal float Span { get { return length; } }
 
         internal Vector3 Start { get { return start; } }
 
-        internal Vector3 End { get { return start + line * length; } }
+        internal Vector3 End { get { return start + direction * length; } }
 
         internal Vector3 PointAt(float arc)
         {
-            return start + line * Mathf.Clamp(arc, 0f, length);
+            return start + direction * Mathf.Clamp(arc, 0f, length);
         }
 
         internal Vector3 TangentAt(float arc)
         {
-            return line;
+            return direction;
         }
 
         /// <summary>A point's place on the road and distance from it, measured only against the spine.</summary>
@@ -52,8 +52,8 @@ namespace GojoSatoruMod.Components
         {
             from = Mathf.Clamp(from, 0f, length);
             to = Mathf.Clamp(to, from, length);
-            at = Mathf.Clamp(Vector3.Dot(point - start, line), from, to);
-            return Vector3.Distance(point, start + line * at);
+            at = Mathf.Clamp(Vector3.Dot(point - start, direction), from, to);
+            return Vector3.Distance(point, start + direction * at);
         }
 
         /// <summary>True while the point lies within the corridor's length plus reach of its start.</summary>

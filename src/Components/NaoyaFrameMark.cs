@@ -46,7 +46,7 @@ namespace GojoSatoruMod.Components
                 if (NetworkServer.active && self && self.body
                     && damageInfo != null && !damageInfo.rejected && damageInfo.damage > 0f
                     && Marked(self.body) && !His(damageInfo.attacker))
-                    multiplier = 1.4f;
+                    multiplier = NaoyaFilm.SealedWeight;
             }
             catch (System.Exception e)
             {

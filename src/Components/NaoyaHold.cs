@@ -112,12 +112,12 @@ namespace GojoSatoruMod.Components
             // Any body with NaoyaFilm may break, regardless of team or control.
             if (breaker.GetComponent<NaoyaFilm>()) return true;
             if (!breaker.isPlayerControlled || !breaker.teamComponent) return false;
-            TeamIndex striking = breaker.teamComponent.teamIndex;
+            TeamIndex breakerTeam = breaker.teamComponent.teamIndex;
             // With a sealer known, the breaker must be on the sealer's team; a non-player on that
             // team still cannot break.
-            if (sealer && sealer.teamComponent) return striking == sealer.teamComponent.teamIndex;
+            if (sealer && sealer.teamComponent) return breakerTeam == sealer.teamComponent.teamIndex;
             // Without a sealer or its team, any player not on the held body's team may break.
-            return body && body.teamComponent && striking != body.teamComponent.teamIndex;
+            return body && body.teamComponent && breakerTeam != body.teamComponent.teamIndex;
         }
 
         // Lets go of a held body so the blow that follows can shatter it.
@@ -180,7 +180,7 @@ namespace GojoSatoruMod.Components
             breaking = true;
             try
             {
-                float potency = 1.4f;
+                float potency = NaoyaFilm.SealedWeight;
                 NaoyaFilm.ShatterFrame(body);
                 NaoyaGlassCase.Break(body);
                 // Sleep runs while breaking is true, so it skips Thaw and the frozen flag is still

@@ -56,8 +56,8 @@ namespace GojoSatoruMod.Components
             Close();
 
             slot = body && body.skillLocator ? body.skillLocator.secondary : null;
-            SkillDef seal = NaoyaSurvivor.ShatterSkill;
-            if (!slot || !seal)
+            SkillDef shatter = NaoyaSurvivor.ShatterSkill;
+            if (!slot || !shatter)
             {
                 return;
             }
@@ -66,7 +66,7 @@ namespace GojoSatoruMod.Components
             keptStopwatch = slot.rechargeStopwatch;
             openedAt = Time.time;
             held = true;
-            slot.SetSkillOverride(this, seal, GenericSkill.SkillOverridePriority.Contextual);
+            slot.SetSkillOverride(this, shatter, GenericSkill.SkillOverridePriority.Contextual);
         }
 
         // The held strike answers once. Refused when nothing is held or it was already taken.
@@ -119,10 +119,10 @@ namespace GojoSatoruMod.Components
                 return;
             }
 
-            SkillDef seal = NaoyaSurvivor.ShatterSkill;
-            if (seal)
+            SkillDef shatter = NaoyaSurvivor.ShatterSkill;
+            if (shatter)
             {
-                slot.UnsetSkillOverride(this, seal, GenericSkill.SkillOverridePriority.Contextual);
+                slot.UnsetSkillOverride(this, shatter, GenericSkill.SkillOverridePriority.Contextual);
             }
 
             slot.stock = keptStock;

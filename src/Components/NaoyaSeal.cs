@@ -59,14 +59,14 @@ namespace GojoSatoruMod.Components
             // from the current slot.
             Close();
             slot = body && body.skillLocator ? body.skillLocator.secondary : null;
-            SkillDef seal = NaoyaSurvivor.ShatterSkill;
-            if (!slot || !seal) return;
+            SkillDef shatter = NaoyaSurvivor.ShatterSkill;
+            if (!slot || !shatter) return;
 
             keptStock = slot.stock;
             keptStopwatch = slot.rechargeStopwatch;
             openedAt = Time.time;
             held = true;
-            slot.SetSkillOverride(this, seal, GenericSkill.SkillOverridePriority.Contextual);
+            slot.SetSkillOverride(this, shatter, GenericSkill.SkillOverridePriority.Contextual);
         }
 
         internal bool Take(out Vector3 at, out float reach, out float worth)
@@ -112,8 +112,8 @@ namespace GojoSatoruMod.Components
                 return;
             }
 
-            SkillDef seal = NaoyaSurvivor.ShatterSkill;
-            if (seal) slot.UnsetSkillOverride(this, seal, GenericSkill.SkillOverridePriority.Contextual);
+            SkillDef shatter = NaoyaSurvivor.ShatterSkill;
+            if (shatter) slot.UnsetSkillOverride(this, shatter, GenericSkill.SkillOverridePriority.Contextual);
 
             slot.stock = keptStock;
             // Example: stock 0 with the timer at 1.5 s and the window open for 3 s resumes at 4.5

@@ -14,7 +14,7 @@ namespace GojoSatoruMod.Components
     internal sealed class NaoyaTraceCheck : MonoBehaviour
     {
         // A direction in the traced chain.
-        internal enum Way : int
+        internal enum Way
         {
             None = 0,
             Up = 1,

@@ -8,7 +8,6 @@ using RoR2.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using RuntimeHUD = On.RoR2.UI.HUD;
 
 namespace GojoSatoruMod.Components
 {
@@ -44,7 +43,7 @@ namespace GojoSatoruMod.Components
             }
 
             hooked = true;
-            RuntimeHUD.Awake += Attach;
+            On.RoR2.UI.HUD.Awake += Attach;
         }
 
         internal static void RegisterGuide()
@@ -86,7 +85,7 @@ namespace GojoSatoruMod.Components
             internal TextMeshProUGUI Letter;
         }
 
-        private static void Attach(RuntimeHUD.orig_Awake original, HUD self)
+        private static void Attach(On.RoR2.UI.HUD.orig_Awake original, HUD self)
         {
             original(self);
             if (!self)
@@ -130,7 +129,7 @@ namespace GojoSatoruMod.Components
             hudRoot.group.alpha = 0f;
 
             hudRoot.current = MakeCap(root, "Key", CapSize, SmallCapSize, 0f, 2f);
-            hudRoot.upcoming = new Cap[3];
+            hudRoot.upcoming = new Cap[NaoyaTraceCheck.Lookahead];
             var start = -SmallCapStep;
             for (var i = 0; i < hudRoot.upcoming.Length; i++)
             {
@@ -145,7 +144,7 @@ namespace GojoSatoruMod.Components
             captionRect.pivot = new Vector2(0.5f, 1f);
             captionRect.sizeDelta = new Vector2(Width, 18f);
             captionRect.anchoredPosition = new Vector2(0f, -50f);
-            Plugin.Log.LogInfo("trace letters: built lookahead=" + 3);
+            Plugin.Log.LogInfo("trace letters: built lookahead=" + NaoyaTraceCheck.Lookahead);
         }
 
         private static Cap MakeCap(RectTransform parent, string name, float size, float y, float x, float border)
@@ -162,7 +161,7 @@ namespace GojoSatoruMod.Components
             {
                 Rect = rect,
                 Border = JujutsuHudAnchor.Fill(rect, "Border", new Color(NaoyaLanguage.Colour.r, NaoyaLanguage.Colour.g, NaoyaLanguage.Colour.b, 0.55f), border),
-                Plate = JujutsuHudAnchor.Fill(rect, "Plate", Plate, 0f),
+                Plate = JujutsuHudAnchor.Fill(rect, "Plate", PlateColour, 0f),
                 Letter = JujutsuHudAnchor.Text(rect, "Letter", size * LetterShare, Waiting)
             };
             cap.Letter.alignment = TextAlignmentOptions.Center;
@@ -197,7 +196,7 @@ namespace GojoSatoruMod.Components
             DrawQueue(check);
 
             var film = owner ? owner.GetComponent<NaoyaFilm>() : null;
-            caption.text = "×" + check.Chain + "   ·   " + check.Step.ToString("0.0") + " M   ·   FILM " + (film ? film.Frames : check.Frames) + " / " + 24;
+            caption.text = "×" + check.Chain + "   ·   " + check.Step.ToString("0.0") + " M   ·   FILM " + (film ? film.Frames : check.Frames) + " / " + NaoyaFilm.MaxFrames;
         }
 
         private void DrawCurrent(NaoyaTraceCheck check)
@@ -210,7 +209,7 @@ namespace GojoSatoruMod.Components
             var fade = check.Asking ? Mathf.Lerp(0.4f, 1f, check.Left) : 1f;
             current.Letter.alpha = fade;
             Tint(current.Border, check.Wrong ? Missed : NaoyaLanguage.Colour, 0.2f + 0.5f * fade);
-            Tint(current.Plate, Plate, Plate.a);
+            Tint(current.Plate, PlateColour, PlateColour.a);
             var scale = check.Asking ? Mathf.Lerp(PopScale, 1f, Mathf.Clamp01(check.Age / PopSeconds)) : 1f;
             current.Rect.localScale = new Vector3(scale, scale, 1f);
         }
@@ -236,7 +235,7 @@ namespace GojoSatoruMod.Components
                 upcoming[i].Letter.color = Waiting;
                 upcoming[i].Letter.alpha = 0.55f * depth;
                 Tint(upcoming[i].Border, NaoyaLanguage.Colour, 0.30f * depth);
-                Tint(upcoming[i].Plate, Plate, Plate.a * 0.7f * depth);
+                Tint(upcoming[i].Plate, PlateColour, PlateColour.a * 0.7f * depth);
             }
         }
 
@@ -312,16 +311,16 @@ namespace GojoSatoruMod.Components
         // Width of the text per unit of font size, measured at MeasureAt.
         private float Measure(string text)
         {
-            var cap = current != null ? current.Letter : null;
-            if (!cap)
+            var letter = current != null ? current.Letter : null;
+            if (!letter)
             {
                 return 0f;
             }
 
-            var before = cap.fontSize;
-            cap.fontSize = MeasureAt;
-            var width = cap.GetPreferredValues(text).x;
-            cap.fontSize = before;
+            var before = letter.fontSize;
+            letter.fontSize = MeasureAt;
+            var width = letter.GetPreferredValues(text).x;
+            letter.fontSize = before;
             return width > 0f ? width / MeasureAt : 0f;
         }
 
@@ -351,7 +350,7 @@ namespace GojoSatoruMod.Components
         private bool keysStale = true;
         private static readonly Color Waiting = Color.white;
         private static readonly Color Missed = new Color(1f, 0.35f, 0.3f, 1f);
-        private static readonly Color Plate = new Color(0.02f, 0.05f, 0.06f, 0.86f);
+        private static readonly Color PlateColour = new Color(0.02f, 0.05f, 0.06f, 0.86f);
         private static readonly List<NaoyaTraceCheckHud> built = new List<NaoyaTraceCheckHud>(2);
     }
 }
