@@ -200,7 +200,7 @@ public sealed class NaoyaCorridorState : EntityStates.BaseSkillState, GojoSatoru
             GojoSatoruMod.Components.NaoyaFilm.Catch(victim, seconds);
             GojoSatoruMod.Components.NaoyaHold.Pin(victim, seconds, characterBody);
 
-            if (i < 16)
+            if (i < GojoSatoruMod.Components.NaoyaSeal.MaxCases)
                 GojoSatoruMod.Visuals.NaoyaGlassCase.Stand(victim, flat, seconds);
         }
 
@@ -327,7 +327,7 @@ public sealed class NaoyaCorridorState : EntityStates.BaseSkillState, GojoSatoru
         spent += newlyCaught;
         GojoSatoruMod.Components.NaoyaFilm.ReportHit(characterBody);
         if (characterBody.TryGetComponent<GojoSatoruMod.Components.CursedEnergyController>(out var energy))
-            energy.RestoreFromMelee(0.5f);
+            energy.RestoreFromMelee(GojoSatoruMod.Content.NaoyaSurvivor.Costs.LineRestore);
     }
 
     void Shatter(CharacterBody victim, float arc)
@@ -336,7 +336,7 @@ public sealed class NaoyaCorridorState : EntityStates.BaseSkillState, GojoSatoru
         var pointing = path.TangentAt(arc);
         GojoSatoruMod.Visuals.NaoyaGlassCase.Break(victim);
         GojoSatoruMod.Visuals.JujutsuImpact.Strike(at, pointing,
-            GojoSatoruMod.Content.NaoyaLanguage.Colour, NaoyaFx.Reach(characterBody, 2.1f), GojoSatoruMod.Visuals.JujutsuFxScale.Weight(8f), planes: false, rings: true);
+            GojoSatoruMod.Content.NaoyaLanguage.Colour, NaoyaFx.Reach(characterBody, 2.1f), GojoSatoruMod.Visuals.JujutsuFxScale.Weight(BreakCoefficient), planes: false, rings: true);
         GojoSatoruMod.Visuals.JujutsuMotes.Burst(at, pointing,
             GojoSatoruMod.Content.NaoyaLanguage.Colour, NaoyaFx.Reach(characterBody, 1.5f),
             GojoSatoruMod.Visuals.JujutsuMoteKind.Flare, 8);
@@ -352,7 +352,7 @@ public sealed class NaoyaCorridorState : EntityStates.BaseSkillState, GojoSatoru
             GojoSatoruMod.Content.NaoyaBuffs.Framed && victim.HasBuff(GojoSatoruMod.Content.NaoyaBuffs.Framed);
         float multiplier = framed ||
             (GojoSatoruMod.Content.NaoyaBuffs.Cracked && victim.HasBuff(GojoSatoruMod.Content.NaoyaBuffs.Cracked))
-            ? 1.4f : 1f;
+            ? GojoSatoruMod.Components.NaoyaFilm.SealedWeight : 1f;
 
         GojoSatoruMod.Components.NaoyaFilm.ShatterFrame(victim);
         GojoSatoruMod.Components.NaoyaHold.LetGo(victim);
@@ -363,7 +363,7 @@ public sealed class NaoyaCorridorState : EntityStates.BaseSkillState, GojoSatoru
             GojoSatoruMod.Content.NaoyaLanguage.Colour);
 
         if (framed)
-            for (int i = 0; i < 3; i++) DotController.InflictDot(victim.gameObject, base.gameObject, null, DotController.DotIndex.Bleed, 5f, 1f);
+            for (int i = 0; i < NaoyaShatterState.SealedBleeds; i++) DotController.InflictDot(victim.gameObject, base.gameObject, null, DotController.DotIndex.Bleed, NaoyaShatterState.BleedSeconds, 1f);
     }
 
     int Inside(List<CharacterBody> into, float from, float to)

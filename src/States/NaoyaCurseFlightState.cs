@@ -96,18 +96,18 @@ public sealed class NaoyaCurseFlightState : EntityStates.GenericCharacterMain
         if (!holdingAltitude || !isAuthority || !characterMotor || !characterBody) return;
 
         // Without a heading, hold altitude.
-        var chain = characterMotor.velocity;
-        chain.y = 0f;
+        var velocity = characterMotor.velocity;
+        velocity.y = 0f;
 
         if (parking)
         {
-            var held = new Vector3(chain.x, 0f, chain.z);
-            held = Vector3.MoveTowards(held, Vector3.zero, characterBody.acceleration * ParkBrake * Time.fixedDeltaTime);
-            chain.x = held.x;
-            chain.z = held.z;
+            var horizontal = new Vector3(velocity.x, 0f, velocity.z);
+            horizontal = Vector3.MoveTowards(horizontal, Vector3.zero, characterBody.acceleration * ParkBrake * Time.fixedDeltaTime);
+            velocity.x = horizontal.x;
+            velocity.z = horizontal.z;
         }
 
-        characterMotor.velocity = chain;
+        characterMotor.velocity = velocity;
     }
 
     public override void ProcessJump()

@@ -82,7 +82,7 @@ public sealed class NaoyaDomainState : EntityStates.BaseSkillState, GojoSatoruMo
         DomainBarrierVisual.SpawnSeal(
             center,
             NaoyaDomainField.Colour,
-            28f,
+            NaoyaDomainField.Radius,
             GojoTechniqueStyle.Naoya);
 
         JujutsuSfxAssets.PlayMeleeHeavy(center);

@@ -44,8 +44,8 @@ namespace GojoSatoruMod.States
 			{
 				return;
 			}
-			NaoyaSeal val = NaoyaSeal.Of(base.characterBody);
-			if (!val || !val.Take(out centre, out radius, out payload))
+			NaoyaSeal seal = NaoyaSeal.Of(base.characterBody);
+			if (!seal || !seal.Take(out centre, out radius, out payload))
 			{
 				centre = base.characterBody.corePosition;
 				radius = 0f;
@@ -58,21 +58,21 @@ namespace GojoSatoruMod.States
 			opened = true;
 			if (NetworkServer.active)
 			{
-				NaoyaHold.LetGoAllSealedBy(base.characterBody, centre, radius + 1.4f);
+				NaoyaHold.LetGoAllSealedBy(base.characterBody, centre, radius + NaoyaSeal.BreakMargin);
 			}
 			base.characterBody.SetAimTimer(0.54f);
 			if (base.characterDirection)
 			{
-				Vector3 val = Vector3.ProjectOnPlane(centre - base.characterBody.corePosition, Vector3.up);
-				if (val.sqrMagnitude > 0.01f)
+				Vector3 toCentre = Vector3.ProjectOnPlane(centre - base.characterBody.corePosition, Vector3.up);
+				if (toCentre.sqrMagnitude > 0.01f)
 				{
-					base.characterDirection.forward = val.normalized;
+					base.characterDirection.forward = toCentre.normalized;
 				}
 			}
-			GojoModelAnimator val2 = GojoModelAnimator.Find(base.characterBody);
-			if (val2)
+			GojoModelAnimator animator = GojoModelAnimator.Find(base.characterBody);
+			if (animator)
 			{
-				val2.TriggerPunch(false, Duration, 0, Contact, true);
+				animator.TriggerPunch(false, Duration, 0, Contact, true);
 			}
 			JujutsuSfxAssets.PlayHeavyWhoosh(base.characterBody.corePosition, 0.85f);
 		}
@@ -129,28 +129,28 @@ namespace GojoSatoruMod.States
 		private void Break()
 		{
 			broken = true;
-			float num = radius + 1.4f;
-			float num2 = NaoyaFilm.Weigh(base.GetTeam(), centre, num);
-			List<CharacterBody> val = new List<CharacterBody>(8);
-			NaoyaSeal.Sealed(base.GetTeam(), centre, num, val);
-			for (int i = 0; i < val.Count; i++)
+			float reach = radius + NaoyaSeal.BreakMargin;
+			float weight = NaoyaFilm.Weigh(base.GetTeam(), centre, reach);
+			List<CharacterBody> caught = new List<CharacterBody>(8);
+			NaoyaSeal.Sealed(base.GetTeam(), centre, reach, caught);
+			for (int i = 0; i < caught.Count; i++)
 			{
-				CharacterBody val2 = val[i];
-				if (NaoyaBuffs.Framed && val2 && val2.HasBuff(NaoyaBuffs.Framed))
+				CharacterBody victim = caught[i];
+				if (NaoyaBuffs.Framed && victim && victim.HasBuff(NaoyaBuffs.Framed))
 				{
-					Cuts(val2);
+					Cuts(victim);
 				}
-				NaoyaFilm.ShatterFrame(val2);
-				NaoyaHold.LetGo(val2);
-				NaoyaGlassCase.Break(val2);
+				NaoyaFilm.ShatterFrame(victim);
+				NaoyaHold.LetGo(victim);
+				NaoyaGlassCase.Break(victim);
 			}
 			if (base.isAuthority)
 			{
-				BlackFlash.Prepared val3 = BlackFlash.Roll(1f, base.characterBody);
-				int num3 = GojoMeleeAttackUtility.FireRadial(base.gameObject, base.characterBody, base.GetTeam(), centre, num, damageStat * payload * num2 * val3.Multiplier, Force, Lift, base.RollCrit() || val3.Landed, DamageTypeCombo.GenericSecondary | (DamageTypeCombo)(DamageType)1024, val3.ProcMask);
-				if (num3 > 0)
+				BlackFlash.Prepared flash = BlackFlash.Roll(1f, base.characterBody);
+				int hits = GojoMeleeAttackUtility.FireRadial(base.gameObject, base.characterBody, base.GetTeam(), centre, reach, damageStat * payload * weight * flash.Multiplier, Force, Lift, base.RollCrit() || flash.Landed, DamageTypeCombo.GenericSecondary | (DamageTypeCombo)(DamageType)1024, flash.ProcMask);
+				if (hits > 0)
 				{
-					if (val3.Landed)
+					if (flash.Landed)
 					{
 						BlackFlash.Land(centre, "Naoya", true);
 						BlackFlash.Landed(base.characterBody, centre, false);
@@ -158,13 +158,13 @@ namespace GojoSatoruMod.States
 					NaoyaFilm.ReportHit(base.characterBody);
 					base.characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(5f);
 				}
-				Plugin.Log.LogInfo((object)($"shatter: reach={num:0.#}m hits={num3} payload={StatText.Percent(payload)}" + ((num2 > 1f) ? $" framed=x{num2:0.00}" : "")));
+				Plugin.Log.LogInfo($"shatter: reach={reach:0.#}m hits={hits} payload={StatText.Percent(payload)}" + ((weight > 1f) ? $" framed=x{weight:0.00}" : ""));
 			}
-			float num4 = NaoyaFx.Reach(base.characterBody, num);
-			JujutsuImpact.Detonate(centre, NaoyaLanguage.Colour, num4, JujutsuFxScale.Weight(payload), false, true);
-			JujutsuMotes.Burst(centre, Vector3.up, NaoyaLanguage.Colour, num4 * 0.8f, JujutsuMoteKind.Impact, 18);
-			JujutsuFxDebris.Throw(centre, Vector3.up, NaoyaGlass.Seam, num * 0.5f, 8, 0f, 1f);
-			JujutsuGlassSfx.PlayShatter(centre, num, 0.45f);
+			float mark = NaoyaFx.Reach(base.characterBody, reach);
+			JujutsuImpact.Detonate(centre, NaoyaLanguage.Colour, mark, JujutsuFxScale.Weight(payload), false, true);
+			JujutsuMotes.Burst(centre, Vector3.up, NaoyaLanguage.Colour, mark * 0.8f, JujutsuMoteKind.Impact, 18);
+			JujutsuFxDebris.Throw(centre, Vector3.up, NaoyaGlass.Seam, reach * 0.5f, 8, 0f, 1f);
+			JujutsuGlassSfx.PlayShatter(centre, reach, 0.45f);
 			JujutsuSfxAssets.PlayMeleeHeavy(centre);
 			JujutsuFxHitStop.Hold(base.characterBody, 0.09f);
 		}
@@ -173,9 +173,9 @@ namespace GojoSatoruMod.States
 		{
 			if (NetworkServer.active && victim)
 			{
-				for (int i = 0; i < 3; i++)
+				for (int i = 0; i < SealedBleeds; i++)
 				{
-					DotController.InflictDot(victim.gameObject, base.gameObject, (HurtBox)null, DotController.DotIndex.Bleed, 5f, 1f);
+					DotController.InflictDot(victim.gameObject, base.gameObject, null, DotController.DotIndex.Bleed, BleedSeconds, 1f);
 				}
 			}
 		}
@@ -224,13 +224,13 @@ namespace GojoSatoruMod.States
 		public override void OnEnter()
 		{
 			base.OnEnter();
-			duration = 0.75f / Mathf.Max(0.1f, attackSpeedStat);
+			duration = Duration / Mathf.Max(0.1f, attackSpeedStat);
 			base.characterBody.SetAimTimer(duration + 0.2f);
 			RootedArmorController.Find(base.characterBody)?.Push();
-			GojoModelAnimator val = GojoModelAnimator.Find(base.characterBody);
-			if (val)
+			GojoModelAnimator animator = GojoModelAnimator.Find(base.characterBody);
+			if (animator)
 			{
-				val.TriggerPunch(true, duration, 2, 0.55f, true);
+				animator.TriggerPunch(true, duration, 2, Contact, true);
 			}
 			JujutsuSfxAssets.PlayHeavyWhoosh(base.characterBody.corePosition, 1f);
 		}
@@ -239,7 +239,7 @@ namespace GojoSatoruMod.States
 		{
 			base.FixedUpdate();
 			GojoStateUtils.SlowMovementDuringAttack(base.characterMotor, base.isAuthority, 0.15f);
-			if (!landed && base.fixedAge >= duration * 0.55f)
+			if (!landed && base.fixedAge >= duration * Contact)
 			{
 				Slam();
 			}
@@ -253,118 +253,118 @@ namespace GojoSatoruMod.States
 		{
 			landed = true;
 			Vector3 footPosition = base.characterBody.footPosition;
-			NaoyaFilm val = NaoyaFilm.Of(base.characterBody);
-			float num = (val && val.Full) ? 4.5f : 3.5f;
-			float num2 = NaoyaFilm.Weigh(base.GetTeam(), footPosition, 14f);
-			int num3 = NaoyaFilm.Freeze(base.GetTeam(), footPosition, 14f, num, base.characterBody);
-			if (num3 > 0)
+			NaoyaFilm film = NaoyaFilm.Of(base.characterBody);
+			float seconds = (film && film.Full) ? FullFilmSealSeconds : SealSeconds;
+			float weight = NaoyaFilm.Weigh(base.GetTeam(), footPosition, Radius);
+			int frozen = NaoyaFilm.Freeze(base.GetTeam(), footPosition, Radius, seconds, base.characterBody);
+			if (frozen > 0)
 			{
-				Plugin.Log.LogInfo((object)($"stomp: sealed count={num3} " + $"radius={StatText.Metres(14f)} seconds={num:0.##}"));
+				Plugin.Log.LogInfo($"stomp: sealed count={frozen} " + $"radius={StatText.Metres(Radius)} seconds={seconds:0.##}");
 			}
 			if (base.isAuthority)
 			{
-				BlackFlash.Prepared val2 = BlackFlash.Roll(1f, base.characterBody);
-				int num4 = GojoMeleeAttackUtility.FireRadial(base.gameObject, base.characterBody, base.GetTeam(), footPosition, 14f, damageStat * 12f * num2 * val2.Multiplier, 0f, 0f, base.RollCrit() || val2.Landed, DamageTypeCombo.GenericSpecial, val2.ProcMask);
-				if (num4 > 0)
+				BlackFlash.Prepared flash = BlackFlash.Roll(1f, base.characterBody);
+				int hits = GojoMeleeAttackUtility.FireRadial(base.gameObject, base.characterBody, base.GetTeam(), footPosition, Radius, damageStat * Coefficient * weight * flash.Multiplier, 0f, 0f, base.RollCrit() || flash.Landed, DamageTypeCombo.GenericSpecial, flash.ProcMask);
+				if (hits > 0)
 				{
-					if (val2.Landed)
+					if (flash.Landed)
 					{
 						BlackFlash.Land(footPosition, "Naoya", true);
 						BlackFlash.Landed(base.characterBody, footPosition, false);
 					}
 					NaoyaFilm.ReportHit(base.characterBody);
-					base.characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(4f);
+					base.characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(NaoyaSurvivor.Costs.BlowRestore);
 				}
 			}
-			List<CharacterBody> val3 = new List<CharacterBody>(16);
-			int num5 = NaoyaSeal.Sealed(base.GetTeam(), footPosition, 14f, val3);
-			for (int i = 0; i < num5 && i < 16; i++)
+			List<CharacterBody> caught = new List<CharacterBody>(16);
+			int count = NaoyaSeal.Sealed(base.GetTeam(), footPosition, Radius, caught);
+			for (int i = 0; i < count && i < NaoyaSeal.MaxCases; i++)
 			{
-				Vector3 val4 = val3[i].corePosition - base.characterBody.corePosition;
-				val4.y = 0f;
-				val4 = ((val4.sqrMagnitude > 0.01f) ? val4.normalized : base.characterBody.transform.forward);
-				NaoyaGlassCase.Stand(val3[i], val4, num, NaoyaLanguage.RoomColour);
+				Vector3 facing = caught[i].corePosition - base.characterBody.corePosition;
+				facing.y = 0f;
+				facing = ((facing.sqrMagnitude > 0.01f) ? facing.normalized : base.characterBody.transform.forward);
+				NaoyaGlassCase.Stand(caught[i], facing, seconds, NaoyaLanguage.RoomColour);
 			}
-			if (num5 > 0 && base.isAuthority)
+			if (count > 0 && base.isAuthority)
 			{
-				NaoyaSeal.Of(base.characterBody)?.Open(footPosition, 14f, num, 15f);
+				NaoyaSeal.Of(base.characterBody)?.Open(footPosition, Radius, seconds, BreakCoefficient);
 			}
-			Ring(footPosition, num, val3, num5);
-			float num6 = NaoyaFx.Reach(base.characterBody, 14f * 0.6f);
-			JujutsuImpact.Detonate(footPosition, NaoyaLanguage.RoomColour, num6, JujutsuFxScale.Weight(12f), true, true);
-			JujutsuMotes.Burst(footPosition, Vector3.up, NaoyaLanguage.RoomColour, num6 * 0.8f, JujutsuMoteKind.Pulse, 16);
+			Ring(footPosition, seconds, caught, count);
+			float mark = NaoyaFx.Reach(base.characterBody, Radius * 0.6f);
+			JujutsuImpact.Detonate(footPosition, NaoyaLanguage.RoomColour, mark, JujutsuFxScale.Weight(Coefficient), true, true);
+			JujutsuMotes.Burst(footPosition, Vector3.up, NaoyaLanguage.RoomColour, mark * 0.8f, JujutsuMoteKind.Pulse, 16);
 			JujutsuSfxAssets.PlayMeleeHeavy(footPosition);
 			JujutsuFxHitStop.Hold(base.characterBody, 0.09f);
 		}
 
 		private void Ring(Vector3 at, float seconds, List<CharacterBody> caught, int count)
 		{
-			int num = Mathf.Min(count, 16);
-			Vector3[] array = new Vector3[num];
-			for (int num2 = 0; num2 < num; num2++)
+			int mirrors = Mathf.Min(count, NaoyaSeal.MaxCases);
+			Vector3[] spokes = new Vector3[mirrors];
+			for (int i = 0; i < mirrors; i++)
 			{
-				CharacterBody val = caught[num2];
-				if (val)
+				CharacterBody victim = caught[i];
+				if (victim)
 				{
-					Vector3 val2 = val.corePosition - at;
-					val2.y = 0f;
-					Vector3 val3 = ((val2.sqrMagnitude > 0.01f) ? val2.normalized : base.characterBody.transform.forward);
-					val3 = Apart(val3, array, num2);
-					array[num2] = val3;
-					Vector3 at2 = at + val3 * 14f + Vector3.up * 1.8f;
-					NaoyaPane val4 = NaoyaPanes.Draw(at2, -val3, 1.5f, 2f, NaoyaLanguage.RoomColour, seconds, NaoyaPanes.SeedFrom(at2), 1f);
-					if (val4)
+					Vector3 offset = victim.corePosition - at;
+					offset.y = 0f;
+					Vector3 spoke = ((offset.sqrMagnitude > 0.01f) ? offset.normalized : base.characterBody.transform.forward);
+					spoke = Apart(spoke, spokes, i);
+					spokes[i] = spoke;
+					Vector3 paneAt = at + spoke * Radius + Vector3.up * RingLift;
+					NaoyaPane pane = NaoyaPanes.Draw(paneAt, -spoke, PaneHalfWidth, PaneHalfHeight, NaoyaLanguage.RoomColour, seconds, NaoyaPanes.SeedFrom(paneAt), 1f);
+					if (pane)
 					{
-						Vector3 val5 = val.corePosition - at2;
-						float num3 = val5.magnitude;
-						if (num3 < 0.05f)
+						Vector3 toVictim = victim.corePosition - paneAt;
+						float distance = toVictim.magnitude;
+						if (distance < 0.05f)
 						{
-							val5 = -val3;
-							num3 = 1f;
+							toVictim = -spoke;
+							distance = 1f;
 						}
-						float num4 = Mathf.Clamp(num3 / 0.357f, 6f, 48f);
-						val4.BreakIn(0.14f, val5 / num3, num4);
+						float speed = Mathf.Clamp(distance / 0.357f, 6f, 48f);
+						pane.BreakIn(MirrorBeat, toVictim / distance, speed);
 					}
 				}
 			}
-			float num5 = Mathf.Cos(0.27925268f);
-			for (int i = 0; i < 12; i++)
+			float gap = Mathf.Cos(RingGapDegrees * Mathf.Deg2Rad);
+			for (int i = 0; i < RingPanes; i++)
 			{
-				float num6 = (float)i * Mathf.PI * 2f / 12f;
-				Vector3 val6 = new Vector3(Mathf.Cos(num6), 0f, Mathf.Sin(num6));
-				bool flag = false;
-				for (int j = 0; j < num && !flag; j++)
+				float angle = i * Mathf.PI * 2f / RingPanes;
+				Vector3 direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+				bool taken = false;
+				for (int j = 0; j < mirrors && !taken; j++)
 				{
-					flag = Vector3.Dot(val6, array[j]) >= num5;
+					taken = Vector3.Dot(direction, spokes[j]) >= gap;
 				}
-				if (!flag)
+				if (!taken)
 				{
-					Vector3 val7 = at + val6 * 14f;
-					NaoyaPanes.Draw(val7 + Vector3.up * 1.8f, -val6, 1.5f, 2f, NaoyaLanguage.RoomColour, seconds, NaoyaPanes.SeedFrom(val7), 0.5f);
+					Vector3 rim = at + direction * Radius;
+					NaoyaPanes.Draw(rim + Vector3.up * RingLift, -direction, PaneHalfWidth, PaneHalfHeight, NaoyaLanguage.RoomColour, seconds, NaoyaPanes.SeedFrom(rim), FenceFill);
 				}
 			}
-			if (num > 0 && base.isAuthority)
+			if (mirrors > 0 && base.isAuthority)
 			{
-				Plugin.Log.LogInfo((object)($"stomp: mirrors={num} radius={StatText.Metres(14f)} " + $"beat={0.14f:0.##}s"));
+				Plugin.Log.LogInfo($"stomp: mirrors={mirrors} radius={StatText.Metres(Radius)} " + $"beat={MirrorBeat:0.##}s");
 			}
 		}
 
 		private static Vector3 Apart(Vector3 spoke, Vector3[] taken, int placed)
 		{
-			float num = Mathf.Cos(0.15707964f);
-			Vector3 result = spoke;
+			float spread = Mathf.Cos(MirrorSpreadDegrees * Mathf.Deg2Rad);
+			Vector3 original = spoke;
 			for (int i = 1; i <= 8; i++)
 			{
-				bool flag = false;
-				for (int j = 0; j < placed && !flag; j++)
+				bool clashes = false;
+				for (int j = 0; j < placed && !clashes; j++)
 				{
-					flag = Vector3.Dot(spoke, taken[j]) >= num;
+					clashes = Vector3.Dot(spoke, taken[j]) >= spread;
 				}
-				if (!flag)
+				if (!clashes)
 				{
 					break;
 				}
-				spoke = Quaternion.AngleAxis(9f * ((i + 1) / 2) * ((i % 2 == 1) ? 1f : -1f), Vector3.up) * result;
+				spoke = Quaternion.AngleAxis(MirrorSpreadDegrees * ((i + 1) / 2) * ((i % 2 == 1) ? 1f : -1f), Vector3.up) * original;
 			}
 			return spoke;
 		}
@@ -399,8 +399,8 @@ namespace GojoSatoruMod.States
 		{
 			if (slot && slot.skillDef)
 			{
-				bool flag = body && RoR2Content.Buffs.NoCooldowns && body.HasBuff(RoR2Content.Buffs.NoCooldowns);
-				Plugin.Log.LogInfo((object)($"{skill}: cast stock={slot.stock}/{slot.maxStock} " + $"baseMax={slot.GetBaseMaxStock()} " + $"capped={slot.skillDef.dontAllowPastMaxStocks} " + $"cooldown={slot.CalculateFinalRechargeInterval():0.##}s " + $"noCooldowns={flag}"));
+				bool noCooldowns = body && RoR2Content.Buffs.NoCooldowns && body.HasBuff(RoR2Content.Buffs.NoCooldowns);
+				Plugin.Log.LogInfo($"{skill}: cast stock={slot.stock}/{slot.maxStock} " + $"baseMax={slot.GetBaseMaxStock()} " + $"capped={slot.skillDef.dontAllowPastMaxStocks} " + $"cooldown={slot.CalculateFinalRechargeInterval():0.##}s " + $"noCooldowns={noCooldowns}");
 			}
 		}
 

@@ -137,7 +137,7 @@ namespace GojoSatoruMod.States
                         BlackFlash.Landed(characterBody, from + heading * 4f, false);
                     }
                     NaoyaFilm.ReportHit(characterBody);
-                    characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(4f);
+                    characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(NaoyaSurvivor.Costs.BlowRestore);
                     JujutsuHitSync.Request(characterBody, Wound,
                         from, to, Corridor);
                 }
@@ -201,9 +201,9 @@ namespace GojoSatoruMod.States
         private static Vector3 ClosestPointOnSegment(Vector3 start, Vector3 end, Vector3 point)
         {
             Vector3 delta = end - start;
-            float length = delta.sqrMagnitude;
-            if (length < .0001f) return start;
-            float t = Mathf.Clamp01(Vector3.Dot(point - start, delta) / length);
+            float lengthSq = delta.sqrMagnitude;
+            if (lengthSq < .0001f) return start;
+            float t = Mathf.Clamp01(Vector3.Dot(point - start, delta) / lengthSq);
             return start + delta * t;
         }
 
@@ -233,8 +233,8 @@ namespace GojoSatoruMod.States
                 facing = Vector3.ProjectOnPlane(GetAimRay().direction, Vector3.up).normalized;
                 if (facing.sqrMagnitude < .01f) facing = characterBody.transform.forward;
 
-                var component = characterBody.GetComponent<NaoyaSidestep>();
-                heading = Vector3.Cross(Vector3.up, facing).normalized * (component ? component.Side : 1f);
+                var sidestep = characterBody.GetComponent<NaoyaSidestep>();
+                heading = Vector3.Cross(Vector3.up, facing).normalized * (sidestep ? sidestep.Side : 1f);
             }
 
             characterBody.SetAimTimer(.45f);

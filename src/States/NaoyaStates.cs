@@ -80,12 +80,12 @@ namespace GojoSatoruMod.States
                 {
                     BlackFlash.Prepared flash = BlackFlash.Roll(1f, characterBody);
                     float weight = NaoyaFilm.Weigh(GetTeam(), from, StepRadius[step]);
-                    int photographed = GojoMeleeAttackUtility.Fire(gameObject, characterBody,
+                    int hits = GojoMeleeAttackUtility.Fire(gameObject, characterBody,
                         GetTeam(), from, StepRadius[step], damageStat * StepDamage[step] * weight * flash.Multiplier,
                         flatAim * (step == FinisherStep ? 4200f : 800f) + Vector3.up * (step == FinisherStep ? 1000f : 110f),
                         RollCrit() || flash.Landed, DamageTypeCombo.GenericPrimary, flash.ProcMask);
                     // Recorded only when it hit.
-                    if (photographed > 0)
+                    if (hits > 0)
                     {
                         if (flash.Landed)
                         {
@@ -94,7 +94,7 @@ namespace GojoSatoruMod.States
                         }
                         NaoyaFilm.ReportHit(characterBody);
                         JujutsuSfxAssets.PlayMeleeHeavy(from);
-                        characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(step == FinisherStep ? 5f : 3f);
+                        characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(step == FinisherStep ? NaoyaSurvivor.Costs.FinisherRestore : NaoyaSurvivor.Costs.HitRestore);
                     }
                 }
 
@@ -231,7 +231,7 @@ namespace GojoSatoruMod.States
                 if (hit > 0)
                 {
                     NaoyaFilm.ReportHit(characterBody);
-                    characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(4f);
+                    characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(NaoyaSurvivor.Costs.BlowRestore);
                 }
             }
 
@@ -257,10 +257,10 @@ namespace GojoSatoruMod.States
             int count = NaoyaSeal.Sealed(GetTeam(), point, radius, caught);
             if (count <= 0) return 0;
 
-            for (int i = 0; i < caught.Count && i < 16; i++)
+            for (int i = 0; i < caught.Count && i < NaoyaSeal.MaxCases; i++)
                 NaoyaGlassCase.Stand(caught[i], heading, seconds);
 
-            if (isAuthority) NaoyaSeal.Of(characterBody)?.Open(point, radius, seconds, 9f);
+            if (isAuthority) NaoyaSeal.Of(characterBody)?.Open(point, radius, seconds, NaoyaShatterState.Coefficient);
             return count;
         }
 

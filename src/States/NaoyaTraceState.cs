@@ -342,20 +342,20 @@ namespace GojoSatoruMod.States
                 }
             }
 
-            Vector3 back = here - this.lastBlow;
-            float back_len = back.magnitude;
-            if (back_len >= NaoyaTraceState.Corridor * 2f)
+            Vector3 sinceBlow = here - this.lastBlow;
+            float length = sinceBlow.magnitude;
+            if (length >= NaoyaTraceState.Corridor * 2f)
             {
-                Vector3 along = back / back_len;
-                while (back_len >= NaoyaTraceState.Corridor * 2f)
+                Vector3 along = sinceBlow / length;
+                while (length >= NaoyaTraceState.Corridor * 2f)
                 {
                     this.lastBlow += along * (NaoyaTraceState.Corridor * 2f);
-                    back_len -= NaoyaTraceState.Corridor * 2f;
+                    length -= NaoyaTraceState.Corridor * 2f;
                     this.Sweep(this.lastBlow);
                 }
             }
-            float remaining = this.Elapsed / NaoyaTraceState.KeySeconds;
-            this.check?.Advance(1f - Mathf.Clamp01(remaining), this.tracedFrames);
+            float elapsedShare = this.Elapsed / NaoyaTraceState.KeySeconds;
+            this.check?.Advance(1f - Mathf.Clamp01(elapsedShare), this.tracedFrames);
             if (this.pressed != NaoyaTraceCheck.Way.None)
             {
                 NaoyaTraceCheck.Way answer = this.pressed;
@@ -365,7 +365,7 @@ namespace GojoSatoruMod.States
                     return;
                 }
             }
-            if (remaining >= 1f || this.Elapsed >= SegmentCeiling)
+            if (elapsedShare >= 1f || this.Elapsed >= SegmentCeiling)
             {
                 this.Finish(crashed: false);
                 Plugin.Log.LogInfo($"trace: letter lapsed line={this.segment} " +
@@ -590,7 +590,7 @@ namespace GojoSatoruMod.States
                         DamageTypeCombo.GenericUtility, default(ProcChainMask)) > 0)
                 {
                     NaoyaFilm.ReportHit(this.characterBody);
-                    this.characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(0.5f);
+                    this.characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(NaoyaSurvivor.Costs.LineRestore);
                 }
                 List<CharacterBody> sealedBodies = new List<CharacterBody>(8);
                 int count = NaoyaSeal.Sealed(this.GetTeam(), at, NaoyaTraceState.Corridor, sealedBodies);
@@ -598,7 +598,7 @@ namespace GojoSatoruMod.States
                 {
                     NaoyaFilm film = NaoyaFilm.Of(this.characterBody);
                     float seconds = film ? film.FreezeLength : 1f;
-                    for (int i = 0; i < count && i < 16; i++)
+                    for (int i = 0; i < count && i < NaoyaSeal.MaxCases; i++)
                     {
                         NaoyaGlassCase.Stand(sealedBodies[i], this.heading, seconds, null);
                     }
