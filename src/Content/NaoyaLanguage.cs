@@ -3,9 +3,11 @@
  * LanguageAPI, then writes info log lines that restate the tuning numbers the text quotes.
  * Register is the only entry point. It adds every token under one shared key prefix and builds
  * each description by joining literals with StatText helper calls. It then calls
- * LogResolvedNumbers. Only the kick figures and the domain upkeep are read from other types. Every
- * other number is a literal that appears in both the descriptions and the log, so a tuning change
- * has to be made in both places to keep them in agreement.
+ * LogResolvedNumbers. The kick figures, the domain upkeep and every figure that an accessible
+ * constant of a state, a component or NaoyaSurvivor names are read from those types, so the
+ * descriptions and the log follow a tuning change made there. Every other number is a literal that
+ * appears in both the descriptions and the log, so a change to it has to be made in both places to
+ * keep them in agreement.
  */
 using GojoSatoruMod.Components;
 using GojoSatoruMod.States;
@@ -52,44 +54,45 @@ namespace GojoSatoruMod.Content
             R2API.LanguageAPI.Add(Prefix + "PASSIVE_DESCRIPTION",
                 "A palm " + StatText.Damage("freezes") + " what it reaches for " + StatText.Damage(StatText.Seconds(1f) + "s") + "; a frozen body takes "
                 + StatText.Damage("+" + StatText.Fraction(0.4f)) + " from every blow, " + StatText.Sub("his and his team's alike")
-                + ", and one left at " + StatText.Damage(StatText.Fraction(0.3f) + " health shatters")
+                + ", and one left at " + StatText.Damage(StatText.Fraction(NaoyaHold.FrozenExecuteFraction) + " health shatters")
                 + StatText.Sub(" (not bosses or champions)") + ".\n\nFilm builds while he moves, to "
-                + StatText.Utility(StatText.Number(24f) + " frames") + ", each " + StatText.Utility(StatText.Fraction(0.009f) + " attack speed")
+                + StatText.Utility(StatText.Number(NaoyaFilm.MaxFrames) + " frames") + ", each " + StatText.Utility(StatText.Fraction(0.009f) + " attack speed")
                 + " and " + StatText.Utility(StatText.Fraction(0.006f) + " movement")
                 + ". Standing spends it; a hit taken costs " + StatText.Damage(StatText.Number(4f))
                 + StatText.Sub(", once per " + StatText.Seconds(0.5f) + "s") + ".\n\n"
-                + "Film also " + StatText.Healing("refuses " + StatText.Fraction(0.12f) + " to " + StatText.Fraction(0.38f))
-                + " of blows as the reel fills" + StatText.Sub(", once per " + StatText.Seconds(2.1f) + "s, for "
-                + StatText.Number(5f) + " frames")
+                + "Film also " + StatText.Healing("refuses " + StatText.Fraction(NaoyaFrameStep.BaseChance) + " to " + StatText.Fraction(NaoyaFrameStep.FullChance))
+                + " of blows as the reel fills" + StatText.Sub(", once per " + StatText.Seconds(NaoyaFrameStep.Interval) + "s, for "
+                + StatText.Number(NaoyaFrameStep.FilmCost) + " frames")
                 + ".\n\n" + StatText.EnergyRule());
 
             R2API.LanguageAPI.Add(Prefix + "PRIMARY_NAME", "Zenin Style");
             // The kick count and total coefficient come from NaoyaKickState, so this text follows
-            // that state's values. The 1.1s reset, the 3 refunded per landed kick and the 5 on the
-            // heel are literals; the 3 and 5 reappear in the kick_fee log line.
+            // that state's values. The 1.1s reset is a literal; the 3 refunded per landed kick and
+            // the 5 on the heel are read from the constants NaoyaSurvivor.Costs owns, and reappear
+            // in the kick_fee log line.
             R2API.LanguageAPI.Add(Prefix + "PRIMARY_DESCRIPTION",
                 StatText.Utility(StatText.Number(NaoyaKickState.Steps) + " kicks") + " for "
                 + StatText.Damage(StatText.Percent(NaoyaKickState.Coefficient) + " damage") + " in all, the last a heel that "
                 + "throws what it hits. The run restarts after " + StatText.Number(1.1f)
                 + "s of not swinging.\n\n" + StatText.Utility("No energy to swing")
-                + ", and " + StatText.Healing(StatText.Number(3f) + " back") + " where a kick lands, "
-                + StatText.Healing(StatText.Number(5f)) + " on the heel.");
+                + ", and " + StatText.Healing(StatText.Number(NaoyaSurvivor.Costs.HitRestore) + " back") + " where a kick lands, "
+                + StatText.Healing(StatText.Number(NaoyaSurvivor.Costs.FinisherRestore)) + " on the heel.");
 
             R2API.LanguageAPI.Add(Prefix + "SECONDARY_NAME", "Frame Lock");
             // The palm deals 3 damage across a 4.6m radius, centred on a point up to 4m out, with
-            // a 4.5s cooldown, 14 energy and a refund of 4; these are the same literals the palm
-            // log line prints. The 12.599999 breaking figure is the Shatter's 9 raised by the 0.4
-            // seal bonus: 9 × 1.4 = 12.6.
+            // a 4.5s cooldown, 14 energy and a refund of 4; these are read from the same constants
+            // the palm log line prints. The 12.599999 breaking figure is the Shatter's 9 raised by
+            // the 0.4 seal bonus: 9 × 1.4 = 12.6.
             R2API.LanguageAPI.Add(Prefix + "SECONDARY_DESCRIPTION",
-                "An open palm for " + StatText.Damage(StatText.Percent(3f) + " damage") + ": everything within "
-                + StatText.Metres(4.6f) + " of what he points at, up to " + StatText.Metres(4f)
+                "An open palm for " + StatText.Damage(StatText.Percent(NaoyaPalmState.Coefficient) + " damage") + ": everything within "
+                + StatText.Metres(NaoyaPalmState.Radius) + " of what he points at, up to " + StatText.Metres(NaoyaPalmState.Forward)
                 + " away, is " + StatText.Damage("sealed in glass") + ": held still, and nothing can throw it.\n\n"
                 + StatText.Healing("Hit the glass and it breaks") + ", with them still in it, for "
-                + StatText.Damage(StatText.Percent(12.599999f) + " damage")
+                + StatText.Damage(StatText.Percent(NaoyaShatterState.Coefficient * NaoyaFilm.SealedWeight) + " damage")
                 + " on top of the blow. " + StatText.Sub("Any player on your team breaks it too.") + " " + StatText.Healing("Press again")
-                + " to break every frame standing at once instead.\n\n" + StatText.Seconds(4.5f) + "s cooldown, "
-                + StatText.Utility(StatText.Number(14f) + " energy") + ", "
-                + StatText.Healing(StatText.Number(4f) + " back") + " on a hit.");
+                + " to break every frame standing at once instead.\n\n" + StatText.Seconds(NaoyaSurvivor.Costs.PalmCooldown) + "s cooldown, "
+                + StatText.Utility(StatText.Number(NaoyaSurvivor.Costs.PalmEnergy) + " energy") + ", "
+                + StatText.Healing(StatText.Number(NaoyaSurvivor.Costs.BlowRestore) + " back") + " on a hit.");
 
             R2API.LanguageAPI.Add(Prefix + "SHATTER_NAME", "Shatter");
             // Shatter quotes 9 against unsealed targets and 12.599999 against sealed ones, which
@@ -97,9 +100,9 @@ namespace GojoSatoruMod.Content
             // its cost to Frame Lock.
             R2API.LanguageAPI.Add(Prefix + "SHATTER_DESCRIPTION",
                 "Break every frame standing at once, at any range, with what they caught still inside them: "
-                + StatText.Damage(StatText.Percent(9f) + " damage") + ", " + StatText.Damage(StatText.Percent(12.599999f))
+                + StatText.Damage(StatText.Percent(NaoyaShatterState.Coefficient) + " damage") + ", " + StatText.Damage(StatText.Percent(NaoyaShatterState.Coefficient * NaoyaFilm.SealedWeight))
                 + " against anything still standing in glass, " + StatText.Utility("thrown") + " and left bleeding "
-                + StatText.Damage(StatText.Number(3f) + " stacks") + " deep.\n\n" + StatText.Damage("It spends the seal")
+                + StatText.Damage(StatText.Number(NaoyaShatterState.SealedBleeds) + " stacks") + " deep.\n\n" + StatText.Damage("It spends the seal")
                 + ": the " + StatText.Utility("+" + StatText.Fraction(0.4f)) + " everything else collects off a sealed body goes with it.\n\n"
                 + StatText.Utility("No cooldown and no energy") + ": Frame Lock has already paid for both.");
 
@@ -109,89 +112,90 @@ namespace GojoSatoruMod.Content
             // The A → S → D letters here are text only and are not read from any binding.
             R2API.LanguageAPI.Add(Prefix + "UTILITY_DESCRIPTION",
                 "A letter flashes (your move keys in turn, " + StatText.Utility("A → S → D") + " by default, from the first you are not holding) and "
-                + StatText.Healing("every correct press is one step") + " of " + StatText.Metres(3.3333335f)
-                + "-" + StatText.Metres(7.5f) + ": " + StatText.Damage(StatText.Percent(10f) + " damage")
+                + StatText.Healing("every correct press is one step") + " of " + StatText.Metres(NaoyaTraceState.MinStep)
+                + "-" + StatText.Metres(NaoyaTraceState.MaxStep) + ": " + StatText.Damage(StatText.Percent(NaoyaTraceState.Coefficient) + " damage")
                 + " to everything on the way, all of it " + StatText.Damage("sealed in glass") + " behind him. "
                 + StatText.Healing("The sooner you answer, the longer the step") + ". The run winds up over its first "
-                + StatText.Seconds(2f) + "s: steps open at " + StatText.Fraction(0.35f) + " of their length.\n\n"
-                + StatText.Utility(StatText.Number(8f) + " energy") + " to stand and " + StatText.Utility(StatText.Number(1.5f) + " a step")
-                + ", " + StatText.Seconds(7f) + "s cooldown; Hardlight Afterburner shortens it and adds no charge. "
+                + StatText.Seconds(NaoyaTraceState.WindUpSeconds) + "s: steps open at " + StatText.Fraction(NaoyaTraceState.WindUpStart) + " of their length.\n\n"
+                + StatText.Utility(StatText.Number(NaoyaSurvivor.Costs.TraceEnergy) + " energy") + " to stand and " + StatText.Utility(StatText.Number(NaoyaSurvivor.Costs.TraceStepEnergy) + " a step")
+                + ", " + StatText.Seconds(NaoyaSurvivor.Costs.TraceCooldown) + "s cooldown; Hardlight Afterburner shortens it and adds no charge. "
                 + "Shift, jump, a letter left standing or an empty bar ends it where he stopped.\n\n" + StatText.Damage("A key he did not set")
-                + ", or a step the level stops dead, seals him in his own glass for " + StatText.Damage(StatText.Seconds(0.75f) + "s")
+                + ", or a step the level stops dead, seals him in his own glass for " + StatText.Damage(StatText.Seconds(NaoyaTraceState.SelfFreezeSeconds) + "s")
                 + " (" + StatText.Damage("+" + StatText.Fraction(0.4f) + " from everything")
                 + " while it holds him, as for anyone he seals) and " + StatText.Damage("costs him the film") + ".");
 
             R2API.LanguageAPI.Add(Prefix + "CORRIDOR_NAME", "Frame Corridor");
             // The corridor is 30m long and 3m wide. Its seal lasts 2s, rising to 2.6s at a full
             // film, and each break deals 8, or 11.2 against sealed targets, which is again 8 ×
-            // 1.4. None of these corridor literals has a matching line in the log block.
+            // 1.4. These figures are read from the constants NaoyaCorridorState and NaoyaFilm own;
+            // none of them has a matching line in the log block.
             R2API.LanguageAPI.Add(Prefix + "CORRIDOR_DESCRIPTION",
-                "Write a corridor of glass " + StatText.Utility(StatText.Metres(30f) + " down the aim") + ", "
-                + StatText.Metres(3f) + " wide, and " + StatText.Damage("seal everything standing in it")
-                + " for " + StatText.Utility(StatText.Seconds(2f) + "s") + " (" + StatText.Utility(StatText.Seconds(2.6f) + "s") + " at a full film).\n\n"
+                "Write a corridor of glass " + StatText.Utility(StatText.Metres(NaoyaCorridorState.Length) + " down the aim") + ", "
+                + StatText.Metres(NaoyaCorridorState.Corridor) + " wide, and " + StatText.Damage("seal everything standing in it")
+                + " for " + StatText.Utility(StatText.Seconds(NaoyaCorridorState.SealSeconds) + "s") + " (" + StatText.Utility(StatText.Seconds(NaoyaCorridorState.FullFilmSealSeconds) + "s") + " at a full film).\n\n"
                 + StatText.Healing("Then he runs the row.") + " Every frame he reaches " + StatText.Damage("breaks with its body still inside it")
-                + " for " + StatText.Damage(StatText.Percent(8f)) + ", " + StatText.Damage(StatText.Percent(11.2f))
+                + " for " + StatText.Damage(StatText.Percent(NaoyaCorridorState.BreakCoefficient)) + ", " + StatText.Damage(StatText.Percent(NaoyaCorridorState.BreakCoefficient * NaoyaFilm.SealedWeight))
                 + " against anything the corridor sealed, thrown and left bleeding.\n\nIt " + StatText.Utility("cannot be steered")
                 + ", and " + StatText.Utility("aimed upward it leaves the ground") + ". " + StatText.Damage("A wall stops it") + ".\n\n"
-                + StatText.Seconds(11f) + "s cooldown (Hardlight Afterburner shortens it, no extra charge), "
-                + StatText.Utility(StatText.Number(20f) + " energy") + ".");
+                + StatText.Seconds(NaoyaSurvivor.Costs.CorridorCooldown) + "s cooldown (Hardlight Afterburner shortens it, no extra charge), "
+                + StatText.Utility(StatText.Number(NaoyaSurvivor.Costs.CorridorEnergy) + " energy") + ".");
 
             R2API.LanguageAPI.Add(Prefix + "SPECIAL_NAME", "Twenty-Four Frames");
             // The special deals 12 on landing within 14m and seals for 3.5s, or 4.5s at a full
             // film. The follow-up break quotes 15 and 21, and 21 is 15 × 1.4, the same sealed
             // multiplier every other break uses.
             R2API.LanguageAPI.Add(Prefix + "SPECIAL_DESCRIPTION",
-                "The heel brought down: " + StatText.Damage(StatText.Percent(12f) + " damage") + " to everything within "
-                + StatText.Metres(14f) + ", and the whole of it " + StatText.Damage("sealed in glass at once") + " for "
-                + StatText.Utility(StatText.Seconds(3.5f) + "s") + " (" + StatText.Utility(StatText.Seconds(4.5f) + "s")
+                "The heel brought down: " + StatText.Damage(StatText.Percent(NaoyaStompState.Coefficient) + " damage") + " to everything within "
+                + StatText.Metres(NaoyaStompState.Radius) + ", and the whole of it " + StatText.Damage("sealed in glass at once") + " for "
+                + StatText.Utility(StatText.Seconds(NaoyaStompState.SealSeconds) + "s") + " (" + StatText.Utility(StatText.Seconds(NaoyaStompState.FullFilmSealSeconds) + "s")
                 + " at a full film). It " + StatText.Utility("throws nothing") + ".\n\n" + StatText.Healing("The sealed room is the payload.")
                 + " M2 becomes the break for as long as it stands: one press shatters every frame in it for "
-                + StatText.Damage(StatText.Percent(15f)) + " each, "
-                + StatText.Damage(StatText.Percent(21f))
-                + " against anything still sealed.\n\n" + StatText.Seconds(14f) + "s cooldown, "
-                + StatText.Utility(StatText.Number(33f) + " energy") + ".");
+                + StatText.Damage(StatText.Percent(NaoyaStompState.BreakCoefficient)) + " each, "
+                + StatText.Damage(StatText.Percent(NaoyaStompState.BreakCoefficient * NaoyaFilm.SealedWeight))
+                + " against anything still sealed.\n\n" + StatText.Seconds(NaoyaSurvivor.Costs.FramesCooldown) + "s cooldown, "
+                + StatText.Utility(StatText.Number(NaoyaSurvivor.Costs.FramesEnergy) + " energy") + ".");
 
             R2API.LanguageAPI.Add(Prefix + "DOMAIN_NAME", "Time Cell Moon Palace");
             // Billing is quoted per metre in both directions: 0.3 for each metre short of the 8.6
             // m/s pace and 0.13 for each metre covered. There is a floor of 0.39540002 every 0.3s
-            // and a cap of 0.85. SustainRule receives 10f, the same 10s the palace lasts and the
-            // same value the log passes to DomainSustain.UpkeepFor.
+            // and a cap of 0.85. SustainRule receives NaoyaDomainField.BaseSeconds, the same 10s the
+            // palace lasts and the same value the log passes to DomainSustain.UpkeepFor.
             R2API.LanguageAPI.Add(Prefix + "DOMAIN_DESCRIPTION",
-                "Seal a " + StatText.Metres(28f) + " palace for " + StatText.Seconds(10f)
+                "Seal a " + StatText.Metres(NaoyaDomainField.Radius) + " palace for " + StatText.Seconds(NaoyaDomainField.BaseSeconds)
                 + "s and " + StatText.Utility("slow everything in it to a crawl") + ". "
                 + StatText.WallsRule() + " " + StatText.PoolingRule(true)
                 + "\n\nInside, the bill runs both ways: " + StatText.Damage("+" + StatText.Percent(0.3f) + " a metre it falls short")
-                + " of his " + StatText.Utility(StatText.Number(8.6f) + " m/s") + " pace, and " + StatText.Damage("+" + StatText.Percent(0.13f)
+                + " of his " + StatText.Utility(StatText.Number(NaoyaSurvivor.BaseMoveSpeed) + " m/s") + " pace, and " + StatText.Damage("+" + StatText.Percent(0.13f)
                 + " a metre it actually covers") + ": the cheapest place to be is his own pace, exactly. At least "
                 + StatText.Damage(StatText.Percent(0.39540002f)) + " every " + StatText.Seconds(0.3f)
                 + "s, capped at " + StatText.Damage(StatText.Percent(0.85f)) + ".\n\n"
-                + StatText.Seconds(80f) + "s cooldown, and it does not start until the palace falls.\n\n"
+                + StatText.Seconds(NaoyaSurvivor.Costs.DomainCooldown) + "s cooldown, and it does not start until the palace falls.\n\n"
                 + StatText.Utility("Hold " + JujutsuConfig.DomainKey.Value) + " to let the palace fall early and take back "
                 + StatText.Fraction(0.5f) + " of the unused share. "
-                + StatText.SustainRule(10f) + StatText.Sub("\n\n< ! > The room is the host's to run."));
+                + StatText.SustainRule(NaoyaDomainField.BaseSeconds) + StatText.Sub("\n\n< ! > The room is the host's to run."));
 
             R2API.LanguageAPI.Add(Prefix + "BLEEDOUT_NAME", "Bleedout");
             // The 42m reach, 1.9m width, 3 stacks for 5s and the 7s hemorrhage are the values
             // logged on the blade line, which uses a different label from the token.
             R2API.LanguageAPI.Add(Prefix + "BLEEDOUT_DESCRIPTION",
-                "One stab, projected the whole way down the line: " + StatText.Damage(StatText.Percent(6.5f) + " damage")
-                + " to everything within " + StatText.Metres(1.9f) + " of it, out to "
-                + StatText.Utility(StatText.Metres(42f)) + ", aimed " + StatText.Utility("wherever he is looking")
-                + ", up as well as along.\n\nEverything it opens takes " + StatText.Damage(StatText.Number(3f) + " stacks of Bleed")
-                + " for " + StatText.Seconds(5f) + "s. " + StatText.Healing("Stab something already bleeding")
-                + " and it " + StatText.Damage("hemorrhages") + " for a further " + StatText.Seconds(7f) + "s.\n\n"
-                + StatText.Seconds(12f) + "s cooldown, " + StatText.Utility(StatText.Number(22f) + " energy") + ", "
-                + StatText.Healing(StatText.Number(4f) + " back") + " on a hit.");
+                "One stab, projected the whole way down the line: " + StatText.Damage(StatText.Percent(NaoyaBleedoutState.Coefficient) + " damage")
+                + " to everything within " + StatText.Metres(NaoyaBleedoutState.Corridor) + " of it, out to "
+                + StatText.Utility(StatText.Metres(NaoyaBleedoutState.Reach)) + ", aimed " + StatText.Utility("wherever he is looking")
+                + ", up as well as along.\n\nEverything it opens takes " + StatText.Damage(StatText.Number(NaoyaBleedoutState.Stacks) + " stacks of Bleed")
+                + " for " + StatText.Seconds(NaoyaBleedoutState.BleedSeconds) + "s. " + StatText.Healing("Stab something already bleeding")
+                + " and it " + StatText.Damage("hemorrhages") + " for a further " + StatText.Seconds(NaoyaBleedoutState.HemorrhageSeconds) + "s.\n\n"
+                + StatText.Seconds(NaoyaSurvivor.Costs.BleedoutCooldown) + "s cooldown, " + StatText.Utility(StatText.Number(NaoyaSurvivor.Costs.BleedoutEnergy) + " energy") + ", "
+                + StatText.Healing(StatText.Number(NaoyaSurvivor.Costs.BlowRestore) + " back") + " on a hit.");
 
             R2API.LanguageAPI.Add(Prefix + "SIDESTEP_NAME", "Sidestep");
             // The sidestep covers 12m in 0.25s, an average of 12 / 0.25 = 48 m/s, which is the avg
             // figure on the dash log line. The text says the step returns 3s after the last one
             // ended; the log's cd_run of 3s matches that and sits beside a separate cd of 4s.
             R2API.LanguageAPI.Add(Prefix + "SIDESTEP_DESCRIPTION",
-                StatText.Utility("Double-tap move left or move right") + " (A or D by default). He steps " + StatText.Utility(StatText.Metres(12f))
-                + " that way in " + StatText.Seconds(0.25f) + "s, still facing where he was looking: the step goes where the key went, not where his shoulders are.\n\n"
+                StatText.Utility("Double-tap move left or move right") + " (A or D by default). He steps " + StatText.Utility(StatText.Metres(NaoyaSidestepState.Metres))
+                + " that way in " + StatText.Seconds(NaoyaSidestepState.Duration) + "s, still facing where he was looking: the step goes where the key went, not where his shoulders are.\n\n"
                 + "No damage, no window and " + StatText.Utility("no energy") + ", but it reaches " + StatText.Healing("out of a kick or a palm")
-                + ". " + StatText.Utility(StatText.Number(1f) + " step banked") + ", back " + StatText.Seconds(3f)
+                + ". " + StatText.Utility(StatText.Number(NaoyaSurvivor.Costs.SidestepCharges) + " step banked") + ", back " + StatText.Seconds(3f)
                 + "s after the last one ended, and he cannot swing until it is over." + StatText.Sub("\n\n< ! > Not out of a Trace, the reel or the palace."));
 
             // The cursed-form tokens use the same prefix, which gives keys such as
@@ -204,13 +208,13 @@ namespace GojoSatoruMod.Content
             // and the 0.04 of maximum health fed back per kill.
             R2API.LanguageAPI.Add(Prefix + "CURSE_DOMAIN_DESCRIPTION",
                 StatText.Utility("Domain Expansion") + ": the room he died perfecting, and in death it costs nothing: no bar, "
-                + "because there is no bar left. The same palace as in life, " + StatText.Metres(28f) + " for "
-                + StatText.Seconds(10f) + "s, billing everything inside for its speed. The hull is the only other "
-                + "weapon the curse owns: everything it flies through takes " + StatText.Damage(StatText.Percent(0.1f)) + " per metre a second of its own speed, and is thrown. "
+                + "because there is no bar left. The same palace as in life, " + StatText.Metres(NaoyaDomainField.Radius) + " for "
+                + StatText.Seconds(NaoyaDomainField.BaseSeconds) + "s, billing everything inside for its speed. The hull is the only other "
+                + "weapon the curse owns: everything it flies through takes " + StatText.Damage(StatText.Percent(NaoyaCurseForm.NaoyaCurseRam.DamagePerSpeed)) + " per metre a second of its own speed, and is thrown. "
                 + StatText.WallsRule() + " " + StatText.PoolingRule(true)
                 + StatText.Sub("\n\n< ! > From the first frame of the opening until the palace lets go, "
                 + StatText.Healing("the fuse holds") + ": the form does not burn down casting or keeping its own room. It cannot heal; kills feed it "
-                + StatText.Percent(0.04f) + " of its maximum health, and nothing else does. It flies with Gojo's hands: "
+                + StatText.Percent(NaoyaCurseForm.KillRefundFraction) + " of its maximum health, and nothing else does. It flies with Gojo's hands: "
                 + "the cursor steers, Jump with a direction climbs, Jump alone stops dead."));
 
             // The outro lines are plain literals with no StatText calls.
@@ -225,14 +229,14 @@ namespace GojoSatoruMod.Content
         /// <summary>
         /// Writes one header line and then one line of key=value pairs per ability, to be read
         /// against the descriptions. Most values go through the same StatText helpers the
-        /// descriptions use, so a given literal is formatted the same way in both. Plain ints such
+        /// descriptions use, so a given figure is formatted the same way in both. Plain ints such
         /// as 24 and 3 are concatenated directly.
         /// </summary>
         private static void LogResolvedNumbers()
         {
             Plugin.Log.LogInfo("text: resolved from live values");
             Plugin.Log.LogInfo(
-                "  film: frames=" + 24 + " atk=+" + StatText.Fraction(0.009f)
+                "  film: frames=" + NaoyaFilm.MaxFrames + " atk=+" + StatText.Fraction(0.009f)
                 + " move=+" + StatText.Fraction(0.006f) + " full_atk=+"
                 + StatText.Fraction(0.21599999f) + " full_move=+" + StatText.Fraction(0.144f)
                 + " gain=" + StatText.Number(0.22f) + "s decay=" + StatText.Number(0.8f)
@@ -243,9 +247,9 @@ namespace GojoSatoruMod.Content
             Plugin.Log.LogInfo(
                 "  rule: freeze=" + StatText.Seconds(1f) + "s full=" + StatText.Seconds(1.5f)
                 + "s bonus=+" + StatText.Fraction(0.4f) + " own=swing others=blow collapse="
-                + StatText.Percent(5f) + " bleeds=" + 3 + " cracked="
-                + StatText.Seconds(4f) + "s execute=" + StatText.Fraction(0.3f)
-                + "_not_bosses_or_champions breakThaw=" + 0.25f.ToString("0.##") + "s");
+                + StatText.Percent(NaoyaHold.ExitCoefficient) + " bleeds=" + 3 + " cracked="
+                + StatText.Seconds(NaoyaHold.CrackedSeconds) + "s execute=" + StatText.Fraction(NaoyaHold.FrozenExecuteFraction)
+                + "_not_bosses_or_champions breakThaw=" + NaoyaHold.ShatterThawDelay.ToString("0.##") + "s");
             // per_s divides the total kick coefficient by RunSeconds. For example, a coefficient
             // of 6 over a 1.5s run would log 4.
             Plugin.Log.LogInfo(
@@ -255,69 +259,70 @@ namespace GojoSatoruMod.Content
             // net_full_run counts a refund of 3 for every kick except the last and 5 for the heel.
             // With Steps at 4 it gives 3 × 3 + 5 = 14; with Steps at 1 only the heel's 5 remains.
             Plugin.Log.LogInfo(
-                "  kick_fee: cost=none hit=" + StatText.Number(3f) + " heel=" + StatText.Number(5f)
-                + " net_full_run=" + StatText.Number(3f * (NaoyaKickState.Steps - 1) + 5f));
+                "  kick_fee: cost=none hit=" + StatText.Number(NaoyaSurvivor.Costs.HitRestore) + " heel=" + StatText.Number(NaoyaSurvivor.Costs.FinisherRestore)
+                + " net_full_run=" + StatText.Number(NaoyaSurvivor.Costs.HitRestore * (NaoyaKickState.Steps - 1) + NaoyaSurvivor.Costs.FinisherRestore));
             Plugin.Log.LogInfo(
-                "  palm: dmg=" + StatText.Percent(3f) + " radius=" + StatText.Metres(4.6f) + " reach="
-                + StatText.Metres(4f) + " cd=" + StatText.Seconds(4.5f) + "s energy=" + StatText.Number(14f)
-                + " refund=" + StatText.Number(4f));
+                "  palm: dmg=" + StatText.Percent(NaoyaPalmState.Coefficient) + " radius=" + StatText.Metres(NaoyaPalmState.Radius) + " reach="
+                + StatText.Metres(NaoyaPalmState.Forward) + " cd=" + StatText.Seconds(NaoyaSurvivor.Costs.PalmCooldown) + "s energy=" + StatText.Number(NaoyaSurvivor.Costs.PalmEnergy)
+                + " refund=" + StatText.Number(NaoyaSurvivor.Costs.BlowRestore));
             // pair is 15.599999, the palm's 3 plus the sealed shatter's 12.599999. pair_cd repeats
             // the palm's 4.5s cooldown, since the shatter itself costs nothing.
             Plugin.Log.LogInfo(
-                "  shatter: dmg=" + StatText.Percent(9f) + " sealed=" + StatText.Percent(12.599999f)
-                + " bleeds=+" + 3 + " margin=+" + StatText.Metres(1.4f) + " cost=free window="
+                "  shatter: dmg=" + StatText.Percent(NaoyaShatterState.Coefficient) + " sealed=" + StatText.Percent(NaoyaShatterState.Coefficient * NaoyaFilm.SealedWeight)
+                + " bleeds=+" + NaoyaShatterState.SealedBleeds + " margin=+" + StatText.Metres(NaoyaSeal.BreakMargin) + " cost=free window="
                 + StatText.Seconds(1f) + "-" + StatText.Seconds(1.5f) + "s pair="
-                + StatText.Percent(15.599999f) + " pair_cd="
-                + StatText.Seconds(4.5f) + "s");
+                + StatText.Percent(NaoyaPalmState.Coefficient + NaoyaShatterState.Coefficient * NaoyaFilm.SealedWeight) + " pair_cd="
+                + StatText.Seconds(NaoyaSurvivor.Costs.PalmCooldown) + "s");
             // This line also carries values the description never quotes, such as the 2.5s key
             // time, the 0.8s quick and 1.8s slow marks, the 0.5 step refund and the 0.25 fail
             // threshold.
             Plugin.Log.LogInfo(
-                "  trace: dmg_step=" + StatText.Percent(10f) + " step=" + StatText.Metres(3.3333335f) + "-" + StatText.Metres(7.5f)
-                + " speed=" + StatText.Number(40f) + "-" + StatText.Number(90f) + "m/s windUp=" + StatText.Seconds(2f)
-                + "s start=" + StatText.Fraction(0.35f) + " keys=A-S-D key_time=" + StatText.Seconds(2.5f) + "s gain=+"
-                + StatText.Number(14f) + " quick=" + StatText.Seconds(0.8f)
-                + "s bleed=-" + StatText.Number(8f) + " slow=" + StatText.Seconds(1.8f)
-                + "s pace_bonus=+" + StatText.Percent(0.5f) + " lookahead=" + 3
-                + " frames_step=" + 4 + " film_full=" + 24
-                + " turn=" + StatText.Number(70f) + "deg cd=" + StatText.Seconds(7f)
-                + "s energy=" + StatText.Number(8f) + " step_energy=" + StatText.Number(1.5f)
-                + " step_refund=" + StatText.Number(0.5f) + " fail_under=" + StatText.Percent(0.25f)
-                + " self_seal=" + StatText.Seconds(0.75f) + "s self_bonus=+" + StatText.Fraction(0.4f) + " fail_film=lost");
+                "  trace: dmg_step=" + StatText.Percent(NaoyaTraceState.Coefficient) + " step=" + StatText.Metres(NaoyaTraceState.MinStep) + "-" + StatText.Metres(NaoyaTraceState.MaxStep)
+                + " speed=" + StatText.Number(NaoyaTraceState.MinSpeed) + "-" + StatText.Number(NaoyaTraceState.MaxSpeed) + "m/s windUp=" + StatText.Seconds(NaoyaTraceState.WindUpSeconds)
+                + "s start=" + StatText.Fraction(NaoyaTraceState.WindUpStart) + " keys=A-S-D key_time=" + StatText.Seconds(NaoyaTraceState.KeySeconds) + "s gain=+"
+                + StatText.Number(NaoyaTraceState.SpeedGain) + " quick=" + StatText.Seconds(NaoyaTraceState.QuickSeconds)
+                + "s bleed=-" + StatText.Number(NaoyaTraceState.SpeedBleed) + " slow=" + StatText.Seconds(NaoyaTraceState.SlowSeconds)
+                + "s pace_bonus=+" + StatText.Percent(NaoyaTraceState.PaceDamageBonus) + " lookahead=" + NaoyaTraceCheck.Lookahead
+                + " frames_step=" + NaoyaTraceState.FramesPerSegment + " film_full=" + NaoyaFilm.MaxFrames
+                + " turn=" + StatText.Number(NaoyaTraceState.TurnLimit) + "deg cd=" + StatText.Seconds(NaoyaSurvivor.Costs.TraceCooldown)
+                + "s energy=" + StatText.Number(NaoyaSurvivor.Costs.TraceEnergy) + " step_energy=" + StatText.Number(NaoyaSurvivor.Costs.TraceStepEnergy)
+                + " step_refund=" + StatText.Number(NaoyaSurvivor.Costs.LineRestore) + " fail_under=" + StatText.Percent(NaoyaTraceState.CompletionShare)
+                + " self_seal=" + StatText.Seconds(NaoyaTraceState.SelfFreezeSeconds) + "s self_bonus=+" + StatText.Fraction(0.4f) + " fail_film=lost");
             Plugin.Log.LogInfo(
-                "  special: dmg=" + StatText.Percent(12f) + " radius=" + StatText.Metres(14f) + " thrown=none seal="
-                + StatText.Seconds(3.5f) + "-" + StatText.Seconds(4.5f) + "s break=M2 cd="
-                + StatText.Seconds(14f) + "s energy=" + StatText.Number(33f));
+                "  special: dmg=" + StatText.Percent(NaoyaStompState.Coefficient) + " radius=" + StatText.Metres(NaoyaStompState.Radius) + " thrown=none seal="
+                + StatText.Seconds(NaoyaStompState.SealSeconds) + "-" + StatText.Seconds(NaoyaStompState.FullFilmSealSeconds) + "s break=M2 cd="
+                + StatText.Seconds(NaoyaSurvivor.Costs.FramesCooldown) + "s energy=" + StatText.Number(NaoyaSurvivor.Costs.FramesEnergy));
             Plugin.Log.LogInfo(
-                "  blade: dmg=" + StatText.Percent(6.5f) + " reach=" + StatText.Metres(42f)
-                + " width=" + StatText.Metres(1.9f) + " stacks=" + 3
-                + " bleed=" + StatText.Seconds(5f) + "s hemorrhage=" + StatText.Seconds(7f)
-                + "s cd=" + StatText.Seconds(12f)
-                + "s energy=" + StatText.Number(22f));
+                "  blade: dmg=" + StatText.Percent(NaoyaBleedoutState.Coefficient) + " reach=" + StatText.Metres(NaoyaBleedoutState.Reach)
+                + " width=" + StatText.Metres(NaoyaBleedoutState.Corridor) + " stacks=" + NaoyaBleedoutState.Stacks
+                + " bleed=" + StatText.Seconds(NaoyaBleedoutState.BleedSeconds) + "s hemorrhage=" + StatText.Seconds(NaoyaBleedoutState.HemorrhageSeconds)
+                + "s cd=" + StatText.Seconds(NaoyaSurvivor.Costs.BleedoutCooldown)
+                + "s energy=" + StatText.Number(NaoyaSurvivor.Costs.BleedoutEnergy));
             // taps=AA|DD and the 0.18s tap window describe the double-tap that the sidestep text
             // asks for.
-            Plugin.Log.LogInfo("  dash: dist=" + StatText.Metres(12f) + " time=" + StatText.Seconds(0.25f) + "s avg=" + StatText.Number(48f) + "m/s taps=AA|DD tap_window=" + StatText.Seconds(0.18f) + "s charges=" + 1 + " cd=" + StatText.Seconds(4f) + "s cd_run=" + StatText.Seconds(3f) + "s energy=0 dmg=0 window=none");
+            Plugin.Log.LogInfo("  dash: dist=" + StatText.Metres(NaoyaSidestepState.Metres) + " time=" + StatText.Seconds(NaoyaSidestepState.Duration) + "s avg=" + StatText.Number(NaoyaSidestepState.Metres / NaoyaSidestepState.Duration) + "m/s taps=AA|DD tap_window=" + StatText.Seconds(NaoyaSidestep.TapWindow) + "s charges=" + NaoyaSurvivor.Costs.SidestepCharges + " cd=" + StatText.Seconds(NaoyaSurvivor.Costs.SidestepCooldown) + "s cd_run=" + StatText.Seconds(3f) + "s energy=0 dmg=0 window=none");
             // cost=5 is the five frames that the passive text says each refusal spends.
             Plugin.Log.LogInfo(
-                "  step: refuse=" + StatText.Fraction(0.12f) + "-" + StatText.Fraction(0.38f)
-                + " frames=0-" + 24 + " interval=" + StatText.Seconds(2.1f)
-                + "s cost=" + 5);
+                "  step: refuse=" + StatText.Fraction(NaoyaFrameStep.BaseChance) + "-" + StatText.Fraction(NaoyaFrameStep.FullChance)
+                + " frames=0-" + NaoyaFilm.MaxFrames + " interval=" + StatText.Seconds(NaoyaFrameStep.Interval)
+                + "s cost=" + NaoyaFrameStep.FilmCost);
             // floor=0.06 and pool=0.9 appear only in the log. The palace description quotes the
             // 0.3 short rate, the 0.13 covered rate, the 8.6 m/s pace, the 0.3s tick and the 0.85
             // cap.
             Plugin.Log.LogInfo(
-                "  palace: radius=" + StatText.Metres(28f) + " time=" + StatText.Seconds(10f) + "s floor="
+                "  palace: radius=" + StatText.Metres(NaoyaDomainField.Radius) + " time=" + StatText.Seconds(NaoyaDomainField.BaseSeconds) + "s floor="
                 + StatText.Percent(0.06f) + " short=" + StatText.Percent(0.3f) + "/m pace="
-                + StatText.Number(8.6f) + "m/s covered=" + StatText.Percent(0.13f) + "/m tick="
-                + StatText.Number(0.3f) + "s cap=" + StatText.Percent(0.85f) + " cd=" + StatText.Seconds(80f)
+                + StatText.Number(NaoyaSurvivor.BaseMoveSpeed) + "m/s covered=" + StatText.Percent(0.13f) + "/m tick="
+                + StatText.Number(0.3f) + "s cap=" + StatText.Percent(0.85f) + " cd=" + StatText.Seconds(NaoyaSurvivor.Costs.DomainCooldown)
                 + "s pool=" + StatText.Fraction(0.9f));
-            // upkeep is the only palace value computed rather than written as a literal; it comes
-            // from DomainSustain.UpkeepFor with the same 10f given to SustainRule. The 0.5 refund
-            // matches the share of unused upkeep the text says holding T returns.
+            // upkeep is the only palace value computed rather than read from a constant or written
+            // as a literal; it comes from DomainSustain.UpkeepFor with the same 10s given to
+            // SustainRule, NaoyaDomainField.BaseSeconds. The 0.5 refund matches the share of unused
+            // upkeep the text says holding T returns.
             Plugin.Log.LogInfo(
                 "  palace2: refund=" + StatText.Fraction(0.5f) + " min_stand=" + StatText.Seconds(0.4f)
-                + "s upkeep=" + StatText.Number(DomainSustain.UpkeepFor(10f)) + "/s growth=x" + StatText.Number(3f)
-                + " every=" + StatText.Seconds(10f) + "s cap=none cd=held");
+                + "s upkeep=" + StatText.Number(DomainSustain.UpkeepFor(NaoyaDomainField.BaseSeconds)) + "/s growth=x" + StatText.Number(DomainSustain.Growth)
+                + " every=" + StatText.Seconds(DomainSustain.GrowthEvery) + "s cap=none cd=held");
         }
     }
 }
