@@ -12,18 +12,18 @@ namespace GojoSatoruMod.Content
         {
             if (Framed) return;
 
-            var marked = ScriptableObject.CreateInstance<BuffDef>();
-            marked.name = "bdNaoyaFramed";
-            marked.buffColor = NaoyaLanguage.Colour;
-            marked.iconSprite = NaoyaAssets.FrameIcon;
-            marked.canStack = false;
-            marked.isDebuff = true;
+            var framed = ScriptableObject.CreateInstance<BuffDef>();
+            framed.name = "bdNaoyaFramed";
+            framed.buffColor = NaoyaLanguage.Colour;
+            framed.iconSprite = NaoyaAssets.FrameIcon;
+            framed.canStack = false;
+            framed.isDebuff = true;
             // A frame marker is not a cooldown.
-            marked.isCooldown = false;
-            marked.isHidden = false;
-            marked.ignoreGrowthNectar = true;
-            JujutsuContentPack.Buffs.Add(marked);
-            Framed = marked;
+            framed.isCooldown = false;
+            framed.isHidden = false;
+            framed.ignoreGrowthNectar = true;
+            JujutsuContentPack.Buffs.Add(framed);
+            Framed = framed;
 
             // The cracked mark, shown with the shatter icon.
             var cracked = ScriptableObject.CreateInstance<BuffDef>();

@@ -329,10 +329,10 @@ namespace GojoSatoruMod.Content
         {
             if (!NetworkServer.active || !body || body.bodyIndex != HumanIndex) return;
             if (!body.master || !body.master.playerCharacterMasterController) return;
-            var master = body.inventory;
-            if (!master) return;
-            var stacks = master.GetItemCountPermanent(RoR2Content.Items.HealthDecay);
-            if (stacks > 0) master.RemoveItemPermanent(RoR2Content.Items.HealthDecay, stacks);
+            var inventory = body.inventory;
+            if (!inventory) return;
+            var stacks = inventory.GetItemCountPermanent(RoR2Content.Items.HealthDecay);
+            if (stacks > 0) inventory.RemoveItemPermanent(RoR2Content.Items.HealthDecay, stacks);
         }
 
         // =========================================================================================
@@ -370,8 +370,7 @@ namespace GojoSatoruMod.Content
                 master.bodyPrefab = BodyPrefab;
                 if (master.inventory) master.inventory.GiveItemPermanent(RoR2Content.Items.HealthDecay, LifeSeconds);
 
-                var dropPodOverride = master.deathFootPosition + Vector3.up * 1.5f;
-                var assembled = master.Respawn(dropPodOverride, Quaternion.identity, false);
+                var assembled = master.Respawn(master.deathFootPosition + Vector3.up * 1.5f, Quaternion.identity, false);
                 master.originalBodyPrefab = humanPrefab;
 
                 if (assembled)

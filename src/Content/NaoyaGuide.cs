@@ -24,17 +24,17 @@ internal static class NaoyaGuide
 
     internal static GuideBook Build()
     {
-        GuideEnergy run = GuideEnergy.Of().Pay(Skill(Kicks), 3f).Pay(Skill(Break), 5f)
-            .Spend("each run letter", 1.5f);
-        GuideEnergy palace = GuideEnergy.Of().Pay(Skill(Kicks), 3f).Pay(Skill(Break), 5f);
-        GuideDomain dome = GuideDomain.Of(10f);
+        GuideEnergy run = GuideEnergy.Of().Pay(Skill(Kicks), NaoyaSurvivor.Costs.HitRestore).Pay(Skill(Break), 5f)
+            .Spend("each run letter", NaoyaSurvivor.Costs.TraceStepEnergy);
+        GuideEnergy lane = GuideEnergy.Of().Pay(Skill(Kicks), NaoyaSurvivor.Costs.HitRestore).Pay(Skill(Break), 5f);
+        GuideDomain dome = GuideDomain.Of(NaoyaDomainField.BaseSeconds);
         GuideBook book = new();
         book.Add(GuideShared.Welcome()).Add(Man(Different()))
             .Add(Man(KickPage()))
-            .Add(Only(GuideShared.Energy(run).As("energy@2"), RunsTraps))
-            .Add(Only(GuideShared.Energy(palace), RunsLane)?.As("naoya.energy.lane@2"))
+            .Add(Only(GuideShared.Energy(run).As("energy@2"), RunsTrace))
+            .Add(Only(GuideShared.Energy(lane), RunsLane)?.As("naoya.energy.lane@2"))
             .Add(Man(SealPage()))
-            .Add(Only(RunPage(), RunsTraps)).Add(Only(RunTraps(), RunsTraps))
+            .Add(Only(RunPage(), RunsTrace)).Add(Only(RunTraps(), RunsTrace))
             .Add(Only(LanePage(), RunsLane))
             .Add(Man(RoomPage()))
             .Add(Man(StabPage()))
@@ -111,9 +111,9 @@ internal static class NaoyaGuide
 
     private static GuidePage RunTraps()
     {
-        float fast = 0.8f;
-        float slow = 1.8f;
-        float end = 2.5f;
+        float fast = NaoyaTraceState.QuickSeconds;
+        float slow = NaoyaTraceState.SlowSeconds;
+        float end = NaoyaTraceState.KeySeconds;
         float turn = slow + (fast - slow) * 8f / 22f;
         GuideCard answer = GuideCard.Of("Answer fast to go far");
         GuideTimeline timeline = new GuideTimeline
@@ -135,7 +135,7 @@ internal static class NaoyaGuide
         };
         answer = answer.Over(timeline)
             .Say("Answer within " + GuideText.Seconds(fast) + " and each step grows; slow answers shrink it. Steps open at " +
-                GuideText.Share(0.35f) + " and are full " + GuideText.Seconds(2f) + " in. A letter left " +
+                GuideText.Share(NaoyaTraceState.WindUpStart) + " and are full " + GuideText.Seconds(NaoyaTraceState.WindUpSeconds) + " in. A letter left " +
                 GuideText.Seconds(end) + " ends the run.")
             .At(GuideTarget.Registered("naoya.trace")).Teaches(Trace);
         GuideCard wrong = GuideCard.Of("A wrong letter seals you")
@@ -161,7 +161,7 @@ internal static class NaoyaGuide
         GuideCard seal = GuideCard.Of("{Special}: seal the room")
             .Keys(GuideCap.Tap(GuideKey.Special), GuideCap.Words("room sealed").Then)
             .Say("{Special} brings your heel down: all around you is hurt and sealed in violet glass for " +
-                GuideText.Seconds(3.5f) + ", more on a full film.")
+                GuideText.Seconds(NaoyaStompState.SealSeconds) + ", more on a full film.")
             .At(GuideTarget.Skill(SkillSlot.Special)).Teaches(Frames);
         GuideCard shatter = GuideCard.Of("Then {Secondary} breaks it")
             .Keys(GuideCap.Tap(GuideKey.Special), GuideCap.Tap(GuideKey.Secondary).Then, GuideCap.Words("all break").Then)
@@ -198,7 +198,7 @@ internal static class NaoyaGuide
     {
         float hold = 15f;
         GuideCard risen = GuideCard.Of("Die holding energy")
-            .Say("Die holding " + GuideText.Share(0.75f) + " of your energy or more and you rise as a flying curse. " +
+            .Say("Die holding " + GuideText.Share(NaoyaCurseForm.EnergyThreshold) + " of your energy or more and you rise as a flying curse. " +
                 "It burns down in about " + GuideText.Seconds(hold) + "; kills add time.")
             .Anchored(typeof(NaoyaCurseForm));
         GuideCard flight = GuideCard.Of("Flying as the curse")
@@ -238,7 +238,7 @@ internal static class NaoyaGuide
     }
 
     private static bool IsMan(GuideContext context) => !IsCurse(context);
-    private static bool RunsTraps(GuideContext context) => !IsCurse(context) && !RunsLane(context);
+    private static bool RunsTrace(GuideContext context) => !IsCurse(context) && !RunsLane(context);
     private static bool RunsLane(GuideContext context)
     {
         CharacterBody body = context?.Body;

@@ -97,7 +97,7 @@ namespace GojoSatoruMod.Content
                     EnergyColour = new Color(0.5f, 0.76f, 1f, 1f),
                     ThrowsBlackFlash = true,
                     Guide = NaoyaGuide.Build,
-                    GuideBodies = new[] { "NaoyaCurseBody" }
+                    GuideBodies = new[] { NaoyaCurseForm.BodyName }
                 });
         }
 
