@@ -171,7 +171,7 @@ namespace GojoSatoruMod.States
             }
             Vector3 span = here - this.lastSealAt;
             float length = span.magnitude;
-            if (length < 5.2f)
+            if (length < NaoyaTraceState.Corridor * 2f)
             {
                 return;
             }
@@ -179,10 +179,10 @@ namespace GojoSatoruMod.States
             NaoyaFilm film = NaoyaFilm.Of(this.characterBody);
             float seconds = film ? film.FreezeLength : 1f;
             int frozen = 0;
-            while (length >= 5.2f)
+            while (length >= NaoyaTraceState.Corridor * 2f)
             {
-                this.lastSealAt += along * 5.2f;
-                length -= 5.2f;
+                this.lastSealAt += along * (NaoyaTraceState.Corridor * 2f);
+                length -= NaoyaTraceState.Corridor * 2f;
                 frozen += NaoyaFilm.Freeze(this.GetTeam(), this.lastSealAt, NaoyaTraceState.Corridor, seconds, this.characterBody);
             }
             if (frozen > 0)
@@ -241,7 +241,7 @@ namespace GojoSatoruMod.States
             base.Update();
             if (!this.isAuthority)
             {
-                this.stride = Mathf.Repeat(this.stride + Time.deltaTime * StrideRate, 628.31854f);
+                this.stride = Mathf.Repeat(this.stride + Time.deltaTime * StrideRate, Mathf.PI * 200f);
             }
             if (!this.isAuthority || !this.inputBank)
             {
@@ -470,7 +470,7 @@ namespace GojoSatoruMod.States
                     Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(this.fixedAge / NaoyaTraceState.WindUpSeconds)));
             this.stepAge = 0;
             this.Drive();
-            this.stride = Mathf.Repeat(this.stride + 1.25f, 628.31854f);
+            this.stride = Mathf.Repeat(this.stride + 1.25f, Mathf.PI * 200f);
             this.lastGhost = this.origin;
             this.OpenCheck(first: false);
             NaoyaTraceCheck.Publish(this.characterBody, this.origin, this.heading, this.speed * this.windUp, false);
@@ -605,7 +605,7 @@ namespace GojoSatoruMod.States
                 }
             }
             JujutsuMotes.Burst(at, -this.heading, NaoyaLanguage.Colour,
-                NaoyaFx.Reach(this.characterBody, 1.8199999f), JujutsuMoteKind.Rush, 5);
+                NaoyaFx.Reach(this.characterBody, NaoyaTraceState.Corridor * 0.7f), JujutsuMoteKind.Rush, 5);
         }
 
         private void Finish(bool crashed)
